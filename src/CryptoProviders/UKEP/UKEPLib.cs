@@ -1,0 +1,373 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography.X509Certificates;
+
+namespace GARDELIX.CryptoProviders.UKEP
+{
+    /// <summary>
+    /// Collects non-CA, non-RSA-family certificates that have a private key, both from the user's
+    /// "My" store and from CryptoPro GOST key containers, keyed by thumbprint.
+    /// </summary>
+    public class UKEPLib
+    {
+        /// <summary>
+        /// Returns uppercase hex without separators, e.g. {0x0A, 0xFF} gives "0AFF"; null stays
+        /// null.
+        /// </summary>
+        private static string BytesToHexString(byte[] value)
+        {
+            if (value == null)
+                return null;
+            return BitConverter.ToString(value).Replace("-", "");
+        }
+
+        /// <summary>
+        /// SHA-1 of the given bytes computed through the GOST provider, as 40 hex characters; null
+        /// if the provider context cannot be acquired, empty string if any hash step fails.
+        /// </summary>
+        private static string fingerprint(byte[] arrbData)
+        {
+            IntPtr hProvHandle = IntPtr.Zero;
+
+            if (!API.CryptAcquireContext(
+                out hProvHandle,
+                null,
+                "Crypto-Pro GOST R 34.10-2001 Cryptographic Service Provider",
+                75,
+                API.CRYPT.VERIFYCONTEXT))
+            {
+                return null;
+            }
+
+            // SHA-1 output is 20 bytes, so this buffer size matches the value CryptGetHashParam
+            // writes.
+            uint dwParamLen = 20;
+
+            IntPtr ptr = Marshal.AllocHGlobal((int)dwParamLen);
+
+            string fingerprint = "";
+
+            try
+            {
+                byte[] bytes = new byte[20];
+
+                IntPtr CryptHash;
+
+                if (API.CryptCreateHash(hProvHandle, API.ALG_ID.CALG_SHA1, IntPtr.Zero, 0, out CryptHash))
+                {
+                    if (API.CryptHashData(CryptHash, arrbData, arrbData.Length, 0))
+                    {
+                        if (API.CryptGetHashParam(CryptHash, API.HP_HASHVAL, ptr, out dwParamLen, 0))
+                        {
+                            // Copies only the length the provider reported, but the array stays 20
+                            // bytes, so a shorter hash would be padded with zeros in the hex
+                            // string.
+                            Marshal.Copy(ptr, bytes, 0, (int)dwParamLen);
+                            fingerprint = BytesToHexString(bytes);
+                        }
+                    }
+                    API.CryptDestroyHash(CryptHash);
+                }
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(ptr);
+            }
+
+            API.CryptReleaseContext(hProvHandle, 0);
+
+            return fingerprint;
+        }
+
+        /// <summary>
+        /// Throws when the store or the provider cannot be opened; a thumbprint seen twice in the
+        /// store would make Add throw.
+        /// </summary>
+        static Dictionary<string, X509Certificate2> enum_certs()
+        {
+            IntPtr pVoid = IntPtr.Zero;
+            Dictionary<string, X509Certificate2> certList = new Dictionary<string, X509Certificate2>();
+
+            IntPtr hSystemStore = API.CertOpenSystemStoreA(IntPtr.Zero, "My");
+
+            if (hSystemStore == IntPtr.Zero)
+                throw new Exception($"CertOpenSystemStore ошибка 0x{API.GetLastError():X8}");
+
+            IntPtr hProvHandle = IntPtr.Zero;
+
+            API.CryptAcquireContext(
+                out hProvHandle,
+                null,
+                "Crypto-Pro GOST R 34.10-2001 Cryptographic Service Provider",
+                75,
+                API.CRYPT.VERIFYCONTEXT);
+
+            if (hProvHandle == IntPtr.Zero)
+            {
+                throw new Exception($"CryptAcquireContext ошибка 0x{API.GetLastError():X8}");
+            }
+
+            while (true)
+            {
+                // Passing the previous context back continues the enumeration; the API releases
+                // that previous context, so pVoid must not be used after this call.
+                pVoid = API.CertEnumCertificatesInStore(hSystemStore, pVoid);
+
+                if (pVoid == IntPtr.Zero)
+                    break;
+
+                // The managed wrapper takes its own duplicate of the context, so it stays valid
+                // after the enumerator moves on.
+                X509Certificate2 cert = new X509Certificate2(pVoid);
+
+                var _extensions = cert.Extensions.GetEnumerator();
+                bool isCA = false;
+                while (_extensions.MoveNext())
+                {
+                    var ext = _extensions.Current;
+                    // Basic Constraints extension; certificates marked as a CA are skipped so only
+                    // end-entity certificates are listed.
+                    if (ext.Oid.Value == "2.5.29.19")
+                    {
+                        var be = (X509BasicConstraintsExtension)ext;
+                        if (be.CertificateAuthority)
+                        {
+                            isCA = true;
+                            break;
+                        }
+                    }
+                }
+
+                if (isCA)
+                    continue;
+
+                uint dwPropId = 0;
+
+                var withKey = true;
+
+                // A null buffer only asks for the size of the key provider info; the property's
+                // existence is what marks a certificate linked to a private key.
+                if (!API.CertGetCertificateContextProperty(pVoid, (uint)API.CERT_PROP_ID.CERT_KEY_PROV_INFO_PROP_ID, IntPtr.Zero, ref dwPropId))
+                {
+                    // Only "not found" clears the flag; any other failure still treats the
+                    // certificate as having a key.
+                    if (API.GetLastError() == API.CRYPT_E_NOT_FOUND)
+                    {
+                        withKey = false;
+                    }
+                }
+
+                if (withKey)
+                {
+                    // OIDs under 1.2.840.113549 belong to the RSA/PKCS family, so only GOST-signed
+                    // certificates are kept.
+                    if (!cert.SignatureAlgorithm.Value.StartsWith("1.2.840.113549"))
+                    {
+                        certList.Add(cert.Thumbprint, cert);
+                    }
+                }
+            }
+
+            API.CertCloseStore(hSystemStore, 0);
+            return certList;
+        }
+
+        /// <summary>
+        /// Walks every container of the GOST provider and reads the certificate attached to its key
+        /// exchange key; containers without one are skipped silently.
+        /// </summary>
+        static Dictionary<string, X509Certificate2> enum_certs_in_containers()
+        {
+            Dictionary<string, X509Certificate2> certList = new Dictionary<string, X509Certificate2>();
+            IntPtr hProvHandle = IntPtr.Zero;
+
+            API.CryptAcquireContext(
+                out hProvHandle,
+                null,
+                "Crypto-Pro GOST R 34.10-2001 Cryptographic Service Provider",
+                75,
+                API.CRYPT.VERIFYCONTEXT);
+
+            if (hProvHandle == IntPtr.Zero)
+            {
+                throw new Exception($"CryptAcquireContext ошибка 0x{API.GetLastError():X8}");
+            }
+
+            const uint CRYPT_FIRST = 0x00000001;
+            const uint CRYPT_NEXT = 0x00000002;
+            const uint PP_ENUMCONTAINERS = 2;
+
+            uint _flags = CRYPT_FIRST;
+            uint _length = 0;
+
+            // First call with a null buffer returns the name length; CRYPT_FIRST restarts the
+            // enumeration, CRYPT_NEXT advances it, and the loop ends when the provider reports no
+            // more items.
+            while (API.CryptGetProvParam(hProvHandle, PP_ENUMCONTAINERS, IntPtr.Zero, ref _length, _flags))
+            {
+                if (_length == 0)
+                    break;
+                IntPtr _data = Marshal.AllocHGlobal((int)_length);
+                // On failure _flags is not advanced, so the same call is repeated with the current
+                // flags.
+                if (!API.CryptGetProvParam(hProvHandle, PP_ENUMCONTAINERS, _data, ref _length, _flags))
+                {
+                    Marshal.FreeHGlobal(_data);
+                    continue;
+                }
+
+                string container_name = Marshal.PtrToStringAnsi(_data);
+
+                IntPtr hAcq = IntPtr.Zero;
+
+                // Flags 0 opens the named container itself rather than a verify-only context,
+                // which is needed to reach its user key.
+                if (API.CryptAcquireContext(
+                    out hAcq,
+                    container_name,
+                    "Crypto-Pro GOST R 34.10-2001 Cryptographic Service Provider", 
+                    75,
+                    0))
+                {
+                    IntPtr pKey = IntPtr.Zero;
+
+                    if (API.CryptGetUserKey(hAcq, API.AT.KEYEXCHANGE, out pKey))
+                    {
+                        // Reset because _length still holds the container name size.
+                        _length = 0;
+                        if (API.CryptGetKeyParam(pKey, API.KP.CERTIFICATE, IntPtr.Zero, ref _length, 0))
+                        {
+                            IntPtr pdata = Marshal.AllocHGlobal((int)_length);
+                            if (API.CryptGetKeyParam(pKey, API.KP.CERTIFICATE, pdata, ref _length, 0))
+                            {
+                                // Chip-Doc with its CSP/PKCS#11 does not place .Extensions section into returned X509 structure
+                                // However, with Chip-Doc .SignatureAlgorithm is CN=GOST R 34.11-94/94/2001
+                                // We exclude all PKCS-aligned junk here
+                                IntPtr pX509 = API.CertCreateCertificateContext(API.ENCODING_TYPE.X509_ASN_ENCODING, pdata, _length);
+
+                                if (pX509 != IntPtr.Zero)
+                                {
+                                    X509Certificate2 cert = new X509Certificate2(pX509);
+                                    // Duplicate thumbprints across containers keep the first
+                                    // certificate found.
+                                    if (!cert.SignatureAlgorithm.Value.StartsWith("1.2.840.113549") && !certList.ContainsKey(cert.Thumbprint))
+                                    {
+                                        certList[cert.Thumbprint] = cert;
+                                    }
+                                }
+
+                                Marshal.FreeHGlobal(pdata);
+                            }
+                        }
+                    }
+                }
+
+                Marshal.FreeHGlobal(_data);
+                _flags = CRYPT_NEXT;
+            }
+
+            return certList;
+        }
+
+        public string Fingerprint(byte[] bytes)
+        {
+            return fingerprint(bytes);
+        }
+
+        public Dictionary<string, X509Certificate2> EnumerateCertificates()
+        {
+            var _list = enum_certs();
+            var _list2 = enum_certs_in_containers();
+
+            // Container certificates overwrite store entries with the same thumbprint.
+            _list2.ToList().ForEach(x => _list[x.Key] = x.Value);
+
+            return _list;
+        }
+
+        /// <summary>
+        /// Builds a detached PKCS#7 signature (second argument true) over one data buffer,
+        /// embedding the signing certificate; unmanaged buffers are released before any error is
+        /// rethrown.
+        /// </summary>
+        public static byte[] signData(X509Certificate2 cert, byte[] data)
+        {
+            byte[] signature = null;
+
+            Exception error = null;
+
+            API.CRYPT_SIGN_MESSAGE_PARA signMessagePara = new API.CRYPT_SIGN_MESSAGE_PARA();
+
+            signMessagePara.cbSize = (UInt32)Marshal.SizeOf(typeof(API.CRYPT_SIGN_MESSAGE_PARA));
+
+            signMessagePara.dwMsgEncodingType = API.ENCODING_TYPE.PKCS_7_ASN_ENCODING | API.ENCODING_TYPE.X509_ASN_ENCODING;
+            signMessagePara.pSigningCert = cert.Handle;
+
+            // Uses the certificate's signature algorithm OID as the hash algorithm identifier.
+            IntPtr hashOid = Marshal.StringToHGlobalAnsi(cert.SignatureAlgorithm.Value);
+
+            signMessagePara.HashAlgorithm.pszObjId = hashOid;
+            signMessagePara.cMsgCert = 1;
+            // rgpMsgCert is an array of certificate context pointers; here it holds one entry,
+            // matching cMsgCert = 1.
+            IntPtr msgCert1 = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(IntPtr)));
+            Marshal.WriteIntPtr(msgCert1, cert.Handle);
+            signMessagePara.rgpMsgCert = msgCert1;
+
+            IntPtr dataPtr = Marshal.AllocHGlobal(data.Length);
+            Marshal.Copy(data, 0, dataPtr, data.Length);
+            // CryptSignMessage takes arrays of data pointers and lengths, so each is wrapped in a
+            // one-element unmanaged array.
+            IntPtr msgDataPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(IntPtr)));
+            Marshal.WriteIntPtr(msgDataPtr, dataPtr);
+
+            IntPtr msgLengthPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(int)));
+            Marshal.WriteInt32(msgLengthPtr, data.Length);
+
+            IntPtr pSignMessagePara = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(API.CRYPT_SIGN_MESSAGE_PARA)));
+            Marshal.StructureToPtr(signMessagePara, pSignMessagePara, false);
+
+            UInt32 signMessageLength = 0;
+            // Null output buffer makes this a size query; the second call fills the blob and may
+            // lower signMessageLength to the actual size.
+            if (API.CryptSignMessage(pSignMessagePara, true, 1, msgDataPtr, msgLengthPtr, IntPtr.Zero, ref signMessageLength))
+            {
+                IntPtr pbSignedBlob = Marshal.AllocHGlobal((int)signMessageLength);
+                if (API.CryptSignMessage(pSignMessagePara, true, 1, msgDataPtr, msgLengthPtr, pbSignedBlob, ref signMessageLength))
+                {
+                    signature = new byte[signMessageLength];
+                    Marshal.Copy(pbSignedBlob, signature, 0, (int)signMessageLength);
+                }
+                else
+                    error = new Exception($"Ошибка вычисления подписи 4 0x{API.GetLastError():X8}");
+
+                Marshal.FreeHGlobal(pbSignedBlob);
+            }
+            else
+                error = new Exception($"Ошибка вычисления подписи 3 0x{API.GetLastError():X8}");
+
+            Marshal.FreeHGlobal(hashOid);
+            Marshal.FreeHGlobal(pSignMessagePara);
+            Marshal.FreeHGlobal(msgLengthPtr);
+            Marshal.FreeHGlobal(msgDataPtr);
+            Marshal.FreeHGlobal(dataPtr);
+            Marshal.FreeHGlobal(msgCert1); 
+            if (error != null)
+                throw error;
+            return signature;
+        }
+
+        /// <summary>
+        /// A null certificate yields null instead of an exception.
+        /// </summary>
+        public byte[] Sign(X509Certificate2 certificate, byte[] data)
+        {
+            if (certificate == null)
+                return null;
+
+            return signData(certificate, data);
+        }
+    }
+}

@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Generic;
+using System.Windows.Forms;
+
+namespace GARDELIX
+{
+    interface ILocalizable
+    {
+        void SwitchLanguage();
+        String LS(int i);
+    }
+
+
+    public class LocalizableForm : Form, ILocalizable
+    {
+        internal static Language language = Language.NO_LANGUAGE;
+        private static readonly List<LocalizableForm> forms = new List<LocalizableForm>();
+
+        public LocalizableForm()
+        {
+            this.FormClosing += new FormClosingEventHandler(this.LocalizableForm_FormClosing);
+            this.Shown += new EventHandler(this.LocalizableForm_Shown);
+        }
+
+        private static void DoSwitchLanguage(Language lang)
+        {
+            language = lang;
+            foreach (LocalizableForm F in forms)
+            {
+                F.SwitchLanguage();
+            }
+        }
+        internal void RegisterForm(LocalizableForm form)
+        {
+            forms.Add(form);
+            form.SwitchLanguage();
+        }
+        internal void DeregisterForm(LocalizableForm form)
+        {
+            forms.Remove(form);
+        }
+        public static void SetLanguage(Language lang)
+        {
+            if (language != lang)
+            {
+                DoSwitchLanguage(lang);
+            }
+        }
+        public virtual void SwitchLanguage()
+        {
+        }
+
+        public virtual string LS(int i)
+        {
+            return "";
+        }
+
+        private void LocalizableForm_FormClosing(object sender, FormClosingEventArgs e)
+        {
+            this.DeregisterForm(this);
+        }
+
+        private void LocalizableForm_Shown(object sender, EventArgs e)
+        {
+            this.RegisterForm(this);
+        }
+    }
+}
