@@ -333,7 +333,7 @@ namespace GARDELIX
         // методы, вызываемые из асинхронных процедур. Пароли расшифрованы.
         //-----------------------------------------------------------------
 
-        internal string NewPasswordContext (string UserId, bool twoPasswords, bool changePassword = false)
+        internal string NewPasswordContext (string UserId, bool twoPasswords = false, bool changePassword = false)
         {
             Guid gid = Guid.NewGuid();
             string id = gid.ToString();
@@ -578,7 +578,7 @@ namespace GARDELIX
                 throw new GARDELIXException(BrowserSession_loc.LS(BrowserSession_loc.I.ERR_KEY_IS_NOT_ATTACHED));
         }
 
-        internal void LoadKeyWithPassword (PasswordContext context, bool PasswordIsWeak)
+        internal void LoadKeyWithPassword (PasswordContext context, bool PasswordIsWeak = false)
         {
             KeyInstance keyInstance;
             keys.TryGetValue(context.UserId, out keyInstance);

@@ -1,3 +1,4 @@
+global using Language = GARDELIX.LocalizableForm.Language;
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
@@ -13,6 +14,8 @@ namespace GARDELIX
 
     public class LocalizableForm : Form, ILocalizable
     {
+        public enum Language { NO_LANGUAGE, RU, EN }
+
         internal static Language language = Language.NO_LANGUAGE;
         private static readonly List<LocalizableForm> forms = new List<LocalizableForm>();
 

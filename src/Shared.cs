@@ -319,7 +319,7 @@ namespace GARDELIX
         {
             var publicKey = EllipticCurve.PublicKey.fromDer(key);
             var sig = EllipticCurve.Signature.fromDer(signature);
-            return EllipticCurve.Ecdsa.verify(data, sig, publicKey);
+            return EllipticCurve.Ecdsa.verify(Encoding.ASCII.GetString(data), sig, publicKey);
         }
 
         public static bool CheckSignature(string strSignature, string strData)

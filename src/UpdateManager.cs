@@ -10,7 +10,6 @@ using System.Security.Cryptography;
 using GARDELIX.Passwords;
 using GARDELIX.CryptoProviders.Common;
 using GARDELIX.CryptoProviders.CryptoPro;
-using GARDELIX.UpdateWorker;
 using Ionic.Zip;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;

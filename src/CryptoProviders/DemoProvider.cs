@@ -116,5 +116,15 @@ namespace GARDELIX.CryptoProviders
         {
             throw new NotImplementedException();
         }
+
+        public void ChangeSlot(CryptoContext context)
+        {
+            throw new NotImplementedException();
+        }
+
+        public int GetRemainingPasswordAttempts(CryptoContext context)
+        {
+            return 100;
+        }
     }
 }

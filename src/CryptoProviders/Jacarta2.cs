@@ -4,6 +4,8 @@ using GARDELIX.Passwords;
 using GARDELIX.Tokens;
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;
+using ObjectAttribute = Net.Pkcs11Interop.HighLevelAPI.IObjectAttribute;
+using Mechanism = Net.Pkcs11Interop.HighLevelAPI.IMechanism;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -97,25 +99,25 @@ namespace GARDELIX.CryptoProviders
 		public void GenerateKeyPair(CryptoContext context)
 		{
 			Session(context.Container.Serial, context.Password);
-			Mechanism mechanism = new Mechanism(CKM.CKM_GOSTR3410_KEY_PAIR_GEN);
+			Mechanism mechanism = PKCS11Token.Factories.MechanismFactory.Create(CKM.CKM_GOSTR3410_KEY_PAIR_GEN);
 			List<ObjectAttribute> privateKeyAttributes = new List<ObjectAttribute>() {
-				new ObjectAttribute(CKA.CKA_TOKEN, true),
-				new ObjectAttribute(CKA.CKA_LABEL, label + " (закрытый ключ)"),
-				new ObjectAttribute(CKA.CKA_GOSTR3410_PARAMS, bGost3410Params),
-				new ObjectAttribute(CKA.CKA_PRIVATE, true),
-				new ObjectAttribute(CKA.CKA_SIGN, true),
-				new ObjectAttribute(CKA.CKA_KEY_TYPE, CKK.CKK_GOSTR3410),
-				new ObjectAttribute(CKA.CKA_ID, "gardelix")
+				PKCS11Token.Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, true),
+				PKCS11Token.Factories.ObjectAttributeFactory.Create(CKA.CKA_LABEL, label + " (закрытый ключ)"),
+				PKCS11Token.Factories.ObjectAttributeFactory.Create(CKA.CKA_GOSTR3410_PARAMS, bGost3410Params),
+				PKCS11Token.Factories.ObjectAttributeFactory.Create(CKA.CKA_PRIVATE, true),
+				PKCS11Token.Factories.ObjectAttributeFactory.Create(CKA.CKA_SIGN, true),
+				PKCS11Token.Factories.ObjectAttributeFactory.Create(CKA.CKA_KEY_TYPE, CKK.CKK_GOSTR3410),
+				PKCS11Token.Factories.ObjectAttributeFactory.Create(CKA.CKA_ID, "gardelix")
 			};
 			List<ObjectAttribute> publicKeyAttributes = new List<ObjectAttribute>() {
-				new ObjectAttribute(CKA.CKA_TOKEN, true),
-				new ObjectAttribute(CKA.CKA_LABEL, label),
-				new ObjectAttribute(CKA.CKA_GOSTR3410_PARAMS, bGost3410Params),
-				new ObjectAttribute(CKA.CKA_GOSTR3411_PARAMS, bGostR3411_256),
-				new ObjectAttribute(CKA.CKA_PRIVATE, false),
-				new ObjectAttribute(CKA.CKA_SIGN, true),
-				new ObjectAttribute(CKA.CKA_KEY_TYPE, CKK.CKK_GOSTR3410),
-				new ObjectAttribute(CKA.CKA_ID, "gardelix")
+				PKCS11Token.Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, true),
+				PKCS11Token.Factories.ObjectAttributeFactory.Create(CKA.CKA_LABEL, label),
+				PKCS11Token.Factories.ObjectAttributeFactory.Create(CKA.CKA_GOSTR3410_PARAMS, bGost3410Params),
+				PKCS11Token.Factories.ObjectAttributeFactory.Create(CKA.CKA_GOSTR3411_PARAMS, bGostR3411_256),
+				PKCS11Token.Factories.ObjectAttributeFactory.Create(CKA.CKA_PRIVATE, false),
+				PKCS11Token.Factories.ObjectAttributeFactory.Create(CKA.CKA_SIGN, true),
+				PKCS11Token.Factories.ObjectAttributeFactory.Create(CKA.CKA_KEY_TYPE, CKK.CKK_GOSTR3410),
+				PKCS11Token.Factories.ObjectAttributeFactory.Create(CKA.CKA_ID, "gardelix")
 			};
 			// Keys for a new request are tagged slot[N][new]; DeleteKey uses slot[N][active] once
 			// the container has a certificate.

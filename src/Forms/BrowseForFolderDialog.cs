@@ -25,6 +25,11 @@ namespace GARDELIX.Forms
 		{
 		}
 
+		public String LS(int i)
+		{
+			return LocalizeString((BrowseForFolderDialog_loc.StringId)i);
+		}
+
 		#endregion
 
 		#region consts

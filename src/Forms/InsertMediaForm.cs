@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 using System.Collections.Generic;
 using GARDELIX.CryptoProviders.Common;
-using GARDELIX.Exchange;
 
 namespace GARDELIX.Forms
 {
@@ -84,7 +83,7 @@ namespace GARDELIX.Forms
 		public static bool MediaPresent(KeyInstance key)
 		{
 			List<string> newlist;
-			if (CryptoProviders.Common.Media.CheckIfListHasChanged(key.CryptoProvider.Info, devices, out newlist))
+			if (Media.CheckIfListHasChanged(key.CryptoProvider.Info, devices, out newlist))
 			{
 				devices = newlist;
 			}

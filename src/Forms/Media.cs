@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using GARDELIX.Functions;
 using GARDELIX.CryptoProviders.Common;
 using GARDELIX.Tokens;
 

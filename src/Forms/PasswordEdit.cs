@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using GARDELIX.Passwords;
-using GARDELIX.Exceptions;
 
 namespace GARDELIX.Forms
 {

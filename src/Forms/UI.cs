@@ -32,7 +32,7 @@ namespace GARDELIX.Forms
         /// </summary>
         static object locker = new object();
 
-        static Icon icon = Icon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location);        
+        static Icon icon = System.Drawing.Icon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location);        
         /// <summary>
         /// Native icon handle used by the forms in SetClassLong; the handle is cut to 32 bits by
         /// ToInt32.

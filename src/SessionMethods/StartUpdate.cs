@@ -1,6 +1,5 @@
 using System.IO;
 using GARDELIX.CryptoProviders.Common;
-using GARDELIX.Win32;
 using static System.Windows.Forms.Application;
 using static System.IO.File;
 

@@ -11,6 +11,7 @@ using GARDELIX.Data;
 using System.Security.Cryptography;
 using System.IO.Compression;
 using Net.Pkcs11Interop.HighLevelAPI;
+using ObjectHandle = Net.Pkcs11Interop.HighLevelAPI.IObjectHandle;
 
 namespace GARDELIX.Tokens
 {

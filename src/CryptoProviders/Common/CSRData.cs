@@ -4,7 +4,7 @@ using System.Xml;
 
 namespace GARDELIX.CryptoProviders.Common
 {
-    public class CSRData
+    public class CsrData
     {
         public string signatureAlgorithmId;
         public string keyParametersId;
@@ -35,7 +35,17 @@ namespace GARDELIX.CryptoProviders.Common
         public CertificatePolicies certificatePolicies = new CertificatePolicies();
         public BasicConstraints basicConstraints = new BasicConstraints();
 
-        public CSRData(string xmlCSRData)
+        public static CsrData FromString(string xmlCSRData) => new CsrData(xmlCSRData);
+        public string CsrDataString => xmlCSRData;
+        public string SignatureAlgorithmId => signatureAlgorithmId;
+        public string KeyParametersId => keyParametersId;
+        public Dictionary<string, string> DistinguishedName => distinguishedName;
+        public BasicKeyUsage BasicKeyUsage => basicKeyUsage;
+        public ExtendedKeyUsage ExtendedKeyUsage => extendedKeyUsage;
+        public CertificatePolicies CertificatePolicies => certificatePolicies;
+        public BasicConstraints BasicConstraints => basicConstraints;
+
+        public CsrData(string xmlCSRData)
         {
             this.xmlCSRData = xmlCSRData;
             XmlDocument doc = new XmlDocument();
@@ -87,5 +97,45 @@ namespace GARDELIX.CryptoProviders.Common
             XmlNode keyParamOIDKeyNode = doc.SelectSingleNode("//KeyAlgorithm/OID/Key");
             keyParametersId = NodeText(keyParamOIDKeyNode);
         }
+    }
+
+    /// <summary>
+    /// Key usage bits by their X.509 names, as the Flag elements of the request XML spell them.
+    /// </summary>
+    public enum BasicKeyUsages
+    {
+        digitalSignature,
+        nonRepudiation,
+        keyEncipherment,
+        dataEncipherment,
+        keyAgreement,
+        keyCertSign,
+        cRLSign,
+        encipherOnly,
+        decipherOnly
+    }
+
+    public class BasicKeyUsage
+    {
+        public bool critical;
+        public List<BasicKeyUsages> usages = new List<BasicKeyUsages>();
+    }
+
+    public class ExtendedKeyUsage
+    {
+        public bool critical;
+        public List<string> usages = new List<string>();
+    }
+
+    public class CertificatePolicies
+    {
+        public bool critical;
+        public List<string> policies = new List<string>();
+    }
+
+    public class BasicConstraints
+    {
+        public bool critical;
+        public bool ca;
     }
 }

@@ -1,5 +1,8 @@
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;
+using Slot = Net.Pkcs11Interop.HighLevelAPI.ISlot;
+using SlotInfo = Net.Pkcs11Interop.HighLevelAPI.ISlotInfo;
+using ObjectAttribute = Net.Pkcs11Interop.HighLevelAPI.IObjectAttribute;
 using System;
 using System.Collections.Generic;
 
@@ -70,7 +73,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
 
             Common.CertificateParser p = new Common.CertificateParser(bCertificate);
 
-            extraAttrs.Add(new ObjectAttribute(CKA.CKA_SUBJECT, p.CommonName));
+            extraAttrs.Add(Factories.ObjectAttributeFactory.Create(CKA.CKA_SUBJECT, p.CommonName));
 
             return extraAttrs;
         }

@@ -10,8 +10,13 @@ using System.Security.Cryptography.X509Certificates;
 
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;
+using Pkcs11 = Net.Pkcs11Interop.HighLevelAPI.IPkcs11Library;
+using Slot = Net.Pkcs11Interop.HighLevelAPI.ISlot;
+using Session = Net.Pkcs11Interop.HighLevelAPI.ISession;
+using ObjectHandle = Net.Pkcs11Interop.HighLevelAPI.IObjectHandle;
+using ObjectAttribute = Net.Pkcs11Interop.HighLevelAPI.IObjectAttribute;
+using Mechanism = Net.Pkcs11Interop.HighLevelAPI.IMechanism;
 
-using GARDELIX.KeyManagement;
 using GARDELIX.CryptoProviders.Common;
 using GARDELIX.Passwords;
 
@@ -19,6 +24,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
 {
     public abstract class PKCS11Token
     {
+        internal static readonly Pkcs11InteropFactories Factories = new Pkcs11InteropFactories();
         protected Pkcs11 pkcs11 = null;
         protected Session session = null;
         protected ObjectHandle hPublicKey = null;
@@ -46,7 +52,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
 
         internal PKCS11Token(string LibraryName)
         {
-            pkcs11 = new Pkcs11(LibraryName, AppType.SingleThreaded);
+            pkcs11 = Factories.Pkcs11LibraryFactory.LoadPkcs11Library(Factories, LibraryName, AppType.SingleThreaded);
         }
 
         /// <summary>
@@ -278,12 +284,12 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
 
             List<ObjectAttribute> objectAttributes = new List<ObjectAttribute>()
             {
-                new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE),
-                new ObjectAttribute(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509),
-                new ObjectAttribute(CKA.CKA_ID, strKeyId),
-                new ObjectAttribute(CKA.CKA_TOKEN, true),
-                new ObjectAttribute(CKA.CKA_PRIVATE, false),
-                new ObjectAttribute(CKA.CKA_VALUE, bCertificate)
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE),
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509),
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_ID, strKeyId),
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, true),
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_PRIVATE, false),
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_VALUE, bCertificate)
             };
             objectAttributes.AddRange(GetAdditionalAttributes(bCertificate));
 
@@ -322,8 +328,8 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
 
             List<ObjectAttribute> objectAttributes = new List<ObjectAttribute>()
             {
-                new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY),
-                new ObjectAttribute(CKA.CKA_ID, strKeyId)
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY),
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_ID, strKeyId)
             };
             
             hPrivateKey = null;
@@ -363,8 +369,8 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
 
             List<ObjectAttribute> objectAttributes = new List<ObjectAttribute>()
             {
-                new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY),
-                new ObjectAttribute(CKA.CKA_ID, strKeyId)
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY),
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_ID, strKeyId)
             };
             hPrivateKey = null;
             strPrivateKeyId = null;
@@ -410,8 +416,8 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
             hPublicKey = null;
             List<ObjectAttribute> objectAttributes = new List<ObjectAttribute>()
             {
-                new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_PUBLIC_KEY),
-                new ObjectAttribute(CKA.CKA_ID, strKeyId)
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PUBLIC_KEY),
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_ID, strKeyId)
             };
 
             try
@@ -440,8 +446,8 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
 
             List<ObjectAttribute> objectAttributes = new List<ObjectAttribute>()
             {
-                new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_PUBLIC_KEY),
-                new ObjectAttribute(CKA.CKA_ID, strKeyId)
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PUBLIC_KEY),
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_ID, strKeyId)
             };
             hPublicKey = null;
             strPublicKeyId = null;
@@ -490,8 +496,8 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
 
             List<ObjectAttribute> objectAttributes = new List<ObjectAttribute>()
             {
-                new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE),
-                new ObjectAttribute(CKA.CKA_ID, strKeyId)
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE),
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_ID, strKeyId)
             };
 
             hCertificate = null;
@@ -524,8 +530,8 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
 
             List<ObjectAttribute> objectAttributes = new List<ObjectAttribute>()
             {
-                new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE),
-                new ObjectAttribute(CKA.CKA_ID, strKeyId)
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE),
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_ID, strKeyId)
             };
 
             hCertificate = null;
@@ -599,7 +605,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                 return;
             List<ObjectAttribute> objectAttributes = new List<ObjectAttribute>()
             {
-                new ObjectAttribute(CKA.CKA_ID, strKeyId)
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_ID, strKeyId)
             };
 
             try
@@ -705,9 +711,9 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                 throw new Exception("Не открыта pkcs11 сессия");
             List<ObjectAttribute> objectAttributes = new List<ObjectAttribute>()
             {
-                new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_DATA),
-                new ObjectAttribute(CKA.CKA_LABEL, "gardelix-metadata"),
-                new ObjectAttribute(CKA.CKA_TOKEN, true),
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_DATA),
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_LABEL, "gardelix-metadata"),
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, true),
             };
 
             session.FindObjectsInit(objectAttributes);
@@ -733,9 +739,9 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                 throw new Exception("Не открыта pkcs11 сессия");
             List<ObjectAttribute> objectAttributes = new List<ObjectAttribute>()
             {
-                new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_DATA),
-                new ObjectAttribute(CKA.CKA_LABEL, "gardelix-metadata"),
-                new ObjectAttribute(CKA.CKA_TOKEN, true),
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_DATA),
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_LABEL, "gardelix-metadata"),
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, true),
             };
 
             session.FindObjectsInit(objectAttributes);
@@ -750,7 +756,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                 session.DestroyObject(objectHandles[0]);
             }
 
-            objectAttributes.Add(new ObjectAttribute(CKA.CKA_VALUE, data));
+            objectAttributes.Add(Factories.ObjectAttributeFactory.Create(CKA.CKA_VALUE, data));
             session.CreateObject(objectAttributes);
         }
 
@@ -766,9 +772,9 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                     return null;
                 List<ObjectAttribute> objectAttributes = new List<ObjectAttribute>()
                 {
-                    new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_DATA),
-                    new ObjectAttribute(CKA.CKA_LABEL, "gardelix-metadata"),
-                    new ObjectAttribute(CKA.CKA_TOKEN, true),
+                    Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_DATA),
+                    Factories.ObjectAttributeFactory.Create(CKA.CKA_LABEL, "gardelix-metadata"),
+                    Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, true),
                 };
 
                 session.FindObjectsInit(objectAttributes);
@@ -851,7 +857,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
             handles = new Dictionary<string, ObjectHandle>();
             List<ObjectAttribute> objectClassAttributes = new List<ObjectAttribute>()
             {
-                new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY),
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY),
             };
 
             int j = 0;
@@ -922,7 +928,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
         {
             List<ObjectAttribute> objectClassAttributes = new List<ObjectAttribute>()
             {
-                new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_PUBLIC_KEY),
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PUBLIC_KEY),
             };
             int j = 0;
             Dictionary<string, string> strLabels = new Dictionary<string, string>();
@@ -1000,7 +1006,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
             
             List<ObjectAttribute> objectClassAttributes = new List<ObjectAttribute>()
             {
-                new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE),
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE),
             };
             session.FindObjectsInit(objectClassAttributes);
             int i = 0;

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
+using GARDELIX.CryptoProviders.Common;
+using GARDELIX.Tokens;
 
 namespace GARDELIX.CryptoProviders.UKEP
 {
@@ -10,8 +12,26 @@ namespace GARDELIX.CryptoProviders.UKEP
     /// Collects non-CA, non-RSA-family certificates that have a private key, both from the user's
     /// "My" store and from CryptoPro GOST key containers, keyed by thumbprint.
     /// </summary>
-    public class UKEPLib
+    /// <summary>
+    /// Provider of the qualified keys (УКЭП) whose certificates with private keys are in the
+    /// user's "My" store under CryptoPro CSP; such a key has no password of ours and signs with
+    /// the certificate that LoadKey made active.
+    /// </summary>
+    public class UKEP : ICryptoProvider
     {
+        public static X509Certificate2 ActiveCert { get; set; }
+
+        public UKEP()
+        {
+            Info = new CryptoProviderInfo()
+            {
+                Hardware = false,
+                SlotCount = 1,
+                Type = CryptoProviderType.UKEP,
+                Name = "УКЭП"
+            };
+        }
+
         /// <summary>
         /// Returns uppercase hex without separators, e.g. {0x0A, 0xFF} gives "0AFF"; null stays
         /// null.
@@ -368,6 +388,102 @@ namespace GARDELIX.CryptoProviders.UKEP
                 return null;
 
             return signData(certificate, data);
+        }
+
+        public CryptoProviderInfo Info { get; }
+
+        public void Init()
+        {
+        }
+
+        public void Done()
+        {
+        }
+
+        public byte[] SignData(CryptoContext context, byte[] data)
+        {
+            return Sign(ActiveCert, data);
+        }
+
+        public bool CheckPassword(CryptoContext context, bool newKey = false)
+        {
+            // The CSP asks for the key's PIN itself when it signs.
+            return true;
+        }
+
+        public bool CheckCryptoContainerAvailable(CryptoContext context)
+        {
+            return true;
+        }
+
+        public int GetRemainingPasswordAttempts(CryptoContext context)
+        {
+            return 100;
+        }
+
+        public void GenerateKeyPair(CryptoContext context)
+        {
+            throw new NotImplementedException();
+        }
+
+        public byte[] MakeCertificateRequest(CryptoContext context)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void ChangePrivateKeyPassword(CryptoContext context)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void StoreCertificate(CryptoContext context, byte[] certificate)
+        {
+            throw new NotImplementedException();
+        }
+
+        public bool ImportExistingKey(KeyConfig config)
+        {
+            throw new NotImplementedException();
+        }
+
+        public List<KeyValuePair<int, byte[]>> SearchForLegacyCertificates(CryptoContext context, List<int> knownCerts)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void SaveMetadata(CryptoContext context, byte[] data)
+        {
+            throw new NotImplementedException();
+        }
+
+        public byte[] LoadMetadata(CryptoContext context)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void TokenPluggedIn(PhysicalToken physicalToken)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void TokenRemoved(PhysicalToken physicalToken)
+        {
+            throw new NotImplementedException();
+        }
+
+        public List<string> Enumerate()
+        {
+            throw new NotImplementedException();
+        }
+
+        public void DeleteKey(CryptoContext context)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void ChangeSlot(CryptoContext context)
+        {
+            throw new NotImplementedException();
         }
     }
 }

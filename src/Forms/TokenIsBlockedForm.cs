@@ -1,0 +1,72 @@
+using System.Collections.Generic;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace GARDELIX.Forms
+{
+	/// <summary>
+	/// Tells that the token is blocked: no password attempts are left.
+	/// </summary>
+	public class TokenIsBlockedForm : LocalizableForm
+	{
+		private readonly Label lblMessage = new Label();
+		private readonly Button btnOK = new Button();
+
+		public TokenIsBlockedForm()
+		{
+			Font = new Font("Verdana", 11F, FontStyle.Regular, GraphicsUnit.Point, 204);
+			FormBorderStyle = FormBorderStyle.FixedSingle;
+			MaximizeBox = false;
+			MinimizeBox = false;
+			ShowIcon = false;
+			StartPosition = FormStartPosition.CenterScreen;
+			TopMost = true;
+			ClientSize = new Size(524, 180);
+			lblMessage.SetBounds(20, 20, 484, 100);
+			btnOK.DialogResult = DialogResult.OK;
+			btnOK.SetBounds(364, 130, 140, 36);
+			AcceptButton = btnOK;
+			CancelButton = btnOK;
+			Controls.Add(lblMessage);
+			Controls.Add(btnOK);
+			Shown += (s, e) => WindowsAPI.BringWindowToFront(Handle);
+			SwitchLanguage();
+		}
+
+		public override void SwitchLanguage()
+		{
+			Text = TokenIsBlockedForm_loc.LS(TokenIsBlockedForm_loc.I.STR_WINDOW_TITLE);
+			lblMessage.Text = TokenIsBlockedForm_loc.LS(TokenIsBlockedForm_loc.I.STR_TOKEN_IS_BLOCKED);
+			btnOK.Text = TokenIsBlockedForm_loc.LS(TokenIsBlockedForm_loc.I.STR_BTN_OK);
+		}
+	}
+
+	class TokenIsBlockedForm_loc
+	{
+		public enum I
+		{
+			STR_WINDOW_TITLE,
+			STR_TOKEN_IS_BLOCKED,
+			STR_BTN_OK,
+		}
+
+		public static string LS(I id)
+		{ return strings[LocalizableForm.language][id]; }
+
+		public static Dictionary<Language, Dictionary<I, string>> strings = new Dictionary<Language, Dictionary<I, string>>
+		{
+			{Language.RU, new Dictionary<I, string>
+			{
+				{ I.STR_WINDOW_TITLE, "Ключ электронной подписи"},
+				{ I.STR_TOKEN_IS_BLOCKED, "Токен заблокирован: попытки ввода PIN-кода исчерпаны."},
+				{ I.STR_BTN_OK, "Закрыть"},
+			}},
+			{Language.EN, new Dictionary<I, string>
+			{
+				{ I.STR_WINDOW_TITLE, "Digital signature key"},
+				{ I.STR_TOKEN_IS_BLOCKED, "The token is blocked: no PIN attempts are left."},
+				{ I.STR_BTN_OK, "Close"},
+			}},
+		};
+	}
+}

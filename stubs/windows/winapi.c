@@ -1,0 +1,194 @@
+/*
+ * Stand-in for the Windows API (setupapi, user32, shell32, gdi32, ole32, kernel32) that the host
+ * calls through DllImport. These machines run the host under Mono on Linux, so Mono loads this
+ * library in place of those DLLs (see stubs/app.config).
+ *
+ * - setupapi: the USB devices are the lines "instance id|bus description" of the stand-in bus,
+ *   the file named by GARDELIX_USB_BUS (usb-bus.txt in the working directory by default); no
+ *   file means no devices.
+ * - user32, gdi32: there are no native windows here, so the window calls do nothing; the
+ *   clipboard holds no text.
+ * - shell32: the folder dialog selects the folder its own callback sets at BFFM_INITIALIZED and
+ *   returns it, as if the user pressed OK.
+ */
+#include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+
+typedef uint16_t WCHAR;
+typedef int BOOL;
+
+static __thread uint32_t last_error;
+
+uint32_t GetLastError(void) { return last_error; }
+
+/* ---- setupapi ---- */
+
+#define ERROR_INSUFFICIENT_BUFFER 122
+#define ERROR_NO_MORE_ITEMS 259
+
+typedef struct { char id[256]; char description[256]; } device;
+typedef struct { int count; device devices[64]; } device_set;
+typedef struct { int cbSize; uint8_t classGuid[16]; int devInst; uintptr_t reserved; } SP_DEVINFO_DATA;
+
+void *SetupDiGetClassDevsW(void *classGuid, const WCHAR *enumerator, void *parent, uint32_t flags)
+{
+    device_set *set = calloc(1, sizeof(device_set));
+    const char *path = getenv("GARDELIX_USB_BUS");
+    FILE *f = fopen(path && *path ? path : "usb-bus.txt", "r");
+    char line[600];
+    while (f && set->count < 64 && fgets(line, sizeof line, f)) {
+        line[strcspn(line, "\r\n")] = 0;
+        char *bar = strchr(line, '|');
+        if (!bar)
+            continue;
+        *bar = 0;
+        snprintf(set->devices[set->count].id, 256, "%s", line);
+        snprintf(set->devices[set->count].description, 256, "%s", bar + 1);
+        set->count++;
+    }
+    if (f)
+        fclose(f);
+    return set;
+}
+
+BOOL SetupDiEnumDeviceInfo(device_set *set, int index, SP_DEVINFO_DATA *data)
+{
+    if (index < 0 || index >= set->count) {
+        last_error = ERROR_NO_MORE_ITEMS;
+        return 0;
+    }
+    data->devInst = index;
+    return 1;
+}
+
+int SetupDiDestroyDeviceInfoList(device_set *set)
+{
+    free(set);
+    return 1;
+}
+
+/* The bus-reported description, as UTF-16 with its terminator; the text is ASCII. */
+BOOL SetupDiGetDevicePropertyW(device_set *set, SP_DEVINFO_DATA *data, void *key, uint32_t *type,
+                               uint8_t *buffer, uint32_t size, uint32_t *required, uint32_t flags)
+{
+    const char *text = set->devices[data->devInst].description;
+    uint32_t length = (uint32_t)(strlen(text) + 1) * 2;
+    *type = 0x12; /* DEVPROP_TYPE_STRING */
+    *required = length;
+    if (size < length) {
+        last_error = ERROR_INSUFFICIENT_BUFFER;
+        return 0;
+    }
+    for (uint32_t i = 0; i < length / 2; i++) {
+        buffer[2 * i] = (uint8_t)text[i];
+        buffer[2 * i + 1] = 0;
+    }
+    return 1;
+}
+
+BOOL SetupDiGetDeviceInstanceIdA(device_set *set, SP_DEVINFO_DATA *data, char *buffer, uint32_t size, uint32_t *required)
+{
+    const char *id = set->devices[data->devInst].id;
+    *required = (uint32_t)strlen(id) + 1;
+    if (!buffer || size < *required) {
+        last_error = ERROR_INSUFFICIENT_BUFFER;
+        return 0;
+    }
+    memcpy(buffer, id, *required);
+    return 1;
+}
+
+/* ---- user32, gdi32, kernel32: windows and the clipboard ---- */
+
+typedef struct { int left, top, right, bottom; } RECT;
+
+BOOL SetForegroundWindow(void *hwnd) { return 1; }
+uint32_t SetClassLongW(void *hwnd, int index, int value) { return 0; }
+intptr_t SetWindowLongPtrW(void *hwnd, int index, intptr_t value) { return 0; }
+intptr_t CallWindowProcW(void *proc, void *hwnd, uint32_t msg, intptr_t wParam, intptr_t lParam) { return 0; }
+BOOL GetWindowRect(void *hwnd, RECT *rect) { memset(rect, 0, sizeof *rect); return 1; }
+BOOL MoveWindow(void *hwnd, int x, int y, int width, int height, BOOL repaint) { return 1; }
+intptr_t SendMessageW(void *hwnd, uint32_t msg, int wParam, int lParam) { return 0; }
+BOOL SetWindowTextW(void *hwnd, const WCHAR *text) { return 1; }
+BOOL GetIconInfo(void *icon, void *info) { return 0; }
+BOOL DeleteObject(void *object) { return 1; }
+BOOL OpenClipboard(void *hwnd) { return 1; }
+BOOL CloseClipboard(void) { return 1; }
+BOOL IsClipboardFormatAvailable(uint32_t format) { return 0; }
+void *GetClipboardData(uint32_t format) { return NULL; }
+void *GlobalLock(void *memory) { return memory; }
+BOOL GlobalUnlock(void *memory) { return 1; }
+
+/* ---- shell32, ole32: the folder dialog ---- */
+
+#define BFFM_INITIALIZED 1
+#define BFFM_SETSELECTIONW (0x0400 + 103)
+#define MAX_PATH 260
+
+typedef int (*browse_callback)(void *hwnd, int msg, void *lParam, void *data);
+typedef struct {
+    void *owner; void *root; void *displayName; const WCHAR *title;
+    uint32_t flags; browse_callback callback; intptr_t lParam; int image;
+} BROWSEINFOW;
+
+static __thread BROWSEINFOW *browsing;
+static __thread const WCHAR *selection;
+
+/* The callback passes the selected path truncated to an int; it is the BROWSEINFO's lParam. */
+BOOL PostMessageW(void *hwnd, uint32_t msg, int wParam, int lParam)
+{
+    if (browsing && hwnd == (void *)browsing && msg == BFFM_SETSELECTIONW && wParam == 1
+        && (uint32_t)lParam == (uint32_t)browsing->lParam)
+        selection = (const WCHAR *)browsing->lParam;
+    return 1;
+}
+
+int SHGetSpecialFolderLocation(void *hwnd, int folder, void **pidl)
+{
+    *pidl = calloc(1, 2);
+    return 0;
+}
+
+static size_t wlen(const WCHAR *s)
+{
+    size_t n = 0;
+    while (s[n])
+        n++;
+    return n;
+}
+
+/* The "item id list" returned is a copy of the selected path. */
+void *SHBrowseForFolderW(BROWSEINFOW *info)
+{
+    WCHAR *pidl = NULL;
+    browsing = info;
+    selection = NULL;
+    if (info->callback)
+        info->callback(info, BFFM_INITIALIZED, NULL, (void *)info->lParam);
+    if (selection) {
+        size_t bytes = (wlen(selection) + 1) * sizeof(WCHAR);
+        pidl = malloc(bytes);
+        memcpy(pidl, selection, bytes);
+    }
+    browsing = NULL;
+    return pidl;
+}
+
+BOOL SHGetPathFromIDListW(const WCHAR *pidl, WCHAR *path)
+{
+    size_t n = wlen(pidl);
+    if (n >= MAX_PATH)
+        return 0;
+    memcpy(path, pidl, (n + 1) * sizeof(WCHAR));
+    return 1;
+}
+
+int SHCreateItemFromParsingName(const WCHAR *path, void *bindContext, void *riid, void **item)
+{
+    *item = NULL;
+    return (int)0x80004001; /* E_NOTIMPL: no thumbnails here */
+}
+
+void CoTaskMemFree(void *memory) { free(memory); }
