@@ -1,0 +1,169 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using GARDELIX;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// The host as Main sets it up, in this process: the hidden BackForm on an STA thread that runs
+    /// the message loop, and the NativeMessagingHost with its token manager. Sessions are opened
+    /// behind the open-session signature check, with BrowserSession.OpenSession.
+    /// </summary>
+    public class Host : IDisposable
+    {
+        private readonly List<BrowserSession> sessions = new List<BrowserSession>();
+        private readonly Thread ui;
+
+        public Host()
+        {
+            var ready = new ManualResetEventSlim();
+            ui = new Thread(() =>
+            {
+                var form = new BackForm();
+                typeof(NativeMessagingHost).GetField("form", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, form);
+                form.SetBounds(0, 0, 1, 1);
+                form.Show();
+                form.Hide();
+                ready.Set();
+                Application.Run(form);
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            ready.Wait();
+            LocalizableForm.SetLanguage(LocalizableForm.Language.RU);
+            var main = new Thread(() => new NativeMessagingHost());
+            main.Start();
+            main.Join();
+        }
+
+        public BrowserSession OpenSession(JObject config = null)
+        {
+            var session = new BrowserSession("test-" + sessions.Count);
+            session.hostUri = "http://127.0.0.1/";
+            session.OpenSession(config ?? new JObject());
+            sessions.Add(session);
+            return session;
+        }
+
+        /// <summary>
+        /// The reply of the session to one request.
+        /// </summary>
+        public static JObject Call(BrowserSession session, string method, JObject data = null)
+        {
+            return session.processMessage(new JObject
+            {
+                { "sessionId", session.id }, { "hostUri", session.hostUri }, { "methodName", method },
+                { "requestId", "r1" }, { "data", data ?? new JObject() }
+            });
+        }
+
+        /// <summary>
+        /// Waits for an open dialog of type T and runs answer on it on the UI thread.
+        /// </summary>
+        public static void Answer<T>(Action<T> answer) where T : Form
+        {
+            for (int i = 0; i < 200; i++)
+            {
+                T form = null;
+                NativeMessagingHost.InvokeOnUIThread(new MethodInvoker(() => form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible)));
+                if (form != null)
+                {
+                    NativeMessagingHost.InvokeOnUIThread(new MethodInvoker(() => answer(form)));
+                    return;
+                }
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException("no " + typeof(T).Name);
+        }
+
+        public void Dispose()
+        {
+            foreach (var session in sessions)
+                session.asyncSignJob.Stop();
+            NativeMessagingHost.getTokenManager().Stop();
+            NativeMessagingHost.InvokeOnUIThread(new MethodInvoker(Application.ExitThread));
+            ui.Join();
+        }
+    }
+
+    [CollectionDefinition("host")]
+    public class HostCollection : ICollectionFixture<Host>
+    {
+    }
+
+    /// <summary>
+    /// The program itself, started as the browser starts it: requests framed on its stdin,
+    /// replies framed on its stdout.
+    /// </summary>
+    public sealed class HostProcess : IDisposable
+    {
+        private readonly Process process;
+
+        public HostProcess(string args = "")
+        {
+            string dir = Path.GetDirectoryName(typeof(HostProcess).Assembly.Location);
+            string exe = Path.Combine(dir, "gardelix-nmh.exe");
+            var info = new ProcessStartInfo("mono", $"\"{exe}\" {args}")
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                WorkingDirectory = dir
+            };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            process = Process.Start(info);
+        }
+
+        public JToken Send(JObject request)
+        {
+            byte[] body = Encoding.UTF8.GetBytes(request.ToString());
+            Stream stdin = process.StandardInput.BaseStream;
+            stdin.Write(BitConverter.GetBytes(body.Length), 0, 4);
+            stdin.Write(body, 0, body.Length);
+            stdin.Flush();
+            Stream stdout = process.StandardOutput.BaseStream;
+            byte[] reply = new byte[BitConverter.ToInt32(ReadExactly(stdout, 4), 0)];
+            return JToken.Parse(Encoding.UTF8.GetString(ReadExactly(stdout, reply.Length)));
+        }
+
+        public static JObject Request(string method, JObject data = null) => new JObject
+        {
+            { "sessionId", "e2e" }, { "hostUri", "http://127.0.0.1/" }, { "methodName", method }, { "requestId", method }, { "data", data ?? new JObject() }
+        };
+
+        private static byte[] ReadExactly(Stream stream, int count)
+        {
+            var buffer = new byte[count];
+            for (int read = 0, n; read < count; read += n)
+                if ((n = stream.Read(buffer, read, count - read)) <= 0)
+                    throw new EndOfStreamException();
+            return buffer;
+        }
+
+        /// <summary>
+        /// Closes stdin and tells whether the host ended.
+        /// </summary>
+        public bool Close()
+        {
+            process.StandardInput.Close();
+            return process.WaitForExit(30000);
+        }
+
+        public void Dispose()
+        {
+            if (!process.HasExited)
+                process.Kill();
+        }
+    }
+}
