@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -42,6 +43,20 @@ namespace GARDELIX.Forms
 			timerDeadline.Tick += timerDeadline_Tick;
 			Shown += DialogForm_Shown;
 			FormClosing += DialogForm_FormClosing;
+		}
+
+		/// <summary>
+		/// A prompt above a list of choices, the first one selected; Selected is the choice.
+		/// </summary>
+		protected void AddList(Label prompt, ListBox list, IEnumerable<string> items)
+		{
+			prompt.SetBounds(20, 20, 484, 24);
+			list.SetBounds(20, 56, 484, 150);
+			list.Items.AddRange(new List<string>(items).ToArray());
+			if (list.Items.Count > 0)
+				list.SelectedIndex = 0;
+			Controls.Add(prompt);
+			Controls.Add(list);
 		}
 
 		/// <summary>

@@ -17,13 +17,7 @@ namespace GARDELIX.Forms
 		public SelectCryptoProviderForm(List<string> providerNames, DateTime deadline)
 			: base(deadline, Shared.LS(Shared.I.ERR_USER_REFUSED_TO_SELECT))
 		{
-			lblPrompt.SetBounds(20, 20, 484, 24);
-			lbProviders.SetBounds(20, 56, 484, 150);
-			lbProviders.Items.AddRange(providerNames.ToArray());
-			if (lbProviders.Items.Count > 0)
-				lbProviders.SelectedIndex = 0;
-			Controls.Add(lblPrompt);
-			Controls.Add(lbProviders);
+			AddList(lblPrompt, lbProviders, providerNames);
 			SwitchLanguage();
 		}
 

@@ -23,13 +23,7 @@ namespace GARDELIX.Forms
 			CryptoProviderInfo info = CryptoRegistry.CryptoProviders[type];
 			hardware = info.Hardware;
 			Media.CheckIfListHasChanged(info, new List<string>(), out List<string> devices);
-			lblPrompt.SetBounds(20, 20, 484, 24);
-			lbDevices.SetBounds(20, 56, 484, 150);
-			lbDevices.Items.AddRange(devices.ToArray());
-			if (lbDevices.Items.Count > 0)
-				lbDevices.SelectedIndex = 0;
-			Controls.Add(lblPrompt);
-			Controls.Add(lbDevices);
+			AddList(lblPrompt, lbDevices, devices);
 			SwitchLanguage();
 		}
 

@@ -1,35 +1,22 @@
+using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.Windows.Forms;
 
 namespace GARDELIX.Forms
 {
 	/// <summary>
-	/// Tells that the token is blocked: no password attempts are left.
+	/// Tells that the token is blocked: no password attempts are left. It waits for the user
+	/// without a deadline and has only the button that closes it.
 	/// </summary>
-	public class TokenIsBlockedForm : LocalizableForm
+	public class TokenIsBlockedForm : DialogForm
 	{
 		private readonly Label lblMessage = new Label();
-		private readonly Button btnOK = new Button();
 
-		public TokenIsBlockedForm()
+		public TokenIsBlockedForm() : base(DateTime.MaxValue, null)
 		{
-			Font = new Font("Verdana", 11F, FontStyle.Regular, GraphicsUnit.Point, 204);
-			FormBorderStyle = FormBorderStyle.FixedSingle;
-			MaximizeBox = false;
-			MinimizeBox = false;
-			ShowIcon = false;
-			StartPosition = FormStartPosition.CenterScreen;
-			TopMost = true;
-			ClientSize = new Size(524, 180);
-			lblMessage.SetBounds(20, 20, 484, 100);
-			btnOK.DialogResult = DialogResult.OK;
-			btnOK.SetBounds(364, 130, 140, 36);
-			AcceptButton = btnOK;
-			CancelButton = btnOK;
+			lblMessage.SetBounds(20, 20, 484, 180);
 			Controls.Add(lblMessage);
-			Controls.Add(btnOK);
-			Shown += (s, e) => WindowsAPI.BringWindowToFront(Handle);
+			btnCancel.Visible = false;
 			SwitchLanguage();
 		}
 
