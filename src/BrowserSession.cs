@@ -306,7 +306,7 @@ namespace GARDELIX
 		    KeyInstance key;
 			keys.TryGetValue(userId, out key);
 			if (key == null)
-				throw new GARDELIXException(BrowserSession_loc.LS(BrowserSession_loc.I.ERR_KEY_NOT_FOUND));
+				throw new GARDELIXException(string.Format(BrowserSession_loc.LS(BrowserSession_loc.I.ERR_KEY_NOT_FOUND), userId));
 
 			if (!containerOnly)
 			{
@@ -396,7 +396,7 @@ namespace GARDELIX
                     weakPasswords.Add(newContext.Id, newContext);
                 }
                 else
-                    throw new GARDELIXException(BrowserSession_loc.LS(BrowserSession_loc.I.ERR_KEY_NOT_FOUND));
+                    throw new GARDELIXException(string.Format(BrowserSession_loc.LS(BrowserSession_loc.I.ERR_KEY_NOT_FOUND), UserId));
             }
             else if (keyInstance.IsUKEP)
                 throw new GARDELIXException(BrowserSession_loc.LS(BrowserSession_loc.I.ERR_NO_CHANGE_UKEP));

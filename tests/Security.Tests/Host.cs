@@ -6,8 +6,10 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using GARDELIX;
+using GARDELIX.Forms;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -69,16 +71,28 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// Waits for an open dialog of type T and runs answer on it on the UI thread.
+        /// The request on another thread, so that the test can answer its dialogs.
+        /// </summary>
+        public static Task<JObject> Start(BrowserSession session, string method, JObject data = null)
+        {
+            return Task.Run(() => Call(session, method, data));
+        }
+
+        private static readonly List<Form> answered = new List<Form>();
+
+        /// <summary>
+        /// Waits for a dialog of type T that is not answered yet and runs answer on it on the UI
+        /// thread, as the user would.
         /// </summary>
         public static void Answer<T>(Action<T> answer) where T : Form
         {
-            for (int i = 0; i < 200; i++)
+            for (int i = 0; i < 300; i++)
             {
                 T form = null;
-                NativeMessagingHost.InvokeOnUIThread(new MethodInvoker(() => form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible)));
+                NativeMessagingHost.InvokeOnUIThread(new MethodInvoker(() => form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && !answered.Contains(f))));
                 if (form != null)
                 {
+                    answered.Add(form);
                     NativeMessagingHost.InvokeOnUIThread(new MethodInvoker(() => answer(form)));
                     return;
                 }
@@ -86,6 +100,50 @@ namespace Security.Tests
             }
             throw new TimeoutException("no " + typeof(T).Name);
         }
+
+        public static void Press(Form form) => form.AcceptButton.PerformClick();
+
+        public static void Refuse(Form form) => form.CancelButton.PerformClick();
+
+        /// <summary>
+        /// Presses the button that closes the dialog with that result.
+        /// </summary>
+        public static void Click(Form form, DialogResult result) => Fields(form).OfType<Button>().First(b => b.DialogResult == result).PerformClick();
+
+        /// <summary>
+        /// Selects the entry of the dialog's list and presses OK.
+        /// </summary>
+        public static void Choose(Form form, int index)
+        {
+            Fields(form).OfType<ListBox>().First().SelectedIndex = index;
+            Press(form);
+        }
+
+        /// <summary>
+        /// Types the password into each field of the password dialog and presses Continue.
+        /// </summary>
+        public static void Type(PasswordForm form, string password)
+        {
+            foreach (var edit in Fields(form).OfType<PasswordEdit>().Where(e => e.Visible))
+            {
+                foreach (char c in password)
+                    edit.Password.Append((byte)c);
+                edit.OnChange?.Invoke(edit, EventArgs.Empty);
+            }
+            Press(form);
+        }
+
+        private static IEnumerable<Control> Fields(Control parent)
+        {
+            foreach (Control child in parent.Controls)
+            {
+                yield return child;
+                foreach (var grandchild in Fields(child))
+                    yield return grandchild;
+            }
+        }
+
+        public static string Data(string name) => File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(Host).Assembly.Location), "data", name));
 
         public void Dispose()
         {
