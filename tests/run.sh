@@ -7,8 +7,13 @@ cd "$(dirname "$0")/.."
 dotnet build tests/Security.Tests -nologo -v q || exit 1
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 home=$(mktemp -d)
-HOME=$home MONO_IOMAP=all xvfb-run -a mono "$runner" tests/Security.Tests/bin/Debug/net48/Security.Tests.dll \
-    -noshadow -noappdomain "$@" 2>&1 | tee "$home/run.log"
+run() {
+    HOME=$home MONO_IOMAP=all xvfb-run -a mono "$runner" tests/Security.Tests/bin/Debug/net48/Security.Tests.dll \
+        -noshadow -noappdomain "$@" 2>&1 | tee "$home/run.log"
+}
+run "$@"
+# Now and then Xvfb is not ready when the runner starts: then the run is made once more.
+grep -q 'Could not open display' "$home/run.log" && run "$@"
 summary=$(grep -E 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+' "$home/run.log" | tail -1)
 total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<< "$summary")
 errors=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<< "$summary")

@@ -8,8 +8,9 @@
  *   file means no devices.
  * - user32, gdi32: there are no native windows here, so the window calls do nothing; the
  *   clipboard holds no text.
- * - shell32: the folder dialog selects the folder its own callback sets at BFFM_INITIALIZED and
- *   returns it, as if the user pressed OK.
+ * - shell32: the folder dialog returns the folder its own callback selects at BFFM_INITIALIZED, as
+ *   if the user pressed OK; the folder that GARDELIX_FOLDER names, when set, is the one the user
+ *   typed into it instead.
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -159,15 +160,33 @@ static size_t wlen(const WCHAR *s)
     return n;
 }
 
+/* UTF-8 to UTF-16, characters of the basic plane. */
+static WCHAR *widen(const char *text)
+{
+    WCHAR *wide = calloc(strlen(text) + 1, sizeof(WCHAR)), *out = wide;
+    for (const unsigned char *p = (const unsigned char *)text; *p; out++) {
+        if (*p < 0x80)
+            *out = *p++;
+        else if (*p < 0xE0)
+            *out = (WCHAR)(((p[0] & 0x1F) << 6) | (p[1] & 0x3F)), p += 2;
+        else
+            *out = (WCHAR)(((p[0] & 0x0F) << 12) | ((p[1] & 0x3F) << 6) | (p[2] & 0x3F)), p += 3;
+    }
+    return wide;
+}
+
 /* The "item id list" returned is a copy of the selected path. */
 void *SHBrowseForFolderW(BROWSEINFOW *info)
 {
     WCHAR *pidl = NULL;
+    const char *typed = getenv("GARDELIX_FOLDER");
     browsing = info;
     selection = NULL;
     if (info->callback)
         info->callback(info, BFFM_INITIALIZED, NULL, (void *)info->lParam);
-    if (selection) {
+    if (typed && *typed) {
+        pidl = widen(typed);
+    } else if (selection) {
         size_t bytes = (wlen(selection) + 1) * sizeof(WCHAR);
         pidl = malloc(bytes);
         memcpy(pidl, selection, bytes);

@@ -177,13 +177,16 @@ namespace Security.Tests
             var request = new JObject
             {
                 { "GARDELIX_CONTENT", "платёжное поручение" },
-                { "GARDELIX_FILES", new JArray(new JObject { { "FILE_NAME", "a.txt" }, { "FILE_DATA", new JArray(Convert.ToBase64String(file)) } }) }
+                { "GARDELIX_FILES", new JArray(
+                    new JObject { { "FILE_NAME", "a.txt" }, { "FILE_DATA", new JArray(Convert.ToBase64String(file)) } },
+                    new JObject { { "FILE_NAME", "b.txt" }, { "FILE_DATA", new JArray(Convert.ToBase64String(file), Convert.ToBase64String(file)) } }) }
             };
             var signed = Host.Start(signing, "sign", request);
             Host.Answer<PreviewForm>(Host.Press);
             var data = signed.Result["data"];
             Assert.Equal(Convert.ToBase64String(SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes("платёжное поручение"))), (string)data["GARDELIX_SIGNATURE"]);
             Assert.Equal(Convert.ToBase64String(SHA1.Create().ComputeHash(file)), (string)data["GARDELIX_FILE_SIGNATURES"][0]["FILE_SIGNATURE"]);
+            Assert.Equal(Convert.ToBase64String(SHA1.Create().ComputeHash(file.Concat(file).ToArray())), (string)data["GARDELIX_FILE_SIGNATURES"][1]["FILE_SIGNATURE"]);
 
             var refused = Host.Start(signing, "sign", new JObject { { "GARDELIX_CONTENT", "x" } });
             Host.Answer<PreviewForm>(Host.Refuse);
