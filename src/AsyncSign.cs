@@ -286,6 +286,7 @@ namespace GARDELIX
             int bytesRead;
             while ((bytesRead = responseStream.Read(data2, 0, data2.Length)) > 0)
                 memoryStream.Write(data2, 0, bytesRead);
+            httpResponse.Close();
 
             return memoryStream;
         }

@@ -17,61 +17,27 @@ namespace Security.Tests
     [Collection("host")]
     public class DemoKeyTests
     {
-        private const string Password = "123456";
+        private const string Password = DemoKeys.Password;
         private readonly Host host;
         private readonly BrowserSession session;
 
         public DemoKeyTests(Host host)
         {
             this.host = host;
-            session = host.OpenSession(new JObject { { "passwordPolicy", new JObject { { "password_min_length", 6 } } } });
+            session = host.OpenSession(DemoKeys.Policy);
         }
 
-        private static JObject User(string userId, JObject data = null)
-        {
-            data = data ?? new JObject();
-            data["GARDELIX_USER_ID"] = userId;
-            return data;
-        }
+        private static JObject User(string userId, JObject data = null) => DemoKeys.User(userId, data);
 
-        private static JObject CsrRequest(string userId) => User(userId, new JObject
-        {
-            { "GARDELIX_USER_NAME", "Иванов Иван Иванович" }, { "GARDELIX_CSR_DATA", Host.Data("csr-data.xml") }, { "cryptoProvider", "demo" }
-        });
+        private static JObject CsrRequest(string userId) => DemoKeys.CsrRequest(userId);
 
         private static string Sha(HashAlgorithm hash, string text) => Utils.ByteArrayToString(hash.ComputeHash(Encoding.UTF8.GetBytes(text)));
 
-        private string CreateKey()
-        {
-            string userId = Guid.NewGuid().ToString();
-            var reply = Host.Start(session, "create-csr", CsrRequest(userId));
-            Host.Answer<SelectDeviceForm>(Host.Press);
-            Host.Answer<PasswordForm>(f => Host.Type(f, Password));
-            Assert.StartsWith("-----BEGIN CERTIFICATE REQUEST-----", (string)reply.Result["data"]["requestPem"]);
-            return userId;
-        }
+        private string CreateKey() => DemoKeys.Create(session);
 
-        private string FinalizedKey()
-        {
-            string userId = CreateKey();
-            Host.Call(session, "enumerate-keys");
-            var reply = Host.Start(session, "finalize-key", User(userId, new JObject { { "certificate", Host.Data("demo-user.pem") } }));
-            Host.Answer<PasswordForm>(f => Host.Type(f, Password));
-            Assert.False(reply.Result.ContainsKey("hasError"), reply.Result.ToString());
-            return userId;
-        }
+        private string FinalizedKey() => DemoKeys.Finalized(session);
 
-        /// <summary>
-        /// Loads the key in a session of its own: the session that made the key keeps its password.
-        /// </summary>
-        private BrowserSession LoadKey(string userId, JObject config = null)
-        {
-            var s = host.OpenSession(config);
-            var reply = Host.Start(s, "load-key", User(userId));
-            Host.Answer<PasswordForm>(f => Host.Type(f, Password));
-            Assert.False(reply.Result.ContainsKey("hasError"), reply.Result.ToString());
-            return s;
-        }
+        private BrowserSession LoadKey(string userId, JObject config = null) => DemoKeys.Load(host, userId, config);
 
         private JToken Key(BrowserSession s, string userId) =>
             Host.Call(s, "enumerate-keys")["data"]["KEYS"].FirstOrDefault(k => (string)k["USER_ID"] == userId);
@@ -225,6 +191,63 @@ namespace Security.Tests
 
             var unknown = Host.Call(session, "change-password-init", User("nobody"));
             Assert.Contains("nobody", (string)unknown["data"]["message"]);
+        }
+    }
+
+    /// <summary>
+    /// Demo keys made and loaded through the requests, as the page does it.
+    /// </summary>
+    public static class DemoKeys
+    {
+        public const string Password = "123456";
+
+        /// <summary>
+        /// A session password policy that the Demo password meets.
+        /// </summary>
+        public static JObject Policy => new JObject { { "passwordPolicy", new JObject { { "password_min_length", 6 } } } };
+
+        public static JObject User(string userId, JObject data = null)
+        {
+            data = data ?? new JObject();
+            data["GARDELIX_USER_ID"] = userId;
+            return data;
+        }
+
+        public static JObject CsrRequest(string userId) => User(userId, new JObject
+        {
+            { "GARDELIX_USER_NAME", "Иванов Иван Иванович" }, { "GARDELIX_CSR_DATA", Host.Data("csr-data.xml") }, { "cryptoProvider", "demo" }
+        });
+
+        public static string Create(BrowserSession session)
+        {
+            string userId = Guid.NewGuid().ToString();
+            var reply = Host.Start(session, "create-csr", CsrRequest(userId));
+            Host.Answer<SelectDeviceForm>(Host.Press);
+            Host.Answer<PasswordForm>(f => Host.Type(f, Password));
+            Assert.StartsWith("-----BEGIN CERTIFICATE REQUEST-----", (string)reply.Result["data"]["requestPem"]);
+            return userId;
+        }
+
+        public static string Finalized(BrowserSession session)
+        {
+            string userId = Create(session);
+            Host.Call(session, "enumerate-keys");
+            var reply = Host.Start(session, "finalize-key", User(userId, new JObject { { "certificate", Host.Data("demo-user.pem") } }));
+            Host.Answer<PasswordForm>(f => Host.Type(f, Password));
+            Assert.False(reply.Result.ContainsKey("hasError"), reply.Result.ToString());
+            return userId;
+        }
+
+        /// <summary>
+        /// Loads the key in a session of its own: the session that made the key keeps its password.
+        /// </summary>
+        public static BrowserSession Load(Host host, string userId, JObject config = null)
+        {
+            var s = host.OpenSession(config);
+            var reply = Host.Start(s, "load-key", User(userId));
+            Host.Answer<PasswordForm>(f => Host.Type(f, Password));
+            Assert.False(reply.Result.ContainsKey("hasError"), reply.Result.ToString());
+            return s;
         }
     }
 }
