@@ -180,7 +180,7 @@ namespace GARDELIX
 
             using (ZipFile zip = new ZipFile(zipFile))
             {
-                foreach (ZipEntry e in zip.Entries)
+                foreach (ZipEntry e in new List<ZipEntry>(zip.Entries))
                 {
                     e.FileName = Path.GetFileName(e.FileName);
                     e.Extract(UPDATE_DIR);

@@ -79,10 +79,10 @@ namespace GARDELIX.SessionMethods
                 var zipPath = GetZipPathInCurrentDirectory(crlProperty.Name);
                 if (zipPath == null)
                     throw new GARDELIXException(SessionMethods_loc.LS(SessionMethods_loc.I.ERR_INVALID_FORMAT));
-                // Writing the zip leaves msZippedCRL at its end. ZipFile.Read takes the stream as
-                // it is; moving this step changes where reading starts.
+                // Writing the zip leaves msZippedCRL at its end, so it is rewound for ZipFile.Read.
                 using (var fs = new FileStream(zipPath, FileMode.Create, FileAccess.Write))
                     msZippedCRL.CopyTo(fs);
+                msZippedCRL.Position = 0;
                 var crlZip = ZipFile.Read(msZippedCRL);
                 // Only the first entry of the archive is taken as the CRL.
                 var firstCRLEntry = crlZip.Entries.First();

@@ -8,6 +8,8 @@
  *   file means no devices.
  * - user32, gdi32: there are no native windows here, so the window calls do nothing; the
  *   clipboard holds no text.
+ * - kernel32: CreateProcess starts the named program with its command line in its working
+ *   directory, detached; an .exe runs under mono.
  * - shell32: the folder dialog returns the folder its own callback selects at BFFM_INITIALIZED, as
  *   if the user pressed OK; the folder that GARDELIX_FOLDER names, when set, is the one the user
  *   typed into it instead.
@@ -16,6 +18,9 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <unistd.h>
+#include <fcntl.h>
+#include <sys/wait.h>
 
 typedef uint16_t WCHAR;
 typedef int BOOL;
@@ -211,3 +216,91 @@ int SHCreateItemFromParsingName(const WCHAR *path, void *bindContext, void *riid
 }
 
 void CoTaskMemFree(void *memory) { free(memory); }
+
+/* ---- kernel32: processes ---- */
+
+typedef struct { void *process; void *thread; int processId; int threadId; } PROCESS_INFORMATION;
+
+/* The command line less its first token, the program, split at blanks outside quotes. */
+static int split_arguments(const WCHAR *commandLine, char **argv, int max)
+{
+    static char buffer[4096];
+    size_t n = 0;
+    for (size_t i = 0; commandLine[i] && n < sizeof buffer - 1; i++)
+        buffer[n++] = commandLine[i] < 0x80 ? (char)commandLine[i] : '?';
+    buffer[n] = 0;
+    int argc = 0, quoted = 0;
+    char *p = buffer, *arg = NULL;
+    for (;; p++) {
+        if (*p == '"') {
+            quoted = !quoted;
+            memmove(p, p + 1, strlen(p));
+            p--;
+        } else if (*p && (quoted || *p != ' ')) {
+            if (!arg)
+                arg = p;
+        } else if (arg) {
+            int end = !*p;
+            *p = 0;
+            if (argc < max)
+                argv[argc++] = arg;
+            arg = NULL;
+            if (end)
+                break;
+        } else if (!*p) {
+            break;
+        }
+    }
+    return argc;
+}
+
+/* Mono passes the strings of CharSet.Auto as UTF-8 here; the command line is UTF-16. */
+BOOL CreateProcess(const char *application, const WCHAR *commandLine, void *processAttributes,
+                   void *threadAttributes, BOOL inheritHandles, uint32_t flags, void *environment,
+                   const char *directory, void *startupInfo, PROCESS_INFORMATION *info)
+{
+    char *args[64];
+    int count = split_arguments(commandLine, args, 64);
+    char *argv[67];
+    int argc = 0;
+    size_t length = strlen(application);
+    if (length > 4 && strcmp(application + length - 4, ".exe") == 0)
+        argv[argc++] = "mono";
+    argv[argc++] = (char *)application;
+    for (int i = 1; i < count; i++)
+        argv[argc++] = args[i];
+    argv[argc] = NULL;
+
+    int channel[2];
+    if (pipe(channel) != 0)
+        return 0;
+    pid_t child = fork();
+    if (child == 0) {
+        setsid();
+        pid_t grandchild = fork();
+        if (grandchild == 0) {
+            int null = open("/dev/null", O_RDWR);
+            dup2(null, 0);
+            dup2(null, 1);
+            dup2(null, 2);
+            if (directory && chdir(directory) != 0)
+                _exit(127);
+            execvp(argv[0], argv);
+            _exit(127);
+        }
+        if (write(channel[1], &grandchild, sizeof grandchild) != sizeof grandchild)
+            _exit(1);
+        _exit(0);
+    }
+    close(channel[1]);
+    pid_t started = -1;
+    if (read(channel[0], &started, sizeof started) != sizeof started)
+        started = -1;
+    close(channel[0]);
+    waitpid(child, NULL, 0);
+    if (started <= 0)
+        return 0;
+    memset(info, 0, sizeof *info);
+    info->processId = started;
+    return 1;
+}

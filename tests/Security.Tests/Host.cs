@@ -168,9 +168,9 @@ namespace Security.Tests
     {
         private readonly Process process;
 
-        public HostProcess(string args = "")
+        public HostProcess(string args = "", string dir = null)
         {
-            string dir = Path.GetDirectoryName(typeof(HostProcess).Assembly.Location);
+            dir = dir ?? Path.GetDirectoryName(typeof(HostProcess).Assembly.Location);
             string exe = Path.Combine(dir, "gardelix-nmh.exe");
             var info = new ProcessStartInfo("mono", $"\"{exe}\" {args}")
             {
