@@ -30,6 +30,7 @@ namespace GARDELIX.Data
             Register(new DemoProvider(), "demo");
             Register(new CryptoPro4(), "cryptopro");
             Register(new Jacarta2(), "jacarta2");
+            Register(new CryptoProviders.MessagePro.MessagePro(), "messagepro");
             Register(new GARDELIX.CryptoProviders.UKEP.UKEP(), "ukep");
         }
 

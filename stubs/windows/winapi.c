@@ -8,13 +8,16 @@
  *   file means no devices.
  * - user32, gdi32: there are no native windows here, so the window calls do nothing; the
  *   clipboard holds no text.
- * - kernel32: CreateProcess starts the named program with its command line in its working
+ * - kernel32: the INI calls read and write the file for real (sections and keys case-insensitive);
+ *   CreateProcess starts the named program with its command line in its working
  *   directory, detached; an .exe runs under mono.
  * - shell32: the folder dialog returns the folder its own callback selects at BFFM_INITIALIZED, as
  *   if the user pressed OK; the folder that GARDELIX_FOLDER names, when set, is the one the user
  *   typed into it instead.
  */
+#include <ctype.h>
 #include <stdint.h>
+#include <strings.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -302,5 +305,119 @@ BOOL CreateProcess(const char *application, const WCHAR *commandLine, void *proc
         return 0;
     memset(info, 0, sizeof *info);
     info->processId = started;
+    return 1;
+}
+
+/* ---- kernel32: INI files ---- */
+
+static char *trim(char *s)
+{
+    while (isspace((unsigned char)*s))
+        s++;
+    char *end = s + strlen(s);
+    while (end > s && isspace((unsigned char)end[-1]))
+        *--end = 0;
+    return s;
+}
+
+/* The section a line opens, or NULL. */
+static char *section_of(char *line)
+{
+    char *s = trim(line);
+    char *end = strchr(s, ']');
+    if (*s != '[' || !end)
+        return NULL;
+    *end = 0;
+    return trim(s + 1);
+}
+
+int GetPrivateProfileString(const char *section, const char *key, const char *fallback, char *out, int size, const char *path)
+{
+    const char *value = fallback ? fallback : "";
+    char line[4096], found[4096];
+    int in_section = 0;
+    FILE *f = fopen(path, "r");
+    while (f && fgets(line, sizeof line, f)) {
+        char copy[4096];
+        strcpy(copy, line);
+        char *name = section_of(copy);
+        if (name) {
+            in_section = strcasecmp(name, section) == 0;
+            continue;
+        }
+        char *eq = strchr(line, '=');
+        if (!in_section || !eq)
+            continue;
+        *eq = 0;
+        if (strcasecmp(trim(line), key) == 0) {
+            char *v = trim(eq + 1);
+            size_t n = strlen(v);
+            if (n >= 2 && v[0] == '"' && v[n - 1] == '"') {
+                v[n - 1] = 0;
+                v++;
+            }
+            snprintf(found, sizeof found, "%s", v);
+            value = found;
+            break;
+        }
+    }
+    if (f)
+        fclose(f);
+    if (size <= 0)
+        return 0;
+    snprintf(out, size, "%s", value);
+    return (int)strlen(out);
+}
+
+/* Sets the key (a NULL value removes it), adding the section or the key where they are missing. */
+long WritePrivateProfileString(const char *section, const char *key, const char *value, const char *path)
+{
+    char *lines[1024];
+    int count = 0, in_section = 0, section_end = -1, done = 0;
+    char line[4096];
+    FILE *f = fopen(path, "r");
+    while (f && count < 1000 && fgets(line, sizeof line, f)) {
+        line[strcspn(line, "\r\n")] = 0;
+        char copy[4096], key_part[4096];
+        strcpy(copy, line);
+        strcpy(key_part, line);
+        char *name = section_of(copy);
+        char *eq = strchr(key_part, '=');
+        if (name) {
+            in_section = strcasecmp(name, section) == 0;
+            if (in_section)
+                section_end = count + 1;
+        } else if (in_section && eq && (*eq = 0, strcasecmp(trim(key_part), key) == 0) && !done) {
+            done = 1;
+            if (!value)
+                continue;
+            snprintf(line, sizeof line, "%s=%s", key, value);
+        }
+        if (in_section && !name && *trim(copy))
+            section_end = count + 1;
+        lines[count++] = strdup(line);
+    }
+    if (f)
+        fclose(f);
+    if (!done && value) {
+        char entry[4096];
+        snprintf(entry, sizeof entry, "%s=%s", key, value);
+        if (section_end < 0) {
+            char header[4096];
+            snprintf(header, sizeof header, "[%s]", section);
+            lines[count++] = strdup(header);
+            section_end = count;
+        }
+        memmove(lines + section_end + 1, lines + section_end, (count - section_end) * sizeof *lines);
+        lines[section_end] = strdup(entry);
+        count++;
+    }
+    if (!(f = fopen(path, "w")))
+        return 0;
+    for (int i = 0; i < count; i++) {
+        fprintf(f, "%s\r\n", lines[i]);
+        free(lines[i]);
+    }
+    fclose(f);
     return 1;
 }

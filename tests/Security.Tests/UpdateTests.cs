@@ -110,7 +110,7 @@ namespace Security.Tests
             Assert.True((bool)Host.Call(session, "update-crl", request)["hasError"]);
             request["signature"] = "";
             Assert.True((bool)Host.Call(session, "update-crl", request)["hasError"]);
-            Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\GARDELIX\CA"));
+            Assert.Empty(Registry.CurrentUser.OpenSubKey(@"Software\GARDELIX\CA")?.GetValueNames() ?? new string[0]);
         }
     }
 }

@@ -594,5 +594,40 @@ namespace GARDELIX.CryptoProviders.MessagePro
             // A fixed value that does not depend on the container.
             return 10;
         }
+
+        public List<KeyValuePair<int, byte[]>> SearchForLegacyCertificates(CryptoContext context, List<int> knownCerts)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void SaveMetadata(CryptoContext context, byte[] data)
+        {
+            throw new NotImplementedException();
+        }
+
+        public byte[] LoadMetadata(CryptoContext context)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void TokenPluggedIn(PhysicalToken physicalToken)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void TokenRemoved(PhysicalToken physicalToken)
+        {
+            throw new NotImplementedException();
+        }
+
+        public List<string> Enumerate()
+        {
+            throw new NotImplementedException();
+        }
+
+        public void ChangeSlot(CryptoContext context)
+        {
+            throw new NotImplementedException();
+        }
     }
 }
