@@ -7,6 +7,11 @@ cd "$(dirname "$0")/.."
 dotnet build tests/Security.Tests -nologo -v q || exit 1
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 home=$(mktemp -d)
+# The stand-in bus and the softhsm2 tokens that stand in for JaCarta devices (stubs/jacarta).
+mkdir "$home/tokens"
+echo "directories.tokendir = $home/tokens" > "$home/softhsm2.conf"
+export SOFTHSM2_CONF=$home/softhsm2.conf GARDELIX_USB_BUS=$home/usb-bus.txt
+export LD_LIBRARY_PATH=$PWD/tests/Security.Tests/bin/Debug/net48/pkcs11
 run() {
     HOME=$home MONO_IOMAP=all xvfb-run -a mono "$runner" tests/Security.Tests/bin/Debug/net48/Security.Tests.dll \
         -noshadow -noappdomain "$@" 2>&1 | tee "$home/run.log"

@@ -122,15 +122,11 @@ namespace GARDELIX.CryptoProviders
 			// Keys for a new request are tagged slot[N][new]; DeleteKey uses slot[N][active] once
 			// the container has a certificate.
 			String slot = String.Format("slot[{0}][new]", context.Container.Slot);
-			// Each Delete call removes one matching object and returns true while it finds one, so
-			// the loops clear every leftover key and certificate for this slot before a fresh pair
-			// is made.
-			while (Token.DeletePrivateKey(slot))
-				;
-			while (Token.DeletePublicKey(slot))
-				;
-			while (Token.DeleteCertificate(slot))
-				;
+			// Each Delete call removes every matching object, so one call each clears the leftover
+			// keys and certificate for this slot before a fresh pair is made.
+			Token.DeletePrivateKey(slot);
+			Token.DeletePublicKey(slot);
+			Token.DeleteCertificate(slot);
 			Token.GenerateKeyPair(mechanism, publicKeyAttributes, privateKeyAttributes);
 			// The pair is created with the shared CKA_ID "gardelix" and only gets its slot-specific
 			// id here, so this must follow GenerateKeyPair.

@@ -73,26 +73,27 @@ namespace GARDELIX.Data
 
         /// <summary>
         /// Read anew on every call: the registry's containers (and the store's UKEP certificates),
-        /// then those of the plugged tokens.
+        /// then those of the tokens plugged now.
         /// </summary>
         public static List<CryptoContainer> CryptoContainers
         {
             get
             {
                 var containers = CryptoContainer.EnumerateAll();
+                var tokens = NativeMessagingHost.getTokenManager();
                 lock (locker)
-                    containers.AddRange(tokenContainers);
+                    containers.AddRange(tokenContainers.Where(c => tokens?.GetPhysicalToken(c.Serial) != null));
                 return containers;
             }
         }
 
+        /// <summary>
+        /// Software containers are in the registry once persisted; token containers are kept here.
+        /// </summary>
         public static void AddCryptoContainer(CryptoContainer container)
         {
             if (!CryptoProviders[container.Type].Hardware)
-            {
-                container.Persist();
                 return;
-            }
             lock (locker)
                 if (!tokenContainers.Contains(container))
                     tokenContainers.Add(container);

@@ -8,7 +8,8 @@
  *   file means no devices.
  * - user32, gdi32: there are no native windows here, so the window calls do nothing; the
  *   clipboard holds no text.
- * - kernel32: the INI calls read and write the file for real (sections and keys case-insensitive);
+ * - kernel32: LoadLibrary finds a module file in the working directory (the program's), and
+ *   GetModuleFileName gives its path; the INI calls read and write the file for real (sections and keys case-insensitive);
  *   CreateProcess starts the named program with its command line in its working
  *   directory, detached; an .exe runs under mono.
  * - shell32: the folder dialog returns the folder its own callback selects at BFFM_INITIALIZED, as
@@ -419,5 +420,56 @@ long WritePrivateProfileString(const char *section, const char *key, const char 
         free(lines[i]);
     }
     fclose(f);
+    return 1;
+}
+
+/* ---- kernel32: modules ---- */
+
+static char *narrow(const WCHAR *wide)
+{
+    char *text = malloc(wlen(wide) * 3 + 1), *out = text;
+    for (; *wide; wide++) {
+        if (*wide < 0x80) {
+            *out++ = (char)*wide;
+        } else if (*wide < 0x800) {
+            *out++ = (char)(0xC0 | (*wide >> 6));
+            *out++ = (char)(0x80 | (*wide & 0x3F));
+        } else {
+            *out++ = (char)(0xE0 | (*wide >> 12));
+            *out++ = (char)(0x80 | ((*wide >> 6) & 0x3F));
+            *out++ = (char)(0x80 | (*wide & 0x3F));
+        }
+    }
+    *out = 0;
+    return text;
+}
+
+/* The handle is the module's full path. */
+void *LoadLibraryW(const WCHAR *name)
+{
+    char *file = narrow(name), *path = realpath(file, NULL);
+    free(file);
+    if (!path)
+        last_error = 126; /* ERROR_MOD_NOT_FOUND */
+    return path;
+}
+
+uint32_t GetModuleFileNameW(void *module, WCHAR *buffer, uint32_t size)
+{
+    const char *path = module;
+    uint32_t n = 0;
+    if (!module || !size)
+        return 0;
+    WCHAR *wide = widen(path);
+    for (; wide[n] && n + 1 < size; n++)
+        buffer[n] = wide[n];
+    buffer[n] = 0;
+    free(wide);
+    return n;
+}
+
+BOOL FreeLibrary(void *module)
+{
+    free(module);
     return 1;
 }

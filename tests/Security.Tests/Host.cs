@@ -29,6 +29,7 @@ namespace Security.Tests
 
         public Host()
         {
+            SoftToken.InitTokens();
             var ready = new ManualResetEventSlim();
             ui = new Thread(() =>
             {
@@ -47,6 +48,11 @@ namespace Security.Tests
             var main = new Thread(() => new NativeMessagingHost());
             main.Start();
             main.Join();
+            // Tokens are plugged once the monitor has made its first scan of the bus.
+            var monitor = (GARDELIX.Tokens.MonitorThread)typeof(GARDELIX.Tokens.TokenManager).GetField("monitor", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(NativeMessagingHost.getTokenManager());
+            while (!monitor.ready)
+                Thread.Sleep(100);
         }
 
         public BrowserSession OpenSession(JObject config = null)

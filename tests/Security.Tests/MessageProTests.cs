@@ -39,7 +39,7 @@ namespace Security.Tests
             session = host.OpenSession(DemoKeys.Policy);
         }
 
-        private static AsymmetricCipherKeyPair EcKeyPair()
+        public static AsymmetricCipherKeyPair EcKeyPair()
         {
             var generator = GeneratorUtilities.GetKeyPairGenerator("EC");
             generator.Init(new KeyGenerationParameters(new SecureRandom(), 256));

@@ -29,8 +29,8 @@ namespace Security.Tests
         {
             this.host = host;
             string bin = Path.GetDirectoryName(typeof(UpdateTests).Assembly.Location);
-            foreach (var name in new[] { "gardelix-nmh.exe", "gardelix-nmh.exe.config", "libwinapi.so" }.Concat(Directory.GetFiles(bin, "*.dll").Select(Path.GetFileName)))
-                File.Copy(Path.Combine(bin, name), Path.Combine(app, name));
+            foreach (var file in Directory.GetFiles(bin))
+                File.Copy(file, Path.Combine(app, Path.GetFileName(file)));
         }
 
         public void Dispose()

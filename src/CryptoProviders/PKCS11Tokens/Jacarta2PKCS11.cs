@@ -49,7 +49,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                 {
                     SlotInfo sInfo = slot.GetSlotInfo();
 
-                    var sn = slot.Jacarta2_GetReaderSerial(sInfo.SlotDescription).ToUpper();
+                    var sn = slot.Jacarta2_GetReaderSerial(sInfo.SlotDescription)?.ToUpper();
 
                     if (sn != null)
                     {

@@ -134,6 +134,11 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                 mbPin = pin.Copy();
                 return true;
             }
+            catch (Pkcs11Exception e) when (e.RV == CKR.CKR_PIN_INCORRECT)
+            {
+                LoggedIn = false;
+                return false;
+            }
             catch (Exception e)
             {
                 LoggedIn = false;
