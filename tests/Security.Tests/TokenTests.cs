@@ -212,6 +212,9 @@ namespace Security.Tests
             Assert.False(Load(session, SoftToken.Pin).ContainsKey("hasError"));
 
             token.Unplug();
+            // The sessions hear of it just after the token manager has let the token go.
+            for (int i = 0; i < 50 && Host.Call(session, "get-loaded-key")["data"]["USER_ID"] != null; i++)
+                Thread.Sleep(100);
             Assert.Null(Host.Call(session, "get-loaded-key")["data"]["USER_ID"]);
             Assert.Null(Key(session, userId));
         }
