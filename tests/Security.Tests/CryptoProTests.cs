@@ -101,14 +101,7 @@ namespace Security.Tests
         public void ChangePassword_OnlyTheNewPasswordLoadsTheKey()
         {
             FinalizedKey();
-            var init = Host.Start(session, "change-password-init", DemoKeys.User(userId));
-            Host.Answer<PasswordForm>(f => Host.Type(f, Password));
-            string contextId = (string)init.Result["data"]["CONTEXT_ID"];
-            var asked = Host.Start(session, "ask-password", new JObject { { "CONTEXT_ID", contextId } });
-            Host.Answer<PasswordForm>(f => Host.Type(f, "Secret7"));
-            asked.Wait();
-            Assert.False(Host.Call(session, "change-password-finish", new JObject { { "CONTEXT_ID", contextId }, { "WEAK_PASSWORD", false } }).ContainsKey("hasError"));
-
+            Assert.False(DemoKeys.ChangePassword(host, userId, Password, "Secret7").ContainsKey("hasError"));
             Assert.False(Load(host.OpenSession(), Password, "Secret7").ContainsKey("hasError"));
         }
 

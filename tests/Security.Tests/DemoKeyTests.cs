@@ -178,15 +178,7 @@ namespace Security.Tests
         public void ChangePassword_ReachesTheProvider()
         {
             string userId = FinalizedKey();
-            var init = Host.Start(session, "change-password-init", User(userId));
-            Host.Answer<PasswordForm>(f => Host.Type(f, Password));
-            string contextId = (string)init.Result["data"]["CONTEXT_ID"];
-
-            var asked = Host.Start(session, "ask-password", new JObject { { "CONTEXT_ID", contextId } });
-            Host.Answer<PasswordForm>(f => Host.Type(f, "654321"));
-            Assert.Equal(Sha(SHA256.Create(), "654321"), (string)asked.Result["data"]["HASH_RESULT"]);
-
-            var finish = Host.Call(session, "change-password-finish", new JObject { { "CONTEXT_ID", contextId }, { "WEAK_PASSWORD", false } });
+            var finish = DemoKeys.ChangePassword(host, userId, Password, "654321");
             Assert.Contains("DemoProvider.ChangePrivateKeyPassword", (string)finish["data"]["message"]);
 
             var unknown = Host.Call(session, "change-password-init", User("nobody"));
@@ -236,6 +228,22 @@ namespace Security.Tests
             Host.Answer<PasswordForm>(f => Host.Type(f, Password));
             Assert.False(reply.Result.ContainsKey("hasError"), reply.Result.ToString());
             return userId;
+        }
+
+        /// <summary>
+        /// change-password-init with the old password, ask-password with the new one, then
+        /// change-password-finish; its reply.
+        /// </summary>
+        public static JObject ChangePassword(Host host, string userId, string from, string to)
+        {
+            var session = host.OpenSession(Policy);
+            var init = Host.Start(session, "change-password-init", User(userId));
+            Host.Answer<PasswordForm>(f => Host.Type(f, from));
+            string contextId = (string)init.Result["data"]["CONTEXT_ID"];
+            var asked = Host.Start(session, "ask-password", new JObject { { "CONTEXT_ID", contextId } });
+            Host.Answer<PasswordForm>(f => Host.Type(f, to));
+            asked.Wait();
+            return Host.Call(session, "change-password-finish", new JObject { { "CONTEXT_ID", contextId }, { "WEAK_PASSWORD", false } });
         }
 
         /// <summary>

@@ -230,7 +230,8 @@ namespace Security.Tests
             Host.Answer<PasswordForm>(f => Host.Type(f, "0000000"));
             Host.Answer<PasswordForm>(f => Host.Type(f, SoftToken.Pin));
             Assert.Equal("CREATE_CSR_FAILED", (string)reply.Result["data"]["code"]);
-            Assert.Contains("CKR_MECHANISM_INVALID", File.ReadAllText("host.log"));
+            using (var log = new StreamReader(new FileStream("host.log", FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                Assert.Contains("CKR_MECHANISM_INVALID", log.ReadToEnd());
         }
 
         [Fact]
@@ -260,17 +261,8 @@ namespace Security.Tests
             }
         }
 
-        private void ChangePin(string from, string to)
-        {
-            var s = host.OpenSession(DemoKeys.Policy);
-            var init = Host.Start(s, "change-password-init", DemoKeys.User(userId));
-            Host.Answer<PasswordForm>(f => Host.Type(f, from));
-            string contextId = (string)init.Result["data"]["CONTEXT_ID"];
-            var asked = Host.Start(s, "ask-password", new JObject { { "CONTEXT_ID", contextId } });
-            Host.Answer<PasswordForm>(f => Host.Type(f, to));
-            asked.Wait();
-            Assert.False(Host.Call(s, "change-password-finish", new JObject { { "CONTEXT_ID", contextId }, { "WEAK_PASSWORD", false } }).ContainsKey("hasError"));
-        }
+        private void ChangePin(string from, string to) =>
+            Assert.False(DemoKeys.ChangePassword(host, userId, from, to).ContainsKey("hasError"));
 
         [Fact]
         public void DeleteKey_RemovesTheObjectsFromTheToken()

@@ -46,7 +46,20 @@ namespace Security.Tests
             Assert.True(condition());
         }
 
-        private string Log => File.Exists(Path.Combine(app, "host.log")) ? File.ReadAllText(Path.Combine(app, "host.log")) : "";
+        /// <summary>
+        /// Read while the host may write it: Mono enforces the sharing mode of the open.
+        /// </summary>
+        private string Log
+        {
+            get
+            {
+                string path = Path.Combine(app, "host.log");
+                if (!File.Exists(path))
+                    return "";
+                using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    return reader.ReadToEnd();
+            }
+        }
 
         /// <summary>
         /// The new version: the program's files and a folder with a file in it.
