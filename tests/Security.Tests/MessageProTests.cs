@@ -39,7 +39,7 @@ namespace Security.Tests
             session = host.OpenSession(DemoKeys.Policy);
         }
 
-        public static AsymmetricCipherKeyPair EcKeyPair()
+        private static AsymmetricCipherKeyPair EcKeyPair()
         {
             var generator = GeneratorUtilities.GetKeyPairGenerator("EC");
             generator.Init(new KeyGenerationParameters(new SecureRandom(), 256));
@@ -56,16 +56,22 @@ namespace Security.Tests
         /// <summary>
         /// A certificate with the subject and the key of the request, issued by the tests' CA.
         /// </summary>
-        private static string Issue(Pkcs10CertificationRequest request, AsymmetricKeyParameter key = null)
+        private static string Issue(Pkcs10CertificationRequest request, AsymmetricKeyParameter key = null) =>
+            Pem(Certificate(request.GetCertificationRequestInfo().Subject, key ?? request.GetPublicKey()));
+
+        /// <summary>
+        /// A certificate for the subject and key, issued by the tests' CA for a year.
+        /// </summary>
+        public static X509Certificate Certificate(X509Name subject, AsymmetricKeyParameter key)
         {
             var generator = new X509V3CertificateGenerator();
             generator.SetSerialNumber(BigInteger.ValueOf(DateTime.Now.Ticks));
             generator.SetIssuerDN(new X509Name("CN=Test-CA"));
-            generator.SetSubjectDN(request.GetCertificationRequestInfo().Subject);
+            generator.SetSubjectDN(subject);
             generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
             generator.SetNotAfter(DateTime.UtcNow.AddYears(1));
-            generator.SetPublicKey(key ?? request.GetPublicKey());
-            return Pem(generator.Generate(new Asn1SignatureFactory("SHA256WITHECDSA", ca.Private)));
+            generator.SetPublicKey(key);
+            return generator.Generate(new Asn1SignatureFactory("SHA256WITHECDSA", ca.Private));
         }
 
         private static Pkcs10CertificationRequest Request(string pem) => (Pkcs10CertificationRequest)new PemReader(new StringReader(pem)).ReadObject();

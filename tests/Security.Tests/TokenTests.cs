@@ -18,9 +18,6 @@ using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Asn1.X9;
 using Org.BouncyCastle.Cms;
-using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Operators;
-using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
 using Xunit;
@@ -36,7 +33,6 @@ namespace Security.Tests
         public const string Pin = "1234567";
         private const string Library = "/usr/lib/softhsm/libsofthsm2.so";
         private static readonly Pkcs11InteropFactories factories = new Pkcs11InteropFactories();
-        private static readonly AsymmetricCipherKeyPair ca = MessageProTests.EcKeyPair();
         public readonly string Serial;
         private readonly string label;
 
@@ -97,14 +93,8 @@ namespace Security.Tests
                     new List<IObjectAttribute> { A(CKA.CKA_TOKEN, true), A(CKA.CKA_ID, id), A(CKA.CKA_SIGN, true), A(CKA.CKA_PRIVATE, true) },
                     out IObjectHandle publicKey, out _);
                 var point = (Asn1OctetString)Asn1Object.FromByteArray(session.GetAttributeValue(publicKey, new List<CKA> { CKA.CKA_EC_POINT })[0].GetValueAsByteArray());
-                var generator = new X509V3CertificateGenerator();
-                generator.SetSerialNumber(BigInteger.ValueOf(DateTime.Now.Ticks));
-                generator.SetIssuerDN(new X509Name("CN=Test-CA"));
-                generator.SetSubjectDN(new X509Name("CN=Токенов Токен"));
-                generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-                generator.SetNotAfter(DateTime.UtcNow.AddYears(1));
-                generator.SetPublicKey(PublicKeyFactory.CreateKey(new SubjectPublicKeyInfo(new AlgorithmIdentifier(X9ObjectIdentifiers.IdECPublicKey, X9ObjectIdentifiers.Prime256v1), point.GetOctets())));
-                var certificate = generator.Generate(new Asn1SignatureFactory("SHA256WITHECDSA", ca.Private));
+                var certificate = MessageProTests.Certificate(new X509Name("CN=Токенов Токен"),
+                    PublicKeyFactory.CreateKey(new SubjectPublicKeyInfo(new AlgorithmIdentifier(X9ObjectIdentifiers.IdECPublicKey, X9ObjectIdentifiers.Prime256v1), point.GetOctets())));
                 if (withCertificate)
                     session.CreateObject(new List<IObjectAttribute> { A(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE), factories.ObjectAttributeFactory.Create(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509),
                         A(CKA.CKA_TOKEN, true), A(CKA.CKA_PRIVATE, false), A(CKA.CKA_ID, id), A(CKA.CKA_SUBJECT, certificate.SubjectDN.GetDerEncoded()),
