@@ -15,7 +15,7 @@ namespace Security.Tests
     [Collection("host")]
     public class CryptoProTests
     {
-        private const string Password = DemoKeys.Password;
+        private const string Password = "Abcd1234";
         private static readonly TestCa ca = new TestCa();
         private readonly Host host;
         private readonly BrowserSession session;
@@ -89,8 +89,12 @@ namespace Security.Tests
             FinalizedKey();
             var signing = host.OpenSession();
             Assert.False(Load(signing, "654321", Password).ContainsKey("hasError"));
+            Signs(signing);
+        }
 
-            var signed = Host.Start(signing, "sign", new JObject { { "GARDELIX_CONTENT", "платёжное поручение" } });
+        private static void Signs(BrowserSession s)
+        {
+            var signed = Host.Start(s, "sign", new JObject { { "GARDELIX_CONTENT", "платёжное поручение" } });
             Host.Answer<PreviewForm>(Host.Press);
             var signature = Convert.FromBase64String((string)signed.Result["data"]["GARDELIX_SIGNATURE"]);
             Assert.True(ca.Verifies(signature, Encoding.UTF8.GetBytes("платёжное поручение")));
@@ -101,8 +105,10 @@ namespace Security.Tests
         public void ChangePassword_OnlyTheNewPasswordLoadsTheKey()
         {
             FinalizedKey();
-            Assert.False(DemoKeys.ChangePassword(host, userId, Password, "Secret7").ContainsKey("hasError"));
-            Assert.False(Load(host.OpenSession(), Password, "Secret7").ContainsKey("hasError"));
+            Assert.False(DemoKeys.ChangePassword(host, userId, Password, "Secret789012").ContainsKey("hasError"));
+            var signing = host.OpenSession();
+            Assert.False(Load(signing, Password, "Secret789012").ContainsKey("hasError"));
+            Signs(signing);
         }
 
         [Fact]

@@ -47,7 +47,7 @@ namespace GARDELIX.CryptoProviders.CryptoPro
             // Passwords are converted with ASCII, so every non-ASCII character becomes '?'.
             // Generation, check, change and signing all convert the same way, so a password keeps
             // matching itself across these calls.
-            byte[] password = Encoding.ASCII.GetBytes(pass);
+            byte[] password = Encoding.ASCII.GetBytes(pass + "\0");
 
             lib.GenerateKeyPair(containerId, password, parameterId, algorithm);
         }
@@ -120,14 +120,14 @@ namespace GARDELIX.CryptoProviders.CryptoPro
                 // The catch below turns that into the generic signing error.
                 X509Certificate2 signerCert = GetSignerCert(context.Container.UserName);
                 string pass = context.Password.CopyText();
-                byte[] password = Encoding.ASCII.GetBytes(pass);
+                byte[] password = Encoding.ASCII.GetBytes(pass + "\0");
                 byte[] signedData = lib.SignData(context.Container.Serial, password, signerCert.RawData, data);
             
                 return signedData;
             }
             catch (Exception exc)
             {
-                Console.WriteLine(exc.Message);
+                Shared.Log(exc.Message);
                 Shared.Log("Ошибка подписания");
                 throw new CryptoProviderException("Ошибка подписания");
             }
@@ -164,8 +164,8 @@ namespace GARDELIX.CryptoProviders.CryptoPro
 
         public void ChangePrivateKeyPassword(CryptoContext context)
         {
-            byte[] oldPasswd = Encoding.ASCII.GetBytes(context.Password.CopyText());
-            byte[] newPasswd = Encoding.ASCII.GetBytes(context.NewPassword.CopyText());
+            byte[] oldPasswd = Encoding.ASCII.GetBytes(context.Password.CopyText() + "\0");
+            byte[] newPasswd = Encoding.ASCII.GetBytes(context.NewPassword.CopyText() + "\0");
 
             lib.ChangePassword(context.Container.Serial, oldPasswd, newPasswd);
         }
@@ -296,7 +296,7 @@ namespace GARDELIX.CryptoProviders.CryptoPro
         public bool CheckPassword(string containerName, MaskedBuffer mbKeyPassword)
         {
             var pass = mbKeyPassword.CopyText();
-            byte[] password = Encoding.ASCII.GetBytes(pass);
+            byte[] password = Encoding.ASCII.GetBytes(pass + "\0");
             // The native result is an int flag where any non-zero value means the password
             // matched.
             return _checkPassword(containerName, password) != 0;
