@@ -11,9 +11,7 @@ namespace GARDELIX.CryptoProviders.UKEP
     /// <summary>
     /// Collects non-CA, non-RSA-family certificates that have a private key, both from the user's
     /// "My" store and from CryptoPro GOST key containers, keyed by thumbprint.
-    /// </summary>
-    /// <summary>
-    /// Provider of the qualified keys (УКЭП) whose certificates with private keys are in the
+    /// It is the provider of the qualified keys (УКЭП) whose certificates with private keys are in the
     /// user's "My" store under CryptoPro CSP; such a key has no password of ours and signs with
     /// the certificate that LoadKey made active.
     /// </summary>
