@@ -199,6 +199,7 @@ namespace GARDELIX.CryptoProviders
 		{
 			Session(context.Container.Serial);
 			Token.StoreCertificate(context, certificate);
+			ptoken.StoreCertificate(context.Container.UserId, certificate);
 		}
 
 		public bool ImportExistingKey(KeyConfig config)

@@ -18,6 +18,8 @@ using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Asn1.X9;
 using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.OpenSsl;
+using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
 using Xunit;
@@ -83,7 +85,7 @@ namespace Security.Tests
         /// <summary>
         /// An EC key pair with that id and a certificate for it from the tests' CA.
         /// </summary>
-        public X509Certificate NewKey(string id, bool withCertificate = true)
+        public X509Certificate NewKey(string id)
         {
             using (var session = Login())
             {
@@ -95,10 +97,9 @@ namespace Security.Tests
                 var point = (Asn1OctetString)Asn1Object.FromByteArray(session.GetAttributeValue(publicKey, new List<CKA> { CKA.CKA_EC_POINT })[0].GetValueAsByteArray());
                 var certificate = MessageProTests.Certificate(new X509Name("CN=Токенов Токен"),
                     PublicKeyFactory.CreateKey(new SubjectPublicKeyInfo(new AlgorithmIdentifier(X9ObjectIdentifiers.IdECPublicKey, X9ObjectIdentifiers.Prime256v1), point.GetOctets())));
-                if (withCertificate)
-                    session.CreateObject(new List<IObjectAttribute> { A(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE), factories.ObjectAttributeFactory.Create(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509),
-                        A(CKA.CKA_TOKEN, true), A(CKA.CKA_PRIVATE, false), A(CKA.CKA_ID, id), A(CKA.CKA_SUBJECT, certificate.SubjectDN.GetDerEncoded()),
-                        A(CKA.CKA_VALUE, certificate.GetEncoded()) });
+                session.CreateObject(new List<IObjectAttribute> { A(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE), factories.ObjectAttributeFactory.Create(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509),
+                    A(CKA.CKA_TOKEN, true), A(CKA.CKA_PRIVATE, false), A(CKA.CKA_ID, id), A(CKA.CKA_SUBJECT, certificate.SubjectDN.GetDerEncoded()),
+                    A(CKA.CKA_VALUE, certificate.GetEncoded()) });
                 return certificate;
             }
         }
@@ -117,15 +118,6 @@ namespace Security.Tests
         {
             UserName = userName, Slot = slot, KeyId = Utils.Fingerprint(certificate.GetEncoded()), Certificate = Convert.ToBase64String(certificate.GetEncoded())
         };
-
-        public byte[] CertificateValue(string id)
-        {
-            using (var session = Login())
-            {
-                var handles = session.FindAllObjects(new List<IObjectAttribute> { A(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE), A(CKA.CKA_ID, id) });
-                return handles.Count == 0 ? null : session.GetAttributeValue(handles[0], new List<CKA> { CKA.CKA_VALUE })[0].GetValueAsByteArray();
-            }
-        }
 
         public int Objects(string id)
         {
@@ -160,6 +152,7 @@ namespace Security.Tests
     [Collection("host")]
     public class TokenTests : IDisposable
     {
+        private static readonly TestCa ca = new TestCa();
         private readonly Host host;
         private readonly SoftToken token = new SoftToken("jc1");
         private readonly string userId = Guid.NewGuid().ToString();
@@ -209,8 +202,17 @@ namespace Security.Tests
             Assert.Null(Key(session, userId));
         }
 
+        private static void Signs(BrowserSession s, X509Certificate certificate)
+        {
+            var signed = Host.Start(s, "sign", new JObject { { "GARDELIX_CONTENT", "платёжное поручение" } });
+            Host.Answer<PreviewForm>(Host.Press);
+            var cms = new CmsSignedData(new CmsProcessableByteArray(Encoding.UTF8.GetBytes("платёжное поручение")),
+                Convert.FromBase64String((string)signed.Result["data"]["GARDELIX_SIGNATURE"]));
+            Assert.True(cms.GetSignerInfos().GetSigners().Single().Verify(certificate));
+        }
+
         [Fact]
-        public void CreateCsr_OnTheOnlyToken_RunsUpToTheGostKeyGeneration()
+        public void CreateCsr_OnTheOnlyToken_GivesARequestOfANewKey_WhoseCertificateLastsPastARePlugAndSigns()
         {
             token.Plug();
             var reply = Host.Start(session, "create-csr", DemoKeys.User(userId, new JObject
@@ -219,9 +221,23 @@ namespace Security.Tests
             }));
             Host.Answer<PasswordForm>(f => Host.Type(f, "0000000"));
             Host.Answer<PasswordForm>(f => Host.Type(f, SoftToken.Pin));
-            Assert.Equal("CREATE_CSR_FAILED", (string)reply.Result["data"]["code"]);
-            using (var log = new StreamReader(new FileStream("host.log", FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-                Assert.Contains("CKR_MECHANISM_INVALID", log.ReadToEnd());
+            string request = (string)reply.Result["data"]["requestPem"];
+            Assert.True(((Pkcs10CertificationRequest)new PemReader(new StringReader(request)).ReadObject()).Verify());
+            Assert.Contains("commonName                = Иванов Иван Иванович", ca.Subject(request));
+
+            string certificate = ca.Issue(request);
+            Host.Call(session, "enumerate-keys");
+            var finalized = Host.Start(session, "finalize-key", DemoKeys.User(userId, new JObject { { "certificate", certificate } }));
+            Host.Answer<PasswordForm>(f => Host.Type(f, SoftToken.Pin));
+            Assert.False(finalized.Result.ContainsKey("hasError"), finalized.Result.ToString());
+
+            token.Unplug();
+            token.Plug();
+            var issued = (X509Certificate)new PemReader(new StringReader(certificate)).ReadObject();
+            var replugged = host.OpenSession();
+            Assert.Equal(Utils.Fingerprint(issued.GetEncoded()), (string)Key(replugged, userId)["keyId"]);
+            Assert.False(Load(replugged, SoftToken.Pin).ContainsKey("hasError"));
+            Signs(replugged, issued);
         }
 
         [Fact]
@@ -229,11 +245,7 @@ namespace Security.Tests
         {
             var certificate = KeyOnToken();
             Assert.False(Load(session, "0000000", SoftToken.Pin).ContainsKey("hasError"));
-            var signed = Host.Start(session, "sign", new JObject { { "GARDELIX_CONTENT", "платёжное поручение" } });
-            Host.Answer<PreviewForm>(Host.Press);
-            var cms = new CmsSignedData(new CmsProcessableByteArray(Encoding.UTF8.GetBytes("платёжное поручение")),
-                Convert.FromBase64String((string)signed.Result["data"]["GARDELIX_SIGNATURE"]));
-            Assert.True(cms.GetSignerInfos().GetSigners().Single().Verify(certificate));
+            Signs(session, certificate);
         }
 
         [Fact]
@@ -262,22 +274,6 @@ namespace Security.Tests
             Host.Answer<PasswordForm>(f => Host.Type(f, SoftToken.Pin));
             Assert.False(deleted.Result.ContainsKey("hasError"), deleted.Result.ToString());
             Assert.Equal(0, token.Objects("slot[0][active]"));
-        }
-
-        [Fact]
-        public void FinalizeKey_StoresTheCertificateOnTheToken()
-        {
-            var certificate = token.NewKey("slot[1][new]", false);
-            token.PutMetadata(new TokenMetadata { { userId, new KeyMetadata { UserName = "Токенов Токен", Slot = 1, Request = "MAA=" } } });
-            token.Plug();
-            Host.Call(session, "enumerate-keys");
-            var finalized = Host.Start(session, "finalize-key", DemoKeys.User(userId, new JObject
-            {
-                { "certificate", "-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String(certificate.GetEncoded()) + "\n-----END CERTIFICATE-----" }
-            }));
-            Host.Answer<PasswordForm>(f => Host.Type(f, SoftToken.Pin));
-            Assert.False(finalized.Result.ContainsKey("hasError"), finalized.Result.ToString());
-            Assert.Equal(certificate.GetEncoded(), token.CertificateValue("slot[1][active]"));
         }
 
         [Fact]
