@@ -114,7 +114,7 @@ namespace GARDELIX
                             }
                         }
                     }
-                    catch
+                    catch (JsonReaderException)
                     {
                         signData = new DataToSign(strJson, batch.Id, batch.DocumentsCount);
                     }
@@ -143,7 +143,7 @@ namespace GARDELIX
                 catch (Exception ex)
                 {
                     Shared.Log(ex);
-                    CancelSign(batch, Shared.Ids.ID_EXCEPTION);
+                    try { CancelSign(batch, Shared.Ids.ID_EXCEPTION); } catch (Exception e) { Shared.Log(e); }
                     return;
                 }
             }
@@ -270,7 +270,8 @@ namespace GARDELIX
             httpRequest.ContentType = "application/x-www-form-urlencoded";
 
             var buff = Encoding.UTF8.GetBytes(strData);
-            httpRequest.GetRequestStream().Write(buff, 0, buff.Length);
+            using (var requestStream = httpRequest.GetRequestStream())
+                requestStream.Write(buff, 0, buff.Length);
         
             var httpResponse = (HttpWebResponse)httpRequest.GetResponse();
             
@@ -299,7 +300,7 @@ namespace GARDELIX
         
         private string EncodeParam(string param)
         {
-            return param.Replace("+", "%2B").Replace("=", "%3D").Replace(":", "%3A");
+            return param.Replace("%", "%25").Replace("+", "%2B").Replace("=", "%3D").Replace(":", "%3A").Replace("&", "%26").Replace(" ", "%20");
         }
     }
 

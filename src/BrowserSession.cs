@@ -59,7 +59,7 @@ namespace GARDELIX
 		{
 			Shared.Log (id, "disposed");
 			NativeMessagingHost.getTokenManager().RemoveTokenEventListener(this);
-		    asyncSignJob.Stop();
+		    asyncSignJob?.Stop();
 		}
 
         internal static Dictionary<string, PasswordContext> weakPasswords = new Dictionary<string, PasswordContext>();
@@ -76,7 +76,7 @@ namespace GARDELIX
             if (pass == null)
             {
                 KeyInstance keyInstance;
-                keys.TryGetValue(UserId, out keyInstance);
+                lock (keysLock) keys.TryGetValue(UserId, out keyInstance);
 
                 MaskedBuffer password;
                 string err = UI.GetPassword(BrowserSession_loc.LS(BrowserSession_loc.I.STR_LOAD_KEY), BrowserSession_loc.LS(BrowserSession_loc.I.STR_ENTER_PASSWORD), Deadline, out password, false, hardware, null, ChangePasswordInit, keyInstance?.Context);
@@ -90,7 +90,7 @@ namespace GARDELIX
         public void LoadKey(string UserId, DateTime Deadline, bool newKey = false)
 		{
 		    KeyInstance keyInstance;
-			keys.TryGetValue(UserId, out keyInstance);
+			lock (keysLock) keys.TryGetValue(UserId, out keyInstance);
 			if (keyInstance == null)
 				throw new GARDELIXException(string.Format(BrowserSession_loc.LS(BrowserSession_loc.I.ERR_KEY_NOT_FOUND), UserId));
 			if (keyInstance.IsUKEP)
@@ -161,7 +161,7 @@ namespace GARDELIX
 	            keys.Clear();
 	            foreach (CryptoContainer container in CryptoRegistry.CryptoContainers)
 	            {
-	                if (keys.ContainsKey(container.UserId))
+	                if (container.UserId != null && keys.ContainsKey(container.UserId))
 	                {
 	                    KeyInstance existingKey = keys[container.UserId];
 	                    Shared.Log("В контейнере " + container.Id + " есть ключ пользователя " + container.UserId +
@@ -926,6 +926,7 @@ namespace GARDELIX
 							};
 							throw;
 						}
+						throw;
 					}
 						
 					context.Password = buffer.Copy ();

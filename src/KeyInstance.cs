@@ -292,8 +292,8 @@ namespace GARDELIX
 		{
 			get
 			{
-				// The certificate dates are added only when KeyId is set. They dereference
-				// Certificate, so a key with a KeyId but no certificate throws here.
+				// The certificate dates are added only when KeyId is set, and are null when the
+				// certificate could not be loaded.
 				JObject o = new JObject();
 				o.Add("USER_ID", Container.UserId);
 				o.Add("USER_NAME", Container.UserName);
@@ -302,8 +302,8 @@ namespace GARDELIX
 				if (Container.KeyId != null)
 				{
 					o.Add("keyId", Container.KeyId);
-					o.Add("notBefore", Certificate.NotBefore);
-					o.Add("notAfter", Certificate.NotAfter);
+					o.Add("notBefore", Certificate?.NotBefore);
+					o.Add("notAfter", Certificate?.NotAfter);
 					o.Add("OGRN", OGRN);
 					o.Add("OGRNIP", OGRNIP);
 				}

@@ -14,7 +14,8 @@ prints the port it listens on, then serves until it is stopped. In FOLDER:
   BATCH/signatures.jsonl each signature posted to /put, a JSON object of the form fields a line
   BATCH/cancelled.jsonl  each cancellation posted to /cancel
 URLs for sign-async: http://127.0.0.1:PORT/get? /file? /put? /cancel? (the host appends
-GARDELIX_RANDOM=...). The host encodes only '+', '=' and ':' in the fields it posts.
+GARDELIX_RANDOM=...). The host percent-encodes '%', '+', '=', ':', '&' and space in the fields it
+posts.
 """
 import http.server
 import json

@@ -445,9 +445,10 @@ namespace GARDELIX.Passwords
                 PasswordCacheEntry entry;
                 if (cache.TryGetValue(UserId, out entry))
                 {
-                    // Returns the buffer held by the entry. The result is null when the user is
-                    // absent or the entry is older than five minutes.
-                    return entry.Password;
+                    // Returns a copy of the entry's buffer, so that an eviction or expiry does not
+                    // wipe it under the caller. The result is null when the user is absent or the
+                    // entry is older than five minutes.
+                    return entry.Password?.Copy();
                 }
             }
             return null;

@@ -51,6 +51,7 @@ namespace GARDELIX.SessionMethods
                 }
                 catch
                 {
+                    paramArray = null;
                     if (throwIfAbsent) throw new GARDELIXException(string.Format(SessionMethods_loc.LS(SessionMethods_loc.I.ERR_INCOMPATIBLE_PARAM_TYPE), paramName));
                 }
             }

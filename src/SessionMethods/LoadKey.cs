@@ -21,10 +21,9 @@ namespace GARDELIX.SessionMethods
 
             var context = session.GetPasswordContext(context_id);
 
-            session.PreLoadKeyAskPassword(context, DateTime.Now.AddSeconds(50));
-
             try
             {
+                session.PreLoadKeyAskPassword(context, DateTime.Now.AddSeconds(50));
                 session.LoadKeyWithPassword(context);
             }
             finally

@@ -25,9 +25,9 @@ namespace GARDELIX.SessionMethods
 
                 JObject signedObj = Newtonsoft.Json.JsonConvert.DeserializeObject(signedData) as JObject;
                 string token = getString("token", true, signedObj);
-                string update_to = getString("update_to", false);
-                string url = getString("url", false);
-                string hash = getString("hash", false);
+                string update_to = getString("update_to", false, signedObj);
+                string url = getString("url", false, signedObj);
+                string hash = getString("hash", false, signedObj);
                 bool denyRTECP2 = false;
                 bool disablePreviewFormView = false;
 

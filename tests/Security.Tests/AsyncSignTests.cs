@@ -112,6 +112,13 @@ namespace Security.Tests
             Host.Answer<PreviewForm>(Host.Refuse);
             Assert.Equal("2", (string)bank.Records("b2", "cancelled.jsonl", 1)[0]["GARDELIX_ERROR_CODE"]);
 
+            var unreported = Batch("unreported", 1);
+            unreported["GARDELIX_CANCEL_URL"] = bank.Url + "nowhere?";
+            Host.Call(session, "sign-async", unreported);
+            bank.Put("b3/0", new JObject { { "GARDELIX_FILES", new JArray(new JObject { { "FILE_ID", "absent" }, { "FILE_NAME", "a.txt" } }) } }.ToString());
+            Host.Call(session, "sign-async", Batch("b3", 1));
+            Assert.Equal("3", (string)bank.Records("b3", "cancelled.jsonl", 1)[0]["GARDELIX_ERROR_CODE"]);
+
             Host.Call(session, "sign-async", Batch("missing", 1));
             Assert.Equal("3", (string)bank.Records("missing", "cancelled.jsonl", 1)[0]["GARDELIX_ERROR_CODE"]);
             Assert.False(Host.Call(session, "get-info").ContainsKey("hasError"));

@@ -60,6 +60,16 @@ namespace Security.Tests
         [Fact]
         public void CreateCsr_SavesTheNewKey()
         {
+            string orphan = @"Software\GARDELIX\Containers\" + Guid.NewGuid();
+            using (var container = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(orphan))
+            {
+                container.SetValue("CryptoProviderType", "Demo");
+                container.SetValue("Slot", 0);
+            }
+            Assert.DoesNotContain(Host.Call(host.OpenSession(), "enumerate-keys")["data"]["KEYS"], k => (string)k["USER_ID"] == null);
+            Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(orphan);
+
+
             var refused = Host.Start(session, "create-csr", CsrRequest("refusing-user"));
             Host.Answer<SelectDeviceForm>(Host.Refuse);
             Assert.Equal(Shared.LS(Shared.I.ERR_USER_REFUSED_TO_SELECT), (string)refused.Result["data"]["message"]);
@@ -116,7 +126,9 @@ namespace Security.Tests
 
             Assert.Equal(userId, (string)Host.Call(fresh, "get-loaded-key")["data"]["USER_ID"]);
             Assert.Empty(Host.Call(fresh, "get-certificate-fields")["data"]["certificates"]);
+            var cached = fresh.cache.GetPassword(userId);
             Host.Call(fresh, "unload-key");
+            Assert.Equal(Password, cached.CopyText());
             Assert.Null(Host.Call(fresh, "get-loaded-key")["data"]["USER_ID"]);
         }
 
