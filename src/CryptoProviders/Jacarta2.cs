@@ -44,7 +44,7 @@ namespace GARDELIX.CryptoProviders
 		static readonly byte[] bGost3410Params = Utils.oid2bytes("1.2.643.2.2.35.1", true);
 		static readonly byte[] bGostR3411_256 = Utils.oid2bytes("1.2.643.7.1.1.2.2", true);
 
-		GARDELIX.CryptoProviders.PKCS11Tokens.Jacarta2PKCS11 Token { get { return ptoken.Token as GARDELIX.CryptoProviders.PKCS11Tokens.Jacarta2PKCS11; } }
+		GARDELIX.CryptoProviders.PKCS11Tokens.Jacarta2PKCS11 Token { get { return ptoken?.Token as GARDELIX.CryptoProviders.PKCS11Tokens.Jacarta2PKCS11; } }
 
 		public Jacarta2()
 		{

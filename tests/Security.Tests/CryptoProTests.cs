@@ -105,9 +105,9 @@ namespace Security.Tests
         public void ChangePassword_OnlyTheNewPasswordLoadsTheKey()
         {
             FinalizedKey();
-            Assert.False(DemoKeys.ChangePassword(host, userId, Password, "Secret789012").ContainsKey("hasError"));
+            Assert.False(DemoKeys.ChangePassword(host, userId, Password, "Sécret789012").ContainsKey("hasError"));
             var signing = host.OpenSession();
-            Assert.False(Load(signing, Password, "Secret789012").ContainsKey("hasError"));
+            Assert.False(Load(signing, Password, "Sècret789012", "Sécret789012").ContainsKey("hasError"));
             Signs(signing);
         }
 

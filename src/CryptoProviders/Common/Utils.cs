@@ -126,24 +126,26 @@ namespace GARDELIX.CryptoProviders.Common
                                                              attrI * Marshal.SizeOf(typeof(CERT_RDN_ATTR)));
                                 CERT_RDN_ATTR attr = (CERT_RDN_ATTR)Marshal.PtrToStructure(pRDNAttr,typeof(CERT_RDN_ATTR));
                                 string val = "";
-                                // Value type 5 is a printable string; its bytes are not
+                                // Value type 4 is a printable string; its bytes are not
                                 // null-terminated, so the explicit cbData length bounds the read.
-                                if (attr.dwValueType == 5) {  // Printable String
+                                if (attr.dwValueType == 4) {  // Printable String
                                     val = Marshal.PtrToStringAnsi (attr.Value.pbData, (int)attr.Value.cbData);
                                 }
                                 else { // slower, but more robust
                                     // see https://msdn.microsoft.com/en-us/library/windows/desktop/aa381252%28v=vs.85%29.aspx
                                     uint valSize = CertRDNValueToStr(attr.dwValueType,
                                                                      ref attr.Value, IntPtr.Zero,0);
-                                    IntPtr valBuffer = Marshal.AllocHGlobal((int)valSize);
+                                    // The size is counted in wide characters.
+                                    IntPtr valBuffer = Marshal.AllocHGlobal((int)valSize * sizeof(char));
                                     CertRDNValueToStr(attr.dwValueType, ref attr.Value, valBuffer, valSize);
                                     val = Marshal.PtrToStringUni (valBuffer);
                                     Marshal.FreeHGlobal(valBuffer);
                                 }
-                                // Dictionary.Add throws if the same object identifier appears
-                                // twice in the subject, so a request carrying two values for one
-                                // attribute fails construction.
-                                dictRDNs.Add(Marshal.PtrToStringAnsi(attr.pszObjId),val);
+                                // When the same object identifier appears twice in the subject,
+                                // the first value is kept.
+                                string oid = Marshal.PtrToStringAnsi(attr.pszObjId);
+                                if (!dictRDNs.ContainsKey(oid))
+                                    dictRDNs.Add(oid,val);
                             }
                         }
                     }

@@ -44,10 +44,10 @@ namespace GARDELIX.CryptoProviders.CryptoPro
             context.Container.Serial = containerId;
 
             string pass = context.Password.CopyText();
-            // Passwords are converted with ASCII, so every non-ASCII character becomes '?'.
-            // Generation, check, change and signing all convert the same way, so a password keeps
-            // matching itself across these calls.
-            byte[] password = Encoding.ASCII.GetBytes(pass + "\0");
+            // Passwords are converted with Latin-1, so each byte of the password buffer reaches the
+            // library as it is. Generation, check, change and signing all convert the same way, so
+            // a password keeps matching itself across these calls.
+            byte[] password = Encoding.GetEncoding(28591).GetBytes(pass + "\0");
 
             lib.GenerateKeyPair(containerId, password, parameterId, algorithm);
         }
@@ -120,7 +120,7 @@ namespace GARDELIX.CryptoProviders.CryptoPro
                 // The catch below turns that into the generic signing error.
                 X509Certificate2 signerCert = GetSignerCert(context.Container.UserName);
                 string pass = context.Password.CopyText();
-                byte[] password = Encoding.ASCII.GetBytes(pass + "\0");
+                byte[] password = Encoding.GetEncoding(28591).GetBytes(pass + "\0");
                 byte[] signedData = lib.SignData(context.Container.Serial, password, signerCert.RawData, data);
             
                 return signedData;
@@ -164,8 +164,8 @@ namespace GARDELIX.CryptoProviders.CryptoPro
 
         public void ChangePrivateKeyPassword(CryptoContext context)
         {
-            byte[] oldPasswd = Encoding.ASCII.GetBytes(context.Password.CopyText() + "\0");
-            byte[] newPasswd = Encoding.ASCII.GetBytes(context.NewPassword.CopyText() + "\0");
+            byte[] oldPasswd = Encoding.GetEncoding(28591).GetBytes(context.Password.CopyText() + "\0");
+            byte[] newPasswd = Encoding.GetEncoding(28591).GetBytes(context.NewPassword.CopyText() + "\0");
 
             lib.ChangePassword(context.Container.Serial, oldPasswd, newPasswd);
         }
@@ -225,9 +225,9 @@ namespace GARDELIX.CryptoProviders.CryptoPro
         public void DeleteKey(CryptoContext context)
         {
             string path = location2path(context.Container);
-            // The folder is removed before the native container. If the folder is missing,
-            // Directory.Delete throws and the container is kept.
-            Directory.Delete(path, true);
+            // The folder, if a request made it, is removed before the native container.
+            if (Directory.Exists(path))
+                Directory.Delete(path, true);
             lib.DeleteContainer(context.Container.Serial);
         }
 
@@ -286,9 +286,10 @@ namespace GARDELIX.CryptoProviders.CryptoPro
             _makeCertificateRequest(containerName, csrData, out out_buf, out out_len);
 
             // The length and pointer come from the native side. The bytes are copied into managed
-            // memory before returning, so callers never hold the native buffer.
+            // memory and the native buffer is freed before returning.
             byte[] result = new byte[out_len];
             System.Runtime.InteropServices.Marshal.Copy(out_buf, result, 0, out_len); //copy out_buf into result
+            FreeBuffer(out_buf);
 
             return result;
         }
@@ -296,7 +297,7 @@ namespace GARDELIX.CryptoProviders.CryptoPro
         public bool CheckPassword(string containerName, MaskedBuffer mbKeyPassword)
         {
             var pass = mbKeyPassword.CopyText();
-            byte[] password = Encoding.ASCII.GetBytes(pass + "\0");
+            byte[] password = Encoding.GetEncoding(28591).GetBytes(pass + "\0");
             // The native result is an int flag where any non-zero value means the password
             // matched.
             return _checkPassword(containerName, password) != 0;
@@ -334,6 +335,7 @@ namespace GARDELIX.CryptoProviders.CryptoPro
             
             byte[] result = new byte[len];
             System.Runtime.InteropServices.Marshal.Copy(sign, result, 0, len);
+            FreeBuffer(sign);
 
             return result;
         }

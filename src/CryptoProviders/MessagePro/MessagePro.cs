@@ -337,6 +337,7 @@ namespace GARDELIX.CryptoProviders.MessagePro
                                 context.lstCRLs.Add(bCRL);
                             }
                         }
+                        registryCAValues.Close();
                     } else
                     {
                         foreach (byte[] bCertificate in context.lstCACertificates)
@@ -404,15 +405,19 @@ namespace GARDELIX.CryptoProviders.MessagePro
             {
                 dll.PKCS7Init(strPSEPath);
                 string strCertificatePath = Path.Combine(strPSEPath, strCertificateFilename);
+                string strOldCertificate = File.Exists(strCertificatePath) ? File.ReadAllText(strCertificatePath) : null;
                 File.WriteAllText(strCertificatePath, Utils.der2pem(certificate, "CERTIFICATE", 64));
                 currentPassword?.Dispose();
                 currentPassword = context.Password.Copy();
                 dll.SetKeysPasswordCallbackFun(keysPasswordCallbackFun);
                 // The certificate is written first because the match check reads it from disk; on
-                // a mismatch it is deleted again.
+                // a mismatch the earlier certificate, if any, is put back.
                 if (!dll.CertAndPSEPrivateKeyMatch(strCertificatePath, strPSEPath, Path.Combine(strPSEPath, strNewKeyFilename)))
                 {
-                    File.Delete(strCertificatePath);
+                    if (strOldCertificate != null)
+                        File.WriteAllText(strCertificatePath, strOldCertificate);
+                    else
+                        File.Delete(strCertificatePath);
                     throw new CryptoProviderException("Сертификат и закрытый ключ не подходят друг к другу");
                 }
                 try {
@@ -556,7 +561,8 @@ namespace GARDELIX.CryptoProviders.MessagePro
                     DialogResult r = MessageBox.Show("Удалить старый ключ?", "Импорт ключа ЭП",
                         MessageBoxButtons.YesNo, MessageBoxIcon.None, MessageBoxDefaultButton.Button1,
                         MessageBoxOptions.DefaultDesktopOnly);
-                    if (r == DialogResult.Yes)
+                    // The old folder is kept when the imported copy lies inside it.
+                    if (r == DialogResult.Yes && !Path.GetFullPath(location2path(container)).StartsWith(Path.GetFullPath(location), StringComparison.OrdinalIgnoreCase))
                     {
                         Directory.Delete(location, true);
                     }

@@ -84,8 +84,8 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
         }
 
         /// <summary>
-        /// Handles are cleared before dispose because they are meaningless outside this session.
-        /// Dispose errors are swallowed so session always ends up null.
+        /// Handles are cleared before dispose because they are meaningless outside this session,
+        /// and so is the login. Dispose errors are swallowed so session always ends up null.
         /// </summary>
         public void CloseSession()
         {
@@ -96,6 +96,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                 hCertificate = null;
                 hPrivateKey = null;
                 hPublicKey = null;
+                LoggedIn = false;
                 try
                 {
                     session.Dispose();
@@ -109,8 +110,8 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
         }
 
         /// <summary>
-        /// The PIN is sent as ASCII bytes, so characters outside ASCII do not reach the token
-        /// unchanged. A copy is kept only after a successful login so ValidateSession can log in
+        /// The PIN is sent as Latin-1 bytes, so each byte of the buffer reaches the token as it
+        /// is. A copy is kept only after a successful login so ValidateSession can log in
         /// again after a reopen.
         /// </summary>
         public bool Login(MaskedBuffer pin)
@@ -126,7 +127,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
 
             try
             {
-                session.Login(CKU.CKU_USER, Encoding.ASCII.GetBytes(pin.CopyText()));
+                session.Login(CKU.CKU_USER, Encoding.GetEncoding(28591).GetBytes(pin.CopyText()));
                 Shared.Log("pkcs11 сессия " + id + " выполнен login");
                 LoggedIn = true;
                 if (mbPin != null)
@@ -256,7 +257,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                     if (mbPin != null)
                     {
                         sw.Restart();
-                        session.Login(CKU.CKU_USER, Encoding.ASCII.GetBytes(mbPin.CopyText()));
+                        session.Login(CKU.CKU_USER, Encoding.GetEncoding(28591).GetBytes(mbPin.CopyText()));
                         sw.Stop();
                         Shared.Log(String.Format("Повторный логин выполнен за {0}мс", sw.ElapsedMilliseconds));
                         LoggedIn = true;
@@ -404,6 +405,8 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
             catch (Exception e)
             {
                 Shared.Log(e);
+                // A failed destroy leaves the search open; it is closed so later searches work.
+                try { session.FindObjectsFinal(); } catch { }
                 return false;
             }
             return true;
@@ -478,6 +481,8 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
             catch (Exception e)
             {
                 Shared.Log(e);
+                // A failed destroy leaves the search open; it is closed so later searches work.
+                try { session.FindObjectsFinal(); } catch { }
                 return false;
             }
             return true;
@@ -563,6 +568,8 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
             catch (Exception e)
             {
                 Shared.Log(e);
+                // A failed destroy leaves the search open; it is closed so later searches work.
+                try { session.FindObjectsFinal(); } catch { }
                 return false;
             }
             return true;
@@ -639,8 +646,14 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                 return false;
             try
             {
-                session.SetPin(Encoding.ASCII.GetBytes(oldPin.CopyText()),
-                               Encoding.ASCII.GetBytes(newPin.CopyText()));
+                session.SetPin(Encoding.GetEncoding(28591).GetBytes(oldPin.CopyText()),
+                               Encoding.GetEncoding(28591).GetBytes(newPin.CopyText()));
+                // A later reopen logs in again with the new PIN.
+                if (mbPin != null)
+                {
+                    mbPin.Dispose();
+                    mbPin = newPin.Copy();
+                }
                 return true;
             }
             catch {

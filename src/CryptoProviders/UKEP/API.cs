@@ -95,6 +95,12 @@ namespace GARDELIX.CryptoProviders.UKEP
         public static extern bool CryptDestroyHash(IntPtr hHash);
 
         [DllImport("advapi32.dll", SetLastError = true)]
+        public static extern bool CryptDestroyKey(IntPtr hKey);
+
+        [DllImport("crypt32.dll", SetLastError = true)]
+        public static extern bool CertFreeCertificateContext(IntPtr pCertContext);
+
+        [DllImport("advapi32.dll", SetLastError = true)]
         public static extern bool CryptGetProvParam(IntPtr hProv, uint dwParam, IntPtr pbData, ref uint pdwDataLen, uint dwFlags);
 
         [DllImport("advapi32.dll", SetLastError = true)]

@@ -124,6 +124,7 @@ namespace GARDELIX.CryptoProviders.UKEP
 
             if (hProvHandle == IntPtr.Zero)
             {
+                API.CertCloseStore(hSystemStore, 0);
                 throw new Exception($"CryptAcquireContext ошибка 0x{API.GetLastError():X8}");
             }
 
@@ -189,6 +190,7 @@ namespace GARDELIX.CryptoProviders.UKEP
             }
 
             API.CertCloseStore(hSystemStore, 0);
+            API.CryptReleaseContext(hProvHandle, 0);
             return certList;
         }
 
@@ -274,18 +276,21 @@ namespace GARDELIX.CryptoProviders.UKEP
                                     {
                                         certList[cert.Thumbprint] = cert;
                                     }
+                                    API.CertFreeCertificateContext(pX509);
                                 }
-
-                                Marshal.FreeHGlobal(pdata);
                             }
+                            Marshal.FreeHGlobal(pdata);
                         }
+                        API.CryptDestroyKey(pKey);
                     }
+                    API.CryptReleaseContext(hAcq, 0);
                 }
 
                 Marshal.FreeHGlobal(_data);
                 _flags = CRYPT_NEXT;
             }
 
+            API.CryptReleaseContext(hProvHandle, 0);
             return certList;
         }
 
