@@ -21,7 +21,7 @@ namespace GARDELIX
 
         public LocalizableForm()
         {
-            this.FormClosing += new FormClosingEventHandler(this.LocalizableForm_FormClosing);
+            this.FormClosed += new FormClosedEventHandler(this.LocalizableForm_FormClosing);
             this.Shown += new EventHandler(this.LocalizableForm_Shown);
         }
 
@@ -58,7 +58,7 @@ namespace GARDELIX
             return "";
         }
 
-        private void LocalizableForm_FormClosing(object sender, FormClosingEventArgs e)
+        private void LocalizableForm_FormClosing(object sender, FormClosedEventArgs e)
         {
             this.DeregisterForm(this);
         }

@@ -163,7 +163,7 @@ namespace GARDELIX
                     {
                         continue;
                     }
-                    if (!l_Mac.Contains(s_ip))
+                    if (!physicalAddresses.ContainsKey(s_ip))
                     {
                         physicalAddresses.Add(s_ip, l_Mac);
                     }
@@ -270,9 +270,8 @@ namespace GARDELIX
             lock (loggerLock)
             {
                 String s = string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} {1} {2} {3}\n", DateTime.Now, Process.GetCurrentProcess().Id, prefix, what);
-                StreamWriter sw = new StreamWriter(CreateFile(Directory.GetCurrentDirectory() + "\\host.log"));
-                sw.Write(s);
-                sw.Close();
+                using (StreamWriter sw = new StreamWriter(CreateFile(Directory.GetCurrentDirectory() + "\\host.log")))
+                    sw.Write(s);
             }
         }
         public static void Log(string what)

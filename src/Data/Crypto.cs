@@ -308,6 +308,8 @@ namespace GARDELIX.Data
             "ASDFGHJKL:\"|",
             "|\":LKJHGFDSA",
             "zxcvbnm,./",
+            "/.,mnbvcxz",
+            "ZXCVBNM<>?",
             "?><MNBVCXZ",
         };
 

@@ -123,7 +123,7 @@ namespace GARDELIX.Forms
 					WindowsAPI.SetWindowText(hwnd, instance.strTitle);
                     // lpData is the BROWSEINFO lParam, which points to the Unicode initialDir. A
                     // wParam of 1 marks it as a path rather than a PIDL.
-                    WindowsAPI.PostMessage(hwnd, WindowsAPI.BFFM_SETSELECTIONW, 1, lpData.ToInt32());
+                    WindowsAPI.PostMessage(hwnd, WindowsAPI.BFFM_SETSELECTIONW, (IntPtr)1, lpData);
 					newWindowDeleg = new WindowProc(MessageReceived);
 					var func = Marshal.GetFunctionPointerForDelegate(newWindowDeleg);
 					savedWndProc = WindowsAPI.SetWindowLongPtr(hwnd, WindowsAPI.GWL_WNDPROC, func);
@@ -184,6 +184,7 @@ namespace GARDELIX.Forms
 				// MAX_PATH is the buffer size SHGetPathFromIDListW expects.
 				StringBuilder sb = new StringBuilder(MAX_PATH);
                 WindowsAPI.SHGetPathFromIDListW(pidlSelected, sb);
+				WindowsAPI.CoTaskMemFree(pidlSelected);
 				selectedPath = sb.ToString();
 				return DialogResult.OK;
 			}

@@ -20,8 +20,8 @@ namespace GARDELIX.Forms
 
 		public static string GetPNGDataForFile(string strFileName)
 		{
-			Icon icon = Icon.ExtractAssociatedIcon(strFileName);
-			return PngFromBitmap(IconToAlphaBitmap(icon));
+			using (Icon icon = Icon.ExtractAssociatedIcon(strFileName))
+				return PngFromBitmap(IconToAlphaBitmap(icon));
 		}
 
 		private static string PngFromBitmap(Bitmap bitmap)
@@ -60,8 +60,10 @@ namespace GARDELIX.Forms
 			Rectangle rc = new Rectangle(0,0,bmp.Width, bmp.Height);
 			System.Drawing.Imaging.BitmapData bmpData = bmp.LockBits(rc, System.Drawing.Imaging.ImageLockMode.ReadOnly, bmp.PixelFormat);
 			// The same pixel bytes are reread as 32bpp ARGB, so the fourth byte of each pixel
-			// counts as alpha.
-			Bitmap bm = new Bitmap(bmpData.Width, bmpData.Height, bmpData.Stride, System.Drawing.Imaging.PixelFormat.Format32bppArgb, bmpData.Scan0);
+			// counts as alpha. They are copied before the lock is released.
+			Bitmap bm;
+			using (Bitmap locked = new Bitmap(bmpData.Width, bmpData.Height, bmpData.Stride, System.Drawing.Imaging.PixelFormat.Format32bppArgb, bmpData.Scan0))
+				bm = new Bitmap(locked);
 			bmp.UnlockBits(bmpData);
 			return bm;
 		}
@@ -80,7 +82,10 @@ namespace GARDELIX.Forms
 					hr = ishellItemImage.GetImage(new Size(256, 256), WindowsAPI.SIIGBF.SIIGBF_THUMBNAILONLY, out hBitmap);
 					if (hr == 0)
 					{
-						return System.Drawing.Image.FromHbitmap(hBitmap);
+						// FromHbitmap copies the pixels, so the HBITMAP, which is the caller's, is deleted.
+						Bitmap thumbnail = System.Drawing.Image.FromHbitmap(hBitmap);
+						WindowsAPI.DeleteObject(hBitmap);
+						return thumbnail;
 					}
 				}
 			}

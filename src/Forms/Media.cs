@@ -73,7 +73,8 @@ namespace GARDELIX.Forms
                 {
                     // Lists the drive the program runs from as well as every removable drive, so a
                     // key kept beside the program is still offered.
-                    if (exeDir.ToUpper().StartsWith(dr.RootDirectory.Name) || (dr.DriveType == System.IO.DriveType.Removable))
+                    // A drive that is not ready, such as a card reader with no card, is left out.
+                    if ((exeDir.ToUpper().StartsWith(dr.RootDirectory.Name) || (dr.DriveType == System.IO.DriveType.Removable)) && dr.IsReady)
                     {
                         // Falls back to the file system name when the drive has no volume label.
                         string volume = dr.VolumeLabel != null && dr.VolumeLabel.Length > 0 ? (dr.VolumeLabel ?? "") : (dr.DriveFormat ?? "");

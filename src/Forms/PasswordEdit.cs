@@ -229,8 +229,10 @@ namespace GARDELIX.Forms
                     if (len > MaxLength)
                         len = MaxLength;
                 }
-                // Clears the buffer first so the pasted bytes replace any existing contents.
+                // Clears the buffer and the asterisks first so the pasted bytes replace any
+                // existing contents.
                 msbPasswordBuffer.Remove(0);
+                Text = string.Empty;
                 msbPasswordBuffer.Append(msbClipboard, len);
                 // Each iteration draws one asterisk through the zero-code path of Handle_WM_CHAR,
                 // so the display length matches len.

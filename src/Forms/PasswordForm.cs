@@ -256,7 +256,7 @@ namespace GARDELIX.Forms
 			lblSymbols.Visible = false;
 			lblSymbols.Top = 79;
 			lblSymbols.Left = 260;
-			lblMinLength.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+			lblSymbols.Anchor = AnchorStyles.Top | AnchorStyles.Left;
 
 			lblAdjacentKeys.Visible = false;
 			lblAdjacentKeys.Top = 96;

@@ -18,8 +18,7 @@ namespace GARDELIX.Forms
             trivial = passwordIsTrivial;
             changing = changingPassword;
             Deadline = deadline;
-            // The designer hides the checkbox; it is shown here before SwitchLanguage so that
-            // SwitchLanguage sets its text.
+            // The designer hides the checkbox; it is shown here.
             cbDontAsk.Visible = true;
             cbDontAsk.Checked = false;
             SwitchLanguage();
@@ -47,8 +46,7 @@ namespace GARDELIX.Forms
             lblWarningText.Text = LS(trivial ? WeakPasswordForm_loc.I.STR_PASSWORD_IS_TRIVIAL : WeakPasswordForm_loc.I.STR_PASSWORD_IS_WEAK);
             btnChange.Text = LS(WeakPasswordForm_loc.I.STR_BTN_CHANGE);
             btnKeep.Text = LS(WeakPasswordForm_loc.I.STR_BTN_KEEP);
-            if (cbDontAsk.Visible)
-                cbDontAsk.Text = LS(WeakPasswordForm_loc.I.STR_DONT_ASK);
+            cbDontAsk.Text = LS(WeakPasswordForm_loc.I.STR_DONT_ASK);
         }
         #endregion
 

@@ -164,11 +164,11 @@ namespace GARDELIX.Tokens
                 if(bMetadata == null)
                 {
                     byte[] bCompressedMetadata = CryptoProvider.LoadMetadata(fakeContext);
-                    // When nothing is stored, bMetadata is null here. GetString then throws, and
-                    // the catch keeps it null.
-                    bMetadata = bCompressedMetadata == null? null : PhysicalToken.Decompress(bCompressedMetadata);
                     try
                     {
+                        // When nothing is stored, bMetadata is null here. GetString then throws,
+                        // and the catch keeps it null, as it does for data that does not inflate.
+                        bMetadata = bCompressedMetadata == null? null : PhysicalToken.Decompress(bCompressedMetadata);
                         string s = System.Text.Encoding.UTF8.GetString(bMetadata);
                         if (s == "null" || JsonConvert.DeserializeObject<TokenMetadata>(s) == null) bMetadata = null;
                     }

@@ -66,8 +66,8 @@ namespace GARDELIX.Tokens
                     ICryptoProvider cryptoProvider = CryptoRegistry.GetInstance(pair.Key);
                     if (cryptoProvider != null)
                     {
-                        // Dictionary.Add throws if two providers report the same serial.
-                        foreach (string serial in cryptoProvider.Enumerate()) newDevices.Add(serial, pair.Key);
+                        // A serial that two providers report stays with the first one.
+                        foreach (string serial in cryptoProvider.Enumerate()) if (!newDevices.ContainsKey(serial)) newDevices.Add(serial, pair.Key);
                     }
                 }
             }
@@ -90,7 +90,7 @@ namespace GARDELIX.Tokens
                     tokens.Remove(serial);
                 }
 
-                foreach (var listener in tokenEventReceivers) if (listener != null) listener.TokenRemoved(token);
+                foreach (var listener in tokenEventReceivers.ToArray()) if (listener != null) listener.TokenRemoved(token);
             }
 
             // добавляем (и уведомляем)
@@ -110,7 +110,7 @@ namespace GARDELIX.Tokens
                             tokens.Add(pair.Key, newToken);
                         }
 
-                        foreach (var listener in tokenEventReceivers) if (listener != null) listener.TokenInserted(newToken);
+                        foreach (var listener in tokenEventReceivers.ToArray()) if (listener != null) listener.TokenInserted(newToken);
                     }
                     else
                     {

@@ -46,9 +46,9 @@ namespace GARDELIX.gardelix_sysinfo
                 {
                     var objCollection = objSearcher.Get();
                     var col = objCollection.Cast<ManagementBaseObject>();
-                    // Only these two exact productState values count as enabled. Any WMI or parse
-                    // failure yields 0.
-                    return col.Any(x => int.Parse(x["productState"].ToString()) == 0x041000 || int.Parse(x["productState"].ToString()) == 0x060100)
+                    // A productState with the scanner-on bit 0x1000 and without the out-of-date bit
+                    // 0x10 counts as enabled. Any WMI or parse failure yields 0.
+                    return col.Any(x => (int.Parse(x["productState"].ToString()) & 0x1010) == 0x1000)
                         ? (Int64)SystemParameters.ANTIVIRUS_ENABLE : (Int64)0;
                 }
             }
@@ -62,16 +62,16 @@ namespace GARDELIX.gardelix_sysinfo
         {
             // The flag is set when no KB hotfix lacks an install date. Exceptions here are not
             // caught.
-            var objSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_QuickFixEngineering WHERE HotFixID LIKE 'KB%' AND InstalledOn is NULL");
-            var objCollection = objSearcher.Get();
-            return objCollection.Count == 0 ? (Int64)SystemParameters.OS_JUST_UPDATED : (Int64)0;
+            using (var objSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_QuickFixEngineering WHERE HotFixID LIKE 'KB%' AND InstalledOn is NULL"))
+            using (var objCollection = objSearcher.Get())
+                return objCollection.Count == 0 ? (Int64)SystemParameters.OS_JUST_UPDATED : (Int64)0;
         }
 
         private static Int64 IsUpdateSystemOsActive()
         {
-            var controller = new ServiceController(WindowsUpdateCenterServiceName);
             // Any start mode except Disabled counts, even when the service is stopped.
-            return controller.StartType != ServiceStartMode.Disabled ? (Int64)SystemParameters.OS_UPDATE_ENABLED : (Int64)0;
+            using (var controller = new ServiceController(WindowsUpdateCenterServiceName))
+                return controller.StartType != ServiceStartMode.Disabled ? (Int64)SystemParameters.OS_UPDATE_ENABLED : (Int64)0;
         }
         
         private static Int64 HasNoActiveRemoteSession()

@@ -146,11 +146,11 @@ typedef struct {
 static __thread BROWSEINFOW *browsing;
 static __thread const WCHAR *selection;
 
-/* The callback passes the selected path truncated to an int; it is the BROWSEINFO's lParam. */
-BOOL PostMessageW(void *hwnd, uint32_t msg, int wParam, int lParam)
+/* The callback passes the selected path; it is the BROWSEINFO's lParam. */
+BOOL PostMessageW(void *hwnd, uint32_t msg, intptr_t wParam, intptr_t lParam)
 {
     if (browsing && hwnd == (void *)browsing && msg == BFFM_SETSELECTIONW && wParam == 1
-        && (uint32_t)lParam == (uint32_t)browsing->lParam)
+        && lParam == browsing->lParam)
         selection = (const WCHAR *)browsing->lParam;
     return 1;
 }

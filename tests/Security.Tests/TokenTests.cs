@@ -107,11 +107,13 @@ namespace Security.Tests
         /// <summary>
         /// The keys' metadata as the host keeps it, readable without login.
         /// </summary>
-        public void PutMetadata(TokenMetadata metadata)
+        public void PutMetadata(TokenMetadata metadata) => PutMetadata(PhysicalToken.Compress(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(metadata))));
+
+        public void PutMetadata(byte[] compressed)
         {
             using (var session = Login())
                 session.CreateObject(new List<IObjectAttribute> { A(CKA.CKA_CLASS, CKO.CKO_DATA), A(CKA.CKA_LABEL, "gardelix-metadata"), A(CKA.CKA_TOKEN, true),
-                    A(CKA.CKA_PRIVATE, false), A(CKA.CKA_VALUE, PhysicalToken.Compress(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(metadata)))) });
+                    A(CKA.CKA_PRIVATE, false), A(CKA.CKA_VALUE, compressed) });
         }
 
         public static KeyMetadata Metadata(string userName, int slot, X509Certificate certificate) => new KeyMetadata
@@ -190,7 +192,16 @@ namespace Security.Tests
         [Fact]
         public void TokenWatch_AddsTheKeysOfAPluggedTokenAndDropsThemWhenItIsPulledOut()
         {
-            KeyOnToken();
+            var damaged = new SoftToken("jc2");
+            damaged.PutMetadata(Encoding.ASCII.GetBytes("not deflate"));
+            damaged.Plug();
+            damaged.Unplug();
+
+            var certificate = token.NewKey("slot[0][active]");
+            token.PutMetadata(new TokenMetadata { { userId, SoftToken.Metadata("Токенов Токен", 0, certificate) },
+                { "broken-" + userId, new KeyMetadata { UserName = "Без сертификата", Slot = 1, Certificate = Convert.ToBase64String(Encoding.ASCII.GetBytes("not a certificate")) } } });
+            token.Plug();
+            Assert.NotNull(Key(session, "broken-" + userId));
             Assert.Equal("Токенов Токен", (string)Key(session, userId)["USER_NAME"]);
             Assert.False(Load(session, SoftToken.Pin).ContainsKey("hasError"));
 
