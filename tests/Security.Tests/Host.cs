@@ -155,6 +155,10 @@ namespace Security.Tests
         {
             foreach (var session in sessions)
                 session.asyncSignJob.Stop();
+            // Password buffers that are already garbage are wiped now, while the random source of
+            // their finalizer still works; under Mono it fails once the token driver is unloaded.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             NativeMessagingHost.getTokenManager().Stop();
             NativeMessagingHost.InvokeOnUIThread(new MethodInvoker(Application.ExitThread));
             ui.Join();
