@@ -8,6 +8,8 @@
  * as in the CryptoPro stand-in, an EC key on P-256 stands in for GOST R 34.10: a GOST key pair is
  * asked of softhsm2 as an EC pair, the templates' GOST attributes turned into their EC ones (and
  * CKA_SIGN of the public key into CKA_VERIFY, which softhsm2 takes for a public key).
+ * C_Finalize leaves softhsm2 initialized: the tokens are the devices, which outlive the driver,
+ * and in the tests the same process reaches softhsm2 directly as well.
  *
  * Mono finds it as pkcs11/jcPKCS11-2.dll through LD_LIBRARY_PATH; the jcPKCS11-2.dll beside the
  * program is the driver's version resource, which is what Jacarta2.Init reads.
@@ -31,6 +33,7 @@ typedef struct {
 #define CKR_OK 0
 #define CKR_GENERAL_ERROR 5
 #define CKR_BUFFER_TOO_SMALL 0x150
+#define C_FINALIZE 1
 #define C_GET_SLOT_LIST 4
 #define C_GET_TOKEN_INFO 6
 #define C_CREATE_OBJECT 20
@@ -158,6 +161,11 @@ static CK_RV generate_key_pair(CK_ULONG session, attribute *mechanism, attribute
     return token->functions[C_GENERATE_KEY_PAIR](session, &ec, publicEc, publicCount, privateEc, privateCount, publicKey, privateKey);
 }
 
+static CK_RV finalize(void *reserved)
+{
+    return CKR_OK;
+}
+
 CK_RV C_GetFunctionList(function_list **result)
 {
     if (!token) {
@@ -167,6 +175,7 @@ CK_RV C_GetFunctionList(function_list **result)
         if (!get || get(&token) != CKR_OK)
             return CKR_GENERAL_ERROR;
         list = *token;
+        list.functions[C_FINALIZE] = (function)finalize;
         list.functions[C_GET_SLOT_LIST] = (function)get_slot_list;
         list.functions[C_CREATE_OBJECT] = (function)create_object;
         list.functions[C_GENERATE_KEY_PAIR] = (function)generate_key_pair;

@@ -57,10 +57,12 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// The host finalizes the library when a token is pulled out, so it is loaded anew each time.
+        /// One library for the tests' own calls, loaded once the tokens exist; the driver stand-in
+        /// leaves softhsm2 initialized when the host finalizes it.
         /// </summary>
-        private ISlot Slot() => factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, Library, AppType.MultiThreaded)
-            .GetSlotList(SlotsType.WithTokenPresent).First(s => s.GetTokenInfo().Label.Trim() == label);
+        private static readonly Lazy<IPkcs11Library> library = new Lazy<IPkcs11Library>(() => factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, Library, AppType.MultiThreaded));
+
+        private ISlot Slot() => library.Value.GetSlotList(SlotsType.WithTokenPresent).First(s => s.GetTokenInfo().Label.Trim() == label);
 
         /// <summary>
         /// A session of the user; the login is the token's, so the host may have made it already.
