@@ -69,7 +69,6 @@ namespace Security.Tests
             Assert.DoesNotContain(Host.Call(host.OpenSession(), "enumerate-keys")["data"]["KEYS"], k => (string)k["USER_ID"] == null);
             Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(orphan);
 
-
             var refused = Host.Start(session, "create-csr", CsrRequest("refusing-user"));
             Host.Answer<SelectDeviceForm>(Host.Refuse);
             Assert.Equal(Shared.LS(Shared.I.ERR_USER_REFUSED_TO_SELECT), (string)refused.Result["data"]["message"]);

@@ -156,7 +156,7 @@ namespace Security.Tests
             foreach (var session in sessions)
                 session.asyncSignJob.Stop();
             // Password buffers that are already garbage are wiped now, while the random source of
-            // their finalizer still works; under Mono it fails once the token driver is unloaded.
+            // their finalizer still works; under Mono it has failed towards the end of a run.
             GC.Collect();
             GC.WaitForPendingFinalizers();
             NativeMessagingHost.getTokenManager().Stop();

@@ -173,10 +173,15 @@ namespace Security.Tests
             token.Unplug();
         }
 
-        private X509Certificate KeyOnToken()
+        /// <summary>
+        /// The user's key on the token, its metadata beside that of any other keys given.
+        /// </summary>
+        private X509Certificate KeyOnToken(TokenMetadata others = null)
         {
             var certificate = token.NewKey("slot[0][active]");
-            token.PutMetadata(new TokenMetadata { { userId, SoftToken.Metadata("Токенов Токен", 0, certificate) } });
+            var metadata = others ?? new TokenMetadata();
+            metadata.Add(userId, SoftToken.Metadata("Токенов Токен", 0, certificate));
+            token.PutMetadata(metadata);
             token.Plug();
             return certificate;
         }
@@ -199,10 +204,8 @@ namespace Security.Tests
             damaged.Plug();
             damaged.Unplug();
 
-            var certificate = token.NewKey("slot[0][active]");
-            token.PutMetadata(new TokenMetadata { { userId, SoftToken.Metadata("Токенов Токен", 0, certificate) },
-                { "broken-" + userId, new KeyMetadata { UserName = "Без сертификата", Slot = 1, Certificate = Convert.ToBase64String(Encoding.ASCII.GetBytes("not a certificate")) } } });
-            token.Plug();
+            KeyOnToken(new TokenMetadata { { "broken-" + userId,
+                new KeyMetadata { UserName = "Без сертификата", Slot = 1, Certificate = Convert.ToBase64String(Encoding.ASCII.GetBytes("not a certificate")) } } });
             Assert.NotNull(Key(session, "broken-" + userId));
             Assert.Equal("Токенов Токен", (string)Key(session, userId)["USER_NAME"]);
             Assert.False(Load(session, SoftToken.Pin).ContainsKey("hasError"));
