@@ -283,10 +283,10 @@ namespace GARDELIX
             
             var memoryStream = new MemoryStream();
             
-            byte[] data2 = new byte[65536];
+            byte[] buffer = new byte[65536];
             int bytesRead;
-            while ((bytesRead = responseStream.Read(data2, 0, data2.Length)) > 0)
-                memoryStream.Write(data2, 0, bytesRead);
+            while ((bytesRead = responseStream.Read(buffer, 0, buffer.Length)) > 0)
+                memoryStream.Write(buffer, 0, bytesRead);
             httpResponse.Close();
 
             return memoryStream;

@@ -28,7 +28,7 @@ namespace GARDELIX
 
 		public KeyInstance activeKey { get; private set; }
 
-		public GARDELIX.Passwords.PasswordCache cache { get; private set; }
+		public PasswordCache cache { get; private set; }
 
 		public string sessionToken { get; private set; }
 
@@ -43,7 +43,7 @@ namespace GARDELIX
 			this.id = id;
 			Shared.Log (id, "started");
 
-            cache = new GARDELIX.Passwords.PasswordCache ();
+            cache = new PasswordCache ();
             processor = new MethodProcessor ();
 
 			// сессия создается однократно каждый раз при входе пользователей.
@@ -229,10 +229,8 @@ namespace GARDELIX
 				updateToken.Type != JTokenType.Null && downloadUrlToken.Type != JTokenType.Null && hashToken.Type != JTokenType.Null &&
 				updateToken.Value<string>() != null)
 			{
-				{
-					var updater = new UpdateManager (updateToken.Value<string>(), downloadUrlToken.Value<string>(), hashToken.Value<string>());
-					updater.DownloadUpdate ();
-				}
+				var updater = new UpdateManager (updateToken.Value<string>(), downloadUrlToken.Value<string>(), hashToken.Value<string>());
+				updater.DownloadUpdate ();
 			}
 
 		    passwordPolicy = new PasswordPolicy(config.ContainsKey("passwordPolicy") ? config["passwordPolicy"].Value<JObject>() : null);
@@ -462,7 +460,7 @@ namespace GARDELIX
             if (err != null)
                 throw new GARDELIXException(err);
 
-            CheckPasswordTrivialily(password);
+            CheckPasswordTriviality(password);
 
             context.Password = password.Copy();
         }
@@ -475,10 +473,10 @@ namespace GARDELIX
             if (passwordIsWeak)
             {
                 string err;
-                bool stupidWithHim = UI.WeakPasswordWarning(false, DateTime.Now.AddSeconds(30), out err, true);
+                bool wantAnother = UI.WeakPasswordWarning(false, DateTime.Now.AddSeconds(30), out err, true);
                 if (err != null)
                     throw new GARDELIXException(err);
-                if (stupidWithHim)
+                if (wantAnother)
                     throw new GARDELIXException("", "CALL_ASK_PASSWORD");
             }
 
@@ -500,16 +498,16 @@ namespace GARDELIX
             }
         }
 
-        void CheckPasswordTrivialily(MaskedBuffer password)
+        void CheckPasswordTriviality(MaskedBuffer password)
         {
             Shared.Log("проверка пароля");
             if (password.IsTrivial())
             {
                 string err;
-                bool byeWallet = UI.WeakPasswordWarning(true, DateTime.Now.AddSeconds(30), out err, false);
+                bool wantChange = UI.WeakPasswordWarning(true, DateTime.Now.AddSeconds(30), out err, false);
                 if (err != null)
                     throw new GARDELIXException(err);
-                if(byeWallet)
+                if(wantChange)
                 {
                     Shared.Log("на токене заводской пароль - пользователь согласился поменять пароль");
                     throw new GARDELIXException("", "CALL_CHANGE_PASSWORD");
@@ -564,7 +562,7 @@ namespace GARDELIX
 
 					if (keyInstance.CheckPassword(password, context.NewPassword))
                     {
-                        CheckPasswordTrivialily(password);
+                        CheckPasswordTriviality(password);
                         context.Password = password.Copy();
                         break;
                     }
@@ -719,10 +717,10 @@ namespace GARDELIX
             if (PasswordIsWeak)
             {
                 string err;
-                bool stupidWithHim = UI.WeakPasswordWarning(false, DateTime.Now.AddSeconds(30), out err, false);
+                bool wantAnother = UI.WeakPasswordWarning(false, DateTime.Now.AddSeconds(30), out err, false);
                 if (err != null)
                     throw new GARDELIXException(err);
-                if (stupidWithHim)
+                if (wantAnother)
                     throw new GARDELIXException("", "CALL_ASK_PASSWORD");
             }
 
@@ -833,9 +831,9 @@ namespace GARDELIX
 
             ICryptoProvider signKeyInstanceProvider = CryptoRegistry.GetInstance(context.signingContext.Container.Type);
             ICryptoProvider newKeyContextProvider = CryptoRegistry.GetInstance(context.newKeyContext.Container.Type);
-            bool oldha = signKeyInstanceProvider.Info.Hardware;
-            bool newha = newKeyContextProvider.Info.Hardware;
-            if (oldha && newha)
+            bool oldHardware = signKeyInstanceProvider.Info.Hardware;
+            bool newHardware = newKeyContextProvider.Info.Hardware;
+            if (oldHardware && newHardware)
             {
                 return context.signingContext.Container.Serial == context.newKeyContext.Container.Serial;
             }
@@ -862,7 +860,7 @@ namespace GARDELIX
 
 				    if (signKeyInstanceProvider.CheckPassword(context.signingContext))
 					{
-						CheckPasswordTrivialily(buffer);
+						CheckPasswordTriviality(buffer);
 					    if (!buffer.IsTrivial()) CheckPasswordPolicy(buffer);
 
                         context.Password = buffer.Copy();
@@ -907,7 +905,7 @@ namespace GARDELIX
 
                     try
 					{
-						CheckPasswordTrivialily(buffer);
+						CheckPasswordTriviality(buffer);
 					}
 					catch(GARDELIXException ex)
 					{

@@ -81,12 +81,12 @@ namespace GARDELIX
 
         }
 
-        private string GetParam(IniFile ini, string key, string value) => ini.IniReadValue(key, value);
+        private string GetParam(IniFile ini, string section, string key) => ini.IniReadValue(section, key);
 
-        private string GetParam(IniFile ini, string key1, string key2, string value)
+        private string GetParam(IniFile ini, string section, string fallbackSection, string key)
         {
-            string s = ini.IniReadValue(key1, value);
-            return s.Length == 0 ? ini.IniReadValue(key2, value) : s;
+            string s = ini.IniReadValue(section, key);
+            return s.Length == 0 ? ini.IniReadValue(fallbackSection, key) : s;
         }
     }
 }

@@ -30,7 +30,7 @@ namespace GARDELIX
 
 			Shared.Log("Необработанное исключение : " + e.Message);
 			Shared.Log(e);
-			Shared.Log(String.Format($"Программа завершается: {args.IsTerminating}"));
+			Shared.Log($"Программа завершается: {args.IsTerminating}");
 		}
 
 		/// <summary>
@@ -167,18 +167,18 @@ namespace GARDELIX
 					strRequest = "";
 					// Large or sensitive payload fields are replaced in a cloned copy before
 					// logging, so the request itself stays intact.
-					if (request.TryGetValue("data", out var o)
-						&& ((JObject)o).TryGetValue("GARDELIX_CONTENT", out _))
+					if (request.TryGetValue("data", out var data)
+						&& ((JObject)data).TryGetValue("GARDELIX_CONTENT", out _))
 					{
-						JObject rr = (JObject)request.DeepClone();
-						rr["data"]["GARDELIX_CONTENT"] = "<скрыто>";
-						strRequest = JsonConvert.SerializeObject(rr, Formatting.Indented);
+						JObject loggedRequest = (JObject)request.DeepClone();
+						loggedRequest["data"]["GARDELIX_CONTENT"] = "<скрыто>";
+						strRequest = JsonConvert.SerializeObject(loggedRequest, Formatting.Indented);
 					}
-					else if (request.TryGetValue("methodName", out var o1) && (o1.ToString() == "update-ca" || o1.ToString() == "update-crl"))
+					else if (request.TryGetValue("methodName", out var methodName) && (methodName.ToString() == "update-ca" || methodName.ToString() == "update-crl"))
                     {
-						JObject rr = (JObject)request.DeepClone();
-						rr["data"]["signedData"] = "<вырезано>";
-						strRequest = JsonConvert.SerializeObject(rr, Formatting.Indented);
+						JObject loggedRequest = (JObject)request.DeepClone();
+						loggedRequest["data"]["signedData"] = "<вырезано>";
+						strRequest = JsonConvert.SerializeObject(loggedRequest, Formatting.Indented);
 					}
 					else
                     {
@@ -257,13 +257,13 @@ namespace GARDELIX
 		{
 
 			Stream stdin = Console.OpenStandardInput();
-			byte[] bytes4 = new byte[4];
+			byte[] header = new byte[4];
 			int headerRead = 0;
 			// Frame header is a 4-byte native-order length, which is little-endian on Windows. A
 			// short read means stdin has closed.
 			while (headerRead < 4) /* read "length" */
 			{
-				int n = stdin.Read(bytes4, headerRead, 4 - headerRead);
+				int n = stdin.Read(header, headerRead, 4 - headerRead);
 				if (n <= 0)
 					break;
 				headerRead += n;
@@ -271,7 +271,7 @@ namespace GARDELIX
 			if (headerRead < 4)
 				return null;
 
-			Int32 length = BitConverter.ToInt32(bytes4, 0);
+			Int32 length = BitConverter.ToInt32(header, 0);
 			if (length < 0)
 			{
 				Shared.Log($"Некорректная длина запроса из браузера: {length}");

@@ -166,15 +166,14 @@ namespace GARDELIX
             JObject manifest = JsonConvert.DeserializeObject<JObject>(File.ReadAllText(manifestFile));
 
             string updTo = manifest["version"].Value<string>();
-            string craHash = manifest["hash"].Value<string>();
+            string expectedHash = manifest["hash"].Value<string>();
 
             string zipFile = Path.Combine(UPDATE_DIR, "version-" + updTo + ".zip");
             using (var fileStream = new FileStream(zipFile, FileMode.Open))
             {
-                byte[] cHash = new SHA256Managed().ComputeHash(fileStream);
-                string actHash = Utils.ByteArrayToString(cHash);
+                string actualHash = Utils.ByteArrayToString(new SHA256Managed().ComputeHash(fileStream));
 
-                if (craHash.ToUpper() != actHash.ToUpper())
+                if (expectedHash.ToUpper() != actualHash.ToUpper())
                     throw new Exception(LS(I.ERR_CRC));
             }
 
@@ -188,7 +187,7 @@ namespace GARDELIX
             }
             File.Delete(zipFile);
             File.Delete(manifestFile);
-            StartProcess(Path.Combine(UPDATE_DIR, EXEC_NAME), UPDATE_DIR, String.Format("{0}", Process.GetCurrentProcess().Id));
+            StartProcess(Path.Combine(UPDATE_DIR, EXEC_NAME), UPDATE_DIR, Process.GetCurrentProcess().Id.ToString());
         }
 
         public static void Update(int pid)
@@ -223,13 +222,13 @@ namespace GARDELIX
                 if (currentlyPresentFileNames.Contains(file))
                     currentlyPresentFileNames.Remove(file);
             }
-            foreach (string totalyRedundant in currentlyPresentFileNames)
+            foreach (string redundantFile in currentlyPresentFileNames)
             {
-                Shared.Log("Удаляю файл " + totalyRedundant);
-                File.Delete(totalyRedundant);
+                Shared.Log("Удаляю файл " + redundantFile);
+                File.Delete(redundantFile);
             }
             Shared.Log("Обновление файлов завершено, запускаю процесс очистки");
-            StartProcess(Path.Combine(Directory.GetCurrentDirectory(), EXEC_NAME), "cleanup", String.Format("{0}", Process.GetCurrentProcess().Id));
+            StartProcess(Path.Combine(Directory.GetCurrentDirectory(), EXEC_NAME), "cleanup", Process.GetCurrentProcess().Id.ToString());
         }
         public static void CleanUp(int pid)
         {

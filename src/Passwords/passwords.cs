@@ -29,14 +29,14 @@ namespace GARDELIX.Passwords
 
 		private IntPtr pad = System.IntPtr.Zero; // Pointer to the minimum pad-sized buffer
 
-		private static readonly RandomNumberGenerator r = RandomNumberGenerator.Create(); // Random collection generator
+		private static readonly RandomNumberGenerator rng = RandomNumberGenerator.Create(); // Random collection generator
 
 		// Fill a field with a random collection
 
 		private static void FillRandom(IntPtr where, int size)
 		{
 			byte[] b = new byte[size];
-			r.GetBytes(b);
+			rng.GetBytes(b);
 			for (int i = 0; i < size; i++) Marshal.WriteByte(where, i, b[i]);
 		}
 
@@ -44,14 +44,14 @@ namespace GARDELIX.Passwords
 
 		public bool IsTrivial()
 		{
-			SHA256Managed crypt = new SHA256Managed();
-			byte[] hash = Encoding.UTF8.GetBytes(CopyText());
+			SHA256Managed sha256 = new SHA256Managed();
+			byte[] text = Encoding.UTF8.GetBytes(CopyText());
 			// The list is searched for the converted SHA-256 digest of the UTF-8 text, not for the
 			// text itself.
-			string final = Utils.ByteArrayToString(crypt.ComputeHash(hash));
+			string digest = Utils.ByteArrayToString(sha256.ComputeHash(text));
 			Random r = new Random();
-			r.NextBytes(hash);
-			return S.LIST.TRIVIAL_PASSWORDS.Contains(final);
+			r.NextBytes(text);
+			return S.LIST.TRIVIAL_PASSWORDS.Contains(digest);
 		}
 		
 		// Constructor
@@ -149,9 +149,9 @@ namespace GARDELIX.Passwords
 			{
 				if (disposing)
 				{
-					// Code for disposing manager resources
+					// Code for disposing managed resources
 				}
-				// Code for disposing unmanager resources
+				// Code for disposing unmanaged resources
 				FillRandom(pad, dataSize);
 				Marshal.FreeHGlobal(pad);
 				FillRandom(data, dataSize);
@@ -273,7 +273,7 @@ namespace GARDELIX.Passwords
 					// Secure-erase the data
 
 					byte[] b = new byte[count];
-					r.GetBytes(b);
+					rng.GetBytes(b);
 					for (int i = 0; i < count; i++) Marshal.WriteByte(data, dataLength - count + i, b[i]);
 					dataLength -= count;
 				}

@@ -20,7 +20,7 @@ namespace GARDELIX.SessionMethods
         {
             string contextId = this.getString("CONTEXT_ID", true);
             PasswordContext passwdContext = this.session.GetPasswordContext(contextId);
-            if (passwdContext == null) throw new GARDELIXException(string.Format(SessionMethods_loc.LS(SessionMethods_loc.I.ERR_NO_PASSWORD_CONTEXT)));
+            if (passwdContext == null) throw new GARDELIXException(SessionMethods_loc.LS(SessionMethods_loc.I.ERR_NO_PASSWORD_CONTEXT));
 
             if (passwdContext.ChangePassword)
             {

@@ -172,13 +172,14 @@ namespace GARDELIX.SessionMethods
             string requestId = getString("requestId", false);
             JObject rv = new JObject();
 
-            List<string> io = new List<string> { "pre-open-session", "open-session" };
+            List<string> openingMethods = new List<string> { "pre-open-session", "open-session" };
 
             JToken retVal;
             try
             {
                 // Only pre-open-session and open-session may run before the session is open.
-                if (! session.isOpen && ! io.Contains(methodName))
+                if (! session.isOpen && ! openingMethods.Contains(methodName))
+
                     throw new GARDELIXException(SessionMethods_loc.LS(SessionMethods_loc.I.ERR_NO_OPEN_SESSION), "SESSION_NOT_OPENED");
 
                 this.session = session;

@@ -20,16 +20,16 @@ namespace GARDELIX.SessionMethods
             string contextId = getString("CONTEXT_ID");
 
             PasswordContext passwdContext = this.session.GetPasswordContext(contextId);
-            if (passwdContext == null) throw new GARDELIXException(string.Format(SessionMethods_loc.LS(SessionMethods_loc.I.ERR_NO_PASSWORD_CONTEXT)));
+            if (passwdContext == null) throw new GARDELIXException(SessionMethods_loc.LS(SessionMethods_loc.I.ERR_NO_PASSWORD_CONTEXT));
             if (passwdContext.OldPassword == null)
             {
                 Shared.Log("В контексте нет старого пароля");
-                throw new GARDELIXException(string.Format(SessionMethods_loc.LS(SessionMethods_loc.I.ERR_NO_PASSWORD_CONTEXT)));
+                throw new GARDELIXException(SessionMethods_loc.LS(SessionMethods_loc.I.ERR_NO_PASSWORD_CONTEXT));
             }
             if (passwdContext.Password == null)
             {
                 Shared.Log("В контексте нет нового пароля");
-                throw new GARDELIXException(string.Format(SessionMethods_loc.LS(SessionMethods_loc.I.ERR_NO_PASSWORD_CONTEXT)));
+                throw new GARDELIXException(SessionMethods_loc.LS(SessionMethods_loc.I.ERR_NO_PASSWORD_CONTEXT));
             }
 
             bool weakPassword = getBool("WEAK_PASSWORD");

@@ -20,12 +20,12 @@ namespace GARDELIX.SessionMethods
 
             PasswordContext context = session.GetPasswordContext(context_id);
             if (context == null)
-                throw new GARDELIXException(string.Format(LS(I.ERR_NO_PASSWORD_CONTEXT)), null);
+                throw new GARDELIXException(LS(I.ERR_NO_PASSWORD_CONTEXT), null);
 
             if (context.Password == null)
             {
                 Shared.Log("В контексте нет пароля");
-                throw new GARDELIXException(string.Format(LS(I.ERR_NO_PASSWORD_CONTEXT)), null);
+                throw new GARDELIXException(LS(I.ERR_NO_PASSWORD_CONTEXT), null);
             }
 
             bool weakPassword = getBool("WEAK_PASSWORD");

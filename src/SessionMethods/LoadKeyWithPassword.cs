@@ -1,4 +1,5 @@
 using Newtonsoft.Json.Linq;
+using GARDELIX.CryptoProviders.Common;
 using GARDELIX.Data;
 using static GARDELIX.SessionMethods.SessionMethods_loc;
 
@@ -17,12 +18,12 @@ namespace GARDELIX.SessionMethods
 
             PasswordContext context = session.GetPasswordContext(context_id);
             if (context == null)
-                throw new GARDELIXException(string.Format(LS(I.ERR_NO_PASSWORD_CONTEXT)), null);
+                throw new GARDELIXException(LS(I.ERR_NO_PASSWORD_CONTEXT), null);
 
             if (context.Password == null)
             {
                 Shared.Log("В контексте нет пароля");
-                throw new GARDELIXException(string.Format(LS(I.ERR_NO_PASSWORD_CONTEXT)), null);
+                throw new GARDELIXException(LS(I.ERR_NO_PASSWORD_CONTEXT), null);
             }
 
             bool weakPassword = getBool("WEAK_PASSWORD");
@@ -41,7 +42,7 @@ namespace GARDELIX.SessionMethods
 
             // The response holds the certificate's DN as an array plus the KEY_ID of the loaded
             // key.
-            GARDELIX.CryptoProviders.Common.CertificateParser parser = new GARDELIX.CryptoProviders.Common.CertificateParser(session.activeKey.Certificate);
+            CertificateParser parser = new CertificateParser(session.activeKey.Certificate);
             var distinguishedName = Newtonsoft.Json.JsonConvert.DeserializeObject<JObject>("{DN:[" + parser.DN + "]}");
             distinguishedName.Add("KEY_ID", session.activeKey.Container.KeyId);
 

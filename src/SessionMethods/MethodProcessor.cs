@@ -23,12 +23,12 @@ namespace GARDELIX.SessionMethods
             Type[] types = Assembly.GetExecutingAssembly().GetTypes();
             foreach (Type type in types)
             {
-                object attrs = Attribute.GetCustomAttribute(type, typeof(SessionMethod));
-                if (attrs is SessionMethod)
+                object attribute = Attribute.GetCustomAttribute(type, typeof(SessionMethod));
+                if (attribute is SessionMethod sessionMethod)
                 {
-                    SessionMethod meth = (SessionMethod)attrs;
-                    BrowserSessionMethod comm = Activator.CreateInstance(type) as BrowserSessionMethod;
-                    methods.Add(meth.MethodName, comm);
+                    BrowserSessionMethod handler = Activator.CreateInstance(type) as BrowserSessionMethod;
+                    methods.Add(sessionMethod.MethodName, handler);
+
                 }
             }
         }

@@ -75,7 +75,7 @@ namespace GARDELIX.SessionMethods
                     if (caCRL.Length > 0)
                         registryKey.SetValue(registryName, caCRL);
                 }
-                // A ".crl.sha1" name also ends in ".crl"? No, so it is checked on its own. A
+                // A ".crl.sha1" name does not end in ".crl", so it is checked on its own. A
                 // missing or different stored hash puts the prefix in the list of keys to renew.
                 if (registryName.EndsWith(".crl.sha1"))
                 {
