@@ -54,9 +54,9 @@ namespace GARDELIX.CryptoProviders
         public static List<CryptoContainer> EnumerateAll() {
             Shared.Log("Поиск наших криптоконтейнеров");
             var containers = new List<CryptoContainer>();
-            var hardCryptominPKI = new List<CryptoContainer>();
+            var hardwareContainers = new List<CryptoContainer>();
 
-            //3.0 ищем контейнеры
+            // ищем контейнеры
             var regPathContainers = @"Software\GARDELIX\Containers";
             // The registry view is chosen explicitly so that 32- and 64-bit processes see the same
             // per-user keys.
@@ -88,7 +88,7 @@ namespace GARDELIX.CryptoProviders
                             // Hardware containers are gathered apart from the list and deleted
                             // from the registry after the enumeration.
                             if(CryptoRegistry.CryptoProviders[cryptoProviderType].Hardware) {
-                                hardCryptominPKI.Add(container);
+                                hardwareContainers.Add(container);
                                 continue;
                             }
                             var parser = container.Certificate == null ? null : new CertificateParser(container.Certificate);
@@ -98,10 +98,10 @@ namespace GARDELIX.CryptoProviders
                     }
                 }
             }
-            //3.1 удаляем записи о переделанных (и удалённых) хардовых сертификатах цифровой медицины
-            foreach(var container in hardCryptominPKI) container.Destroy();
+            // удаляем записи о переделанных (и удалённых) хардовых сертификатах цифровой медицины
+            foreach(var container in hardwareContainers) container.Destroy();
 
-            //3.3 находим СКЗИ с софтовыми ключами - они уже учтены. Остались УКЭПы!
+            // находим СКЗИ с софтовыми ключами - они уже учтены. Остались УКЭПы!
             if(System.IO.File.Exists(System.IO.Path.Combine(Environment.CurrentDirectory, "no-ukep.txt"))) {
                 Shared.Log("Вижу файл no-ukep.txt, не ищу УКЭПы");
             }
@@ -111,29 +111,29 @@ namespace GARDELIX.CryptoProviders
                     var ukep = new CryptoProviders.UKEP.UKEP();
                     var ukepCerts = ukep.EnumerateCertificates();
                     foreach(var ukepCert in ukepCerts) {
-                        var cp = new CertificateParser(ukepCert.Value);
+                        var parser = new CertificateParser(ukepCert.Value);
                         var bAlreadyAdded = false;
-                        foreach(var cc in containers) {
+                        foreach(var known in containers) {
                             //ИСТИНА, если контейнер уже есть в нашем списке, например ключ снабжён
                             //одним сертификатом дважды - в контейнере Crypto-PROv5 и в хранилище сертификатов
-                            if(cc.KeyId == cp.Fingerprint) { bAlreadyAdded = true; break; }
+                            if(known.KeyId == parser.Fingerprint) { bAlreadyAdded = true; break; }
                         }
                         if(bAlreadyAdded) continue;
-                        if(!cp.Valid) continue; //ИСТИНА, если просрочен
-                        if(cp.Snils == null) continue; //универсально-СНИЛСовые
+                        if(!parser.Valid) continue; //ИСТИНА, если просрочен
+                        if(parser.Snils == null) continue; //универсально-СНИЛСовые
 
                         // Certificates that name a legal-entity INN take the person's name and the
                         // organization; the rest use the common name.
-                        var fl = cp.InnUl != null;
+                        var legalEntity = parser.InnUl != null;
                         var container = new CryptoContainer() {
-                            Id = "U" + cp.Fingerprint,
+                            Id = "U" + parser.Fingerprint,
                             Type = CryptoProviderType.UKEP,
                             Serial = null, //Универсал
                             Slot = 0,
-                            UserId = "U" + cp.Fingerprint,
-                            UserName = fl ? cp.FIO : cp.CommonName,
-                            Organization = fl ? cp.Organization : null, //для юрлица ставим название организации,
-                            KeyId = cp.Fingerprint,
+                            UserId = "U" + parser.Fingerprint,
+                            UserName = legalEntity ? parser.FIO : parser.CommonName,
+                            Organization = legalEntity ? parser.Organization : null, //для юрлица ставим название организации,
+                            KeyId = parser.Fingerprint,
                             Location = null,
                             RequestId = null,
                             Certificate = ukepCert.Value.RawData,
@@ -152,17 +152,16 @@ namespace GARDELIX.CryptoProviders
         }
 
         public static Dictionary<string, CryptoContainer> EnumerateAllDict() {
-            var d = new Dictionary<string, CryptoContainer>();
-            var ls = CryptoContainer.EnumerateAll();
+            var containers = new Dictionary<string, CryptoContainer>();
             // Add throws on a duplicate Id.
-            foreach(var cc in ls) d.Add(cc.Id, cc);
-            return d;
+            foreach(var container in CryptoContainer.EnumerateAll()) containers.Add(container.Id, container);
+            return containers;
         }
 
         public void PersistBytes(string itemName, byte[] bytes) {
-            var regPathX = @"Software\GARDELIX\Containers\" + this.Id;
+            var regPath = @"Software\GARDELIX\Containers\" + this.Id;
             using(var rk = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32)) {
-                using(var key = rk.CreateSubKey(regPathX)) {
+                using(var key = rk.CreateSubKey(regPath)) {
                     key.SetValue(itemName, bytes);
                 }
             }
@@ -170,39 +169,39 @@ namespace GARDELIX.CryptoProviders
 
         public byte[] ReadBytes(string itemName) {
             // Returns null when the container key or the value does not exist.
-            var regPathX = @"Software\GARDELIX\Containers\" + this.Id;
+            var regPath = @"Software\GARDELIX\Containers\" + this.Id;
             using(var rk = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32)) {
-                using(var key = rk.OpenSubKey(regPathX)) {
+                using(var key = rk.OpenSubKey(regPath)) {
                     return key == null ? null : (byte[])key.GetValue(itemName);
                 }
             }
         }
 
         public bool ItemExists(string itemName) {
-            var regPathX = @"Software\GARDELIX\Containers\" + this.Id;
+            var regPath = @"Software\GARDELIX\Containers\" + this.Id;
             using(var rk = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32)) {
-                using(var key = rk.OpenSubKey(regPathX, true)) {
+                using(var key = rk.OpenSubKey(regPath, true)) {
                     return key != null && Array.IndexOf(key.GetValueNames(), itemName)>-1;
                 }
             }
         }
 
         public void RemoveItem(string itemName) {
-            var regPathX = @"Software\GARDELIX\Containers\" + this.Id;
+            var regPath = @"Software\GARDELIX\Containers\" + this.Id;
             using(var rk = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32)) {
-                using(var key = rk.OpenSubKey(regPathX, true)) {
+                using(var key = rk.OpenSubKey(regPath, true)) {
                     if(key != null) key.DeleteValue(itemName, false);
                 }
             }
         }
 
         public void Destroy() {
-            var regPathX = @"Software\GARDELIX\Containers\" + this.Id;
+            var regPath = @"Software\GARDELIX\Containers\" + this.Id;
             using(var rk = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32)) {
                 try {
                     // Removes only a key with no subkeys; any failure, including a missing key, is
                     // ignored.
-                    rk.DeleteSubKey(regPathX);
+                    rk.DeleteSubKey(regPath);
                 }
                 catch { }
             }
@@ -216,9 +215,9 @@ namespace GARDELIX.CryptoProviders
             }
             if(CryptoRegistry.CryptoProviders[this.Type].Hardware) return; //аппаратные сэтапные контейнеры сохранять не нужно
 
-            var regPathX = @"Software\GARDELIX\Containers\" + this.Id;
+            var regPath = @"Software\GARDELIX\Containers\" + this.Id;
             using(var rk = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32)) {
-                using(var key = rk.CreateSubKey(regPathX)) {
+                using(var key = rk.CreateSubKey(regPath)) {
                     if(key != null) {
                         key.SetValue("Serial", this.Serial);
                         key.SetValue("Slot", this.Slot);
@@ -239,9 +238,9 @@ namespace GARDELIX.CryptoProviders
         }
 
         public void PersistConfig(KeyConfig config) {
-            var regPathX = @"Software\GARDELIX\Containers\" + this.Id;
+            var regPath = @"Software\GARDELIX\Containers\" + this.Id;
             using(var rk = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32)) {
-                using(var key = rk.CreateSubKey(regPathX)) {
+                using(var key = rk.CreateSubKey(regPath)) {
                     if(key != null) {
                         key.SetValue("Serial", this.Serial);
                         key.SetValue("Slot", this.Slot);
@@ -280,10 +279,10 @@ namespace GARDELIX.CryptoProviders
                 ", uid=" + UserId +
                 ", u=" + UserName +
                 ", o=" + Organization +
-                ", kid=" + Utils.TruncateSting(KeyId, 4, 4) +
-                ", rid=" + Utils.TruncateSting(RequestId, 4, 4) +
-                ", r=" + Utils.TruncateSting((Request != null ? Convert.ToBase64String(Request) : null), 4, 4) +
-                ", c=" + Utils.TruncateSting((Certificate != null ? Convert.ToBase64String(Certificate) : null), 4, 4) + "]";
+                ", kid=" + Utils.TruncateString(KeyId, 4, 4) +
+                ", rid=" + Utils.TruncateString(RequestId, 4, 4) +
+                ", r=" + Utils.TruncateString((Request != null ? Convert.ToBase64String(Request) : null), 4, 4) +
+                ", c=" + Utils.TruncateString((Certificate != null ? Convert.ToBase64String(Certificate) : null), 4, 4) + "]";
         }
     }
 }

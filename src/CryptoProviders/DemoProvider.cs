@@ -42,8 +42,8 @@ namespace GARDELIX.CryptoProviders
         {
             // Signing is imitated by a SHA-1 hash of the data, so the result is always 20 bytes
             // and involves no key or password.
-            SHA1Managed sHA1Managed = new SHA1Managed();
-            return sHA1Managed.ComputeHash(data);
+            SHA1Managed sha1 = new SHA1Managed();
+            return sha1.ComputeHash(data);
         }
 
         public bool CheckPassword(CryptoContext context, bool newKey = false)

@@ -22,7 +22,7 @@ namespace GARDELIX.CryptoProviders
 	/// </summary>
 	public class Jacarta2 : ICryptoProvider
 	{
-		private GARDELIX.Tokens.PhysicalToken ptoken=null;
+		private PhysicalToken ptoken=null;
 		private const String label = "Запрос создан, ожидается выпуск сертификата";
 
 		private static readonly Dictionary<Language, Dictionary<I, String>> strings = new Dictionary<Language, Dictionary<I, string>> {
@@ -44,7 +44,7 @@ namespace GARDELIX.CryptoProviders
 		static readonly byte[] bGost3410Params = Utils.oid2bytes("1.2.643.2.2.35.1", true);
 		static readonly byte[] bGostR3411_256 = Utils.oid2bytes("1.2.643.7.1.1.2.2", true);
 
-		GARDELIX.CryptoProviders.PKCS11Tokens.Jacarta2PKCS11 Token { get { return ptoken?.Token as GARDELIX.CryptoProviders.PKCS11Tokens.Jacarta2PKCS11; } }
+		Jacarta2PKCS11 Token { get { return ptoken?.Token as Jacarta2PKCS11; } }
 
 		public Jacarta2()
 		{
@@ -137,17 +137,17 @@ namespace GARDELIX.CryptoProviders
 		{
 			// The driver is loaded only to read its file version, then released; a missing DLL
 			// means no driver is installed.
-			IntPtr progressHandle = NativeMethods.LoadLibrary("jcPKCS11-2.dll");
-			if (progressHandle == IntPtr.Zero)
+			IntPtr hModule = NativeMethods.LoadLibrary("jcPKCS11-2.dll");
+			if (hModule == IntPtr.Zero)
 				throw new Exception(Jacarta2.LS(I.ERR_NO_DRIVER));
 			StringBuilder filename = new StringBuilder(512);
-			NativeMethods.GetModuleFileName(progressHandle, filename, filename.Capacity);
+			NativeMethods.GetModuleFileName(hModule, filename, filename.Capacity);
 			FileVersionInfo fileVersionInfo = FileVersionInfo.GetVersionInfo(filename.ToString());
 			Version driverVersion = new Version(fileVersionInfo.FileMajorPart, 
 				fileVersionInfo.FileMinorPart, fileVersionInfo.FileBuildPart, 
 				fileVersionInfo.FilePrivatePart);
 			Version minVersion = new Version("2.4.0.2923");
-			NativeMethods.FreeLibrary(progressHandle);
+			NativeMethods.FreeLibrary(hModule);
 			if (driverVersion.CompareTo(minVersion) < 0)
 				throw new Exception(String.Format(Jacarta2.LS(I.ERR_DRIVER_VERSION), driverVersion.ToString(), minVersion.ToString()));
 		}
@@ -240,7 +240,7 @@ namespace GARDELIX.CryptoProviders
 			if (ptoken != physicalToken)
 			{
 				ptoken = physicalToken;
-				ptoken.Token = new GARDELIX.CryptoProviders.PKCS11Tokens.Jacarta2PKCS11();
+				ptoken.Token = new Jacarta2PKCS11();
 			}
 		}
 

@@ -34,10 +34,10 @@ namespace GARDELIX.Data
             return 
                 "[u=" + UserName +
                 ", " + String.Format("s={0}, ", Slot) +
-                "kid=" + Utils.TruncateSting(KeyId, 4, 4) +
-                ", rid=" + Utils.TruncateSting(RequestId, 4, 4) +
-                ", r=" + Utils.TruncateSting(Request, 4, 4) +
-                ", c=" + Utils.TruncateSting(Certificate, 4, 4) + "]";
+                "kid=" + Utils.TruncateString(KeyId, 4, 4) +
+                ", rid=" + Utils.TruncateString(RequestId, 4, 4) +
+                ", r=" + Utils.TruncateString(Request, 4, 4) +
+                ", c=" + Utils.TruncateString(Certificate, 4, 4) + "]";
         }
 
         public string ToText() {

@@ -178,10 +178,10 @@ namespace GARDELIX.CryptoProviders.Common
 
                 if(CryptDecodeObject(X509_ASN_ENCODING,X509_CERT_REQUEST_TO_BE_SIGNED,blob,(uint)data.Length,0,
                                      IntPtr.Zero,out certRequestInfoSize) && certRequestInfoSize > 0) {
-                    IntPtr pCertRequestInfo2 = Marshal.AllocHGlobal((int)certRequestInfoSize);
+                    IntPtr pCertRequestInfo = Marshal.AllocHGlobal((int)certRequestInfoSize);
                     if(CryptDecodeObject(X509_ASN_ENCODING,X509_CERT_REQUEST_TO_BE_SIGNED,blob,(uint)data.Length,0,
-                                         pCertRequestInfo2,out certRequestInfoSize) && certRequestInfoSize > 0) {
-                        CERT_REQUEST_INFO certRequestInfo = (CERT_REQUEST_INFO)Marshal.PtrToStructure(pCertRequestInfo2,
+                                         pCertRequestInfo,out certRequestInfoSize) && certRequestInfoSize > 0) {
+                        CERT_REQUEST_INFO certRequestInfo = (CERT_REQUEST_INFO)Marshal.PtrToStructure(pCertRequestInfo,
                                                                                                       typeof(CERT_REQUEST_INFO));
                         // Reset so the size query below starts from zero rather than the
                         // request-info size.
@@ -205,7 +205,7 @@ namespace GARDELIX.CryptoProviders.Common
                         // be parsed here, before that buffer is freed below.
                         parseDistinguishedName(certRequestInfo.Subject.pbData,certRequestInfo.Subject.cbData);
                     }
-                    Marshal.FreeHGlobal(pCertRequestInfo2);
+                    Marshal.FreeHGlobal(pCertRequestInfo);
                 }
                 Marshal.FreeHGlobal(blob);
             }
@@ -471,7 +471,7 @@ namespace GARDELIX.CryptoProviders.Common
             return sb.ToString();
         }
 
-        public static string TruncateSting(string str, int head = 4, int tail = 4)
+        public static string TruncateString(string str, int head = 4, int tail = 4)
         {
             if (str == null)
                 return "";

@@ -102,10 +102,10 @@ namespace GARDELIX.CryptoProviders.CryptoPro
         {
             byte[] csr = File.ReadAllBytes(fileName);
 
-            byte[] keyworld = Encoding.ASCII.GetBytes("-----BEGIN");
+            byte[] beginMarker = Encoding.ASCII.GetBytes("-----BEGIN");
             // Anything the native side wrote before the PEM header is dropped, so that only the
             // armoured block reaches the PEM-to-DER decoder.
-            int start = KPMatch.indexOf(csr, keyworld);
+            int start = KPMatch.indexOf(csr, beginMarker);
 
             byte[] csrVal = new byte[csr.Length - start];
             Array.Copy(csr, start, csrVal, 0, csr.Length - start);
@@ -140,18 +140,18 @@ namespace GARDELIX.CryptoProviders.CryptoPro
             // Matches by substring of the subject name without validity checks and takes the first
             // hit. When several certificates match, the order of the store decides which one is
             // used.
-            X509Certificate2Collection col = store.Certificates.Find(
+            X509Certificate2Collection certificates = store.Certificates.Find(
                                                 X509FindType.FindBySubjectName,
                                                 signerName,
                                                 false
                                             );
-            if (col.Count == 0)
+            if (certificates.Count == 0)
             {
                 store.Close();
                 return null;
             }
             store.Close();
-            return col[0];
+            return certificates[0];
         }
 
         public bool CheckPassword(CryptoContext context, bool newKey = false)

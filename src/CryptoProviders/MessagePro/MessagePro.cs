@@ -139,13 +139,13 @@ namespace GARDELIX.CryptoProviders.MessagePro
         /// </summary>
         private string getKeyParametersId(string sigAlgId, string keyParamId)
         {
-            string strKeyParamaterId = null;
+            string strKeyParameterId = null;
             Dictionary<string, string> keyParameters;
             if (signatureAlgorithms.TryGetValue(sigAlgId, out keyParameters))
             {
-                keyParameters.TryGetValue(keyParamId, out strKeyParamaterId);
+                keyParameters.TryGetValue(keyParamId, out strKeyParameterId);
             }
-            return strKeyParamaterId;
+            return strKeyParameterId;
         }
 
         private string location2path(CryptoContainer container)
@@ -558,11 +558,11 @@ namespace GARDELIX.CryptoProviders.MessagePro
                 Data.CryptoRegistry.AddCryptoContainer(container);
                 if (bRemovable)
                 {
-                    DialogResult r = MessageBox.Show("Удалить старый ключ?", "Импорт ключа ЭП",
+                    DialogResult answer = MessageBox.Show("Удалить старый ключ?", "Импорт ключа ЭП",
                         MessageBoxButtons.YesNo, MessageBoxIcon.None, MessageBoxDefaultButton.Button1,
                         MessageBoxOptions.DefaultDesktopOnly);
                     // The old folder is kept when the imported copy lies inside it.
-                    if (r == DialogResult.Yes && !Path.GetFullPath(location2path(container)).StartsWith(Path.GetFullPath(location), StringComparison.OrdinalIgnoreCase))
+                    if (answer == DialogResult.Yes && !Path.GetFullPath(location2path(container)).StartsWith(Path.GetFullPath(location), StringComparison.OrdinalIgnoreCase))
                     {
                         Directory.Delete(location, true);
                     }

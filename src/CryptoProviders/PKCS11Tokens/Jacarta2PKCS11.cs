@@ -25,21 +25,21 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
         /// </summary>
         internal override Slot FindSlot(string Serial)
         {
-            Slot _slot = null;
+            Slot slot = null;
             lock (locker)
             {
-                if (!slots.TryGetValue(Serial, out _slot))
+                if (!slots.TryGetValue(Serial, out slot))
                 {
                     Enumerate();
-                    slots.TryGetValue(Serial, out _slot);
+                    slots.TryGetValue(Serial, out slot);
                 }
             }
-            return _slot;
+            return slot;
         }
 
         internal List<string> Enumerate()
         {
-            List<string> _list = new List<string>();
+            List<string> serials = new List<string>();
             lock (locker)
             {
                 // Rebuilt from scratch so readers whose token has been removed drop out of the
@@ -49,18 +49,18 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                 {
                     SlotInfo sInfo = slot.GetSlotInfo();
 
-                    var sn = slot.Jacarta2_GetReaderSerial(sInfo.SlotDescription)?.ToUpper();
+                    var serial = slot.Jacarta2_GetReaderSerial(sInfo.SlotDescription)?.ToUpper();
 
-                    if (sn != null)
+                    if (serial != null)
                     {
                         // Two slots reporting the same serial would make Add throw and leave the
                         // cache half filled.
-                        slots.Add(sn, slot);
-                        _list.Add(sn);
+                        slots.Add(serial, slot);
+                        serials.Add(serial);
                     }
                 }
             }
-            return _list;
+            return serials;
         }
 
         /// <summary>
@@ -71,9 +71,9 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
         {
             List<ObjectAttribute> extraAttrs = new List<ObjectAttribute>();
 
-            Common.CertificateParser p = new Common.CertificateParser(bCertificate);
+            Common.CertificateParser parser = new Common.CertificateParser(bCertificate);
 
-            extraAttrs.Add(Factories.ObjectAttributeFactory.Create(CKA.CKA_SUBJECT, p.CommonName));
+            extraAttrs.Add(Factories.ObjectAttributeFactory.Create(CKA.CKA_SUBJECT, parser.CommonName));
 
             return extraAttrs;
         }

@@ -64,11 +64,11 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
             Stopwatch sw = Stopwatch.StartNew();
             if (session != null)
                 CloseSession();
-            Slot s = FindSlot(Serial);
-            if (s != null)
+            Slot foundSlot = FindSlot(Serial);
+            if (foundSlot != null)
             {
-                session = s.OpenSession(SessionType.ReadWrite);
-                slot = s;
+                session = foundSlot.OpenSession(SessionType.ReadWrite);
+                slot = foundSlot;
             }
             id = string.Format("{0}:{1}", Serial, session.SessionId);
             sw.Stop();
@@ -77,10 +77,10 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
 
         public TokenInfoExtended GetExtendedInfo(string Serial)
         {
-            Slot s = FindSlot(Serial);
-            if (s == null)
+            Slot foundSlot = FindSlot(Serial);
+            if (foundSlot == null)
                 return null;
-            return s.GetTokenInfoExtended();
+            return foundSlot.GetTokenInfoExtended();
         }
 
         /// <summary>
@@ -392,11 +392,11 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                     {
                         break;
                     }
-                    foreach (var oh in objectHandles)
+                    foreach (var handle in objectHandles)
                     {
                         // Objects are destroyed while the search is still active; this relies on
                         // the token continuing the same search after each destroy.
-                        session.DestroyObject(oh);
+                        session.DestroyObject(handle);
                         Shared.Log("Удален закрытый ключ " + strKeyId);
                     }                   
                 }
@@ -470,9 +470,9 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                     {
                         break;
                     }
-                    foreach (var oh in objectHandles)
+                    foreach (var handle in objectHandles)
                     {
-                        session.DestroyObject(oh);
+                        session.DestroyObject(handle);
                         Shared.Log("Удален открытый ключ " + strKeyId);
                     }                    
                 }
@@ -557,9 +557,9 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                     {
                         break;
                     }
-                    foreach (var oh in objectHandles)
+                    foreach (var handle in objectHandles)
                     {
-                        session.DestroyObject(oh);
+                        session.DestroyObject(handle);
                         Shared.Log("Удален сертификат " + strKeyId);
                     }
                 }
@@ -802,9 +802,9 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                 if (objectHandles.Count != 1)
                     return null;
                 List<CKA> data = new List<CKA>() { CKA.CKA_VALUE };
-                List<ObjectAttribute> oalist = session.GetAttributeValue(objectHandles[0], data);
-                if (oalist.Count == 1)
-                    return oalist[0].GetValueAsByteArray();
+                List<ObjectAttribute> attribute = session.GetAttributeValue(objectHandles[0], data);
+                if (attribute.Count == 1)
+                    return attribute[0].GetValueAsByteArray();
                 return null;
             }
             catch (Exception e)
@@ -878,7 +878,6 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                 Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY),
             };
 
-            int j = 0;
                     
             session.FindObjectsInit(objectClassAttributes);
             while (true)
@@ -886,22 +885,22 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                 List<ObjectHandle> objectHandles = session.FindObjects(20);
                 if (objectHandles.Count > 0)
                 {
-                    foreach (var oh in objectHandles)
+                    foreach (var handle in objectHandles)
                     {
                         List<CKA> objectAttributesToRead = new List<CKA>()
                         {
                             CKA.CKA_ID, CKA.CKA_EXTRACTABLE
                         };
 
-                        List<ObjectAttribute> objectAttributes = session.GetAttributeValue(oh, objectAttributesToRead);
+                        List<ObjectAttribute> objectAttributes = session.GetAttributeValue(handle, objectAttributesToRead);
                         string strAttr = "";
                         String strKeyExtractable = null;
 
-                        foreach (ObjectAttribute oalist in objectAttributes)
+                        foreach (ObjectAttribute attribute in objectAttributes)
                         {
-                            if (oalist.Type == (uint)CKA.CKA_ID)
+                            if (attribute.Type == (uint)CKA.CKA_ID)
                             {
-                                byte[] b = oalist.GetValueAsByteArray();
+                                byte[] b = attribute.GetValueAsByteArray();
                                 string label = (b == null || b.Length==0) ? "(none)" : Encoding.UTF8.GetString(b);
                                 strAttr = label;
                                 if (result.ContainsKey(label))
@@ -914,16 +913,15 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                                     while (result.ContainsKey(strAttr));
                                 }
                             }
-                            if (oalist.Type == (uint)CKA.CKA_EXTRACTABLE)
+                            if (attribute.Type == (uint)CKA.CKA_EXTRACTABLE)
                             {
-                                strKeyExtractable = oalist.GetValueAsBool() ? "извлекаемый" : "неизвлекаемый";
+                                strKeyExtractable = attribute.GetValueAsBool() ? "извлекаемый" : "неизвлекаемый";
                             }
                         }
                         // If CKA_ID is missing from the result, strAttr stays "" and a second such
                         // object makes Add throw.
                         result.Add(strAttr, strKeyExtractable);
-                        handles.Add(strAttr, oh);
-                        j++;
+                        handles.Add(strAttr, handle);
                     }
                     
                 }
@@ -948,7 +946,6 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
             {
                 Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PUBLIC_KEY),
             };
-            int j = 0;
             Dictionary<string, string> strLabels = new Dictionary<string, string>();
             handles = new Dictionary<string, ObjectHandle>();
             session.FindObjectsInit(objectClassAttributes);
@@ -957,7 +954,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                 List<ObjectHandle> objectHandles = session.FindObjects(20);
                 if (objectHandles.Count > 0)
                 {
-                    foreach (var oh in objectHandles)
+                    foreach (var handle in objectHandles)
                     {
                         List<CKA> objectAttributesToRead = new List<CKA>()
                         {
@@ -965,12 +962,12 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                         };
                         string strAttr = "";
                         String strPubKeyValue = null;
-                        List<ObjectAttribute> objectAttributes = session.GetAttributeValue(oh, objectAttributesToRead);
-                        foreach (ObjectAttribute oalist in objectAttributes)
+                        List<ObjectAttribute> objectAttributes = session.GetAttributeValue(handle, objectAttributesToRead);
+                        foreach (ObjectAttribute attribute in objectAttributes)
                         {
-                            if (oalist.Type == (uint)CKA.CKA_ID)
+                            if (attribute.Type == (uint)CKA.CKA_ID)
                             {
-                                byte[] b = oalist.GetValueAsByteArray();
+                                byte[] b = attribute.GetValueAsByteArray();
                                 string label = (b == null || b.Length == 0) ? "(none)" : Encoding.UTF8.GetString(b);
                                 strAttr = label;
                                 if (strLabels.ContainsKey(label))
@@ -983,9 +980,9 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                                     while (strLabels.ContainsKey(strAttr));
                                 }
                             }
-                            if (oalist.Type == (uint)CKA.CKA_VALUE)
+                            if (attribute.Type == (uint)CKA.CKA_VALUE)
                             {
-                                byte[] pubk = oalist.GetValueAsByteArray();
+                                byte[] pubk = attribute.GetValueAsByteArray();
                                 // The value is shown as Base64 text. A null or empty value becomes
                                 // "(none)", so an absent value cannot be told apart from one that
                                 // is really "(none)".
@@ -994,8 +991,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                         }
                         
                         strLabels.Add(strAttr, strPubKeyValue);
-                        handles.Add(strAttr, oh);
-                        j++;
+                        handles.Add(strAttr, handle);
                     }
                 }
                 else
@@ -1033,7 +1029,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                 List<ObjectHandle> objectHandles = session.FindObjects(10);
                 if (objectHandles.Count > 0)
                 {
-                    foreach (var oh in objectHandles)
+                    foreach (var handle in objectHandles)
                     {
                         List<CKA> objectAttributesToRead = new List<CKA>()
                         {
@@ -1041,12 +1037,12 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                         };
                         string strAttr = "";
                         byte[] strContValue = null;
-                        List<ObjectAttribute> objectAttributes = session.GetAttributeValue(oh, objectAttributesToRead);
-                        foreach (ObjectAttribute oalist in objectAttributes)
+                        List<ObjectAttribute> objectAttributes = session.GetAttributeValue(handle, objectAttributesToRead);
+                        foreach (ObjectAttribute attribute in objectAttributes)
                         {
-                            if (oalist.Type == (uint)CKA.CKA_ID)
+                            if (attribute.Type == (uint)CKA.CKA_ID)
                             {                                
-                                byte[] b = oalist.GetValueAsByteArray();
+                                byte[] b = attribute.GetValueAsByteArray();
                                 string label = (b == null || b.Length == 0) ? "(none)" : Encoding.UTF8.GetString(b);
                                 strAttr = label;
                                 if (result.ContainsKey(label))
@@ -1059,12 +1055,12 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                                     while (result.ContainsKey(strAttr));
                                 }
                             }
-                            if (oalist.Type == (uint)CKA.CKA_VALUE) {
-                                strContValue = oalist.GetValueAsByteArray();
+                            if (attribute.Type == (uint)CKA.CKA_VALUE) {
+                                strContValue = attribute.GetValueAsByteArray();
                             }
                         }
                         result.Add(strAttr, strContValue);
-                        handles.Add(strAttr, oh);
+                        handles.Add(strAttr, handle);
                         
                         i++;
                     }
@@ -1080,9 +1076,9 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
             return result;
         }
 
-        public void DeleteObject(ObjectHandle x)
+        public void DeleteObject(ObjectHandle handle)
         {
-            session.DestroyObject(x);
+            session.DestroyObject(handle);
         }
     }
 }

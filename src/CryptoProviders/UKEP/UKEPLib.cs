@@ -105,7 +105,7 @@ namespace GARDELIX.CryptoProviders.UKEP
         /// </summary>
         static Dictionary<string, X509Certificate2> enum_certs()
         {
-            IntPtr pVoid = IntPtr.Zero;
+            IntPtr pCertContext = IntPtr.Zero;
             Dictionary<string, X509Certificate2> certList = new Dictionary<string, X509Certificate2>();
 
             IntPtr hSystemStore = API.CertOpenSystemStoreA(IntPtr.Zero, "My");
@@ -131,15 +131,15 @@ namespace GARDELIX.CryptoProviders.UKEP
             while (true)
             {
                 // Passing the previous context back continues the enumeration; the API releases
-                // that previous context, so pVoid must not be used after this call.
-                pVoid = API.CertEnumCertificatesInStore(hSystemStore, pVoid);
+                // that previous context, so pCertContext must not be used after this call.
+                pCertContext = API.CertEnumCertificatesInStore(hSystemStore, pCertContext);
 
-                if (pVoid == IntPtr.Zero)
+                if (pCertContext == IntPtr.Zero)
                     break;
 
                 // The managed wrapper takes its own duplicate of the context, so it stays valid
                 // after the enumerator moves on.
-                X509Certificate2 cert = new X509Certificate2(pVoid);
+                X509Certificate2 cert = new X509Certificate2(pCertContext);
 
                 var _extensions = cert.Extensions.GetEnumerator();
                 bool isCA = false;
@@ -150,8 +150,8 @@ namespace GARDELIX.CryptoProviders.UKEP
                     // end-entity certificates are listed.
                     if (ext.Oid.Value == "2.5.29.19")
                     {
-                        var be = (X509BasicConstraintsExtension)ext;
-                        if (be.CertificateAuthority)
+                        var basicConstraints = (X509BasicConstraintsExtension)ext;
+                        if (basicConstraints.CertificateAuthority)
                         {
                             isCA = true;
                             break;
@@ -168,7 +168,7 @@ namespace GARDELIX.CryptoProviders.UKEP
 
                 // A null buffer only asks for the size of the key provider info; the property's
                 // existence is what marks a certificate linked to a private key.
-                if (!API.CertGetCertificateContextProperty(pVoid, (uint)API.CERT_PROP_ID.CERT_KEY_PROV_INFO_PROP_ID, IntPtr.Zero, ref dwPropId))
+                if (!API.CertGetCertificateContextProperty(pCertContext, (uint)API.CERT_PROP_ID.CERT_KEY_PROV_INFO_PROP_ID, IntPtr.Zero, ref dwPropId))
                 {
                     // Only "not found" clears the flag; any other failure still treats the
                     // certificate as having a key.
@@ -240,12 +240,12 @@ namespace GARDELIX.CryptoProviders.UKEP
 
                 string container_name = Marshal.PtrToStringAnsi(_data);
 
-                IntPtr hAcq = IntPtr.Zero;
+                IntPtr hProv = IntPtr.Zero;
 
                 // Flags 0 opens the named container itself rather than a verify-only context,
                 // which is needed to reach its user key.
                 if (API.CryptAcquireContext(
-                    out hAcq,
+                    out hProv,
                     container_name,
                     "Crypto-Pro GOST R 34.10-2001 Cryptographic Service Provider", 
                     75,
@@ -253,19 +253,19 @@ namespace GARDELIX.CryptoProviders.UKEP
                 {
                     IntPtr pKey = IntPtr.Zero;
 
-                    if (API.CryptGetUserKey(hAcq, API.AT.KEYEXCHANGE, out pKey))
+                    if (API.CryptGetUserKey(hProv, API.AT.KEYEXCHANGE, out pKey))
                     {
                         // Reset because _length still holds the container name size.
                         _length = 0;
                         if (API.CryptGetKeyParam(pKey, API.KP.CERTIFICATE, IntPtr.Zero, ref _length, 0))
                         {
-                            IntPtr pdata = Marshal.AllocHGlobal((int)_length);
-                            if (API.CryptGetKeyParam(pKey, API.KP.CERTIFICATE, pdata, ref _length, 0))
+                            IntPtr pCertData = Marshal.AllocHGlobal((int)_length);
+                            if (API.CryptGetKeyParam(pKey, API.KP.CERTIFICATE, pCertData, ref _length, 0))
                             {
                                 // Chip-Doc with its CSP/PKCS#11 does not place .Extensions section into returned X509 structure
                                 // However, with Chip-Doc .SignatureAlgorithm is CN=GOST R 34.11-94/94/2001
                                 // We exclude all PKCS-aligned junk here
-                                IntPtr pX509 = API.CertCreateCertificateContext(API.ENCODING_TYPE.X509_ASN_ENCODING, pdata, _length);
+                                IntPtr pX509 = API.CertCreateCertificateContext(API.ENCODING_TYPE.X509_ASN_ENCODING, pCertData, _length);
 
                                 if (pX509 != IntPtr.Zero)
                                 {
@@ -279,11 +279,11 @@ namespace GARDELIX.CryptoProviders.UKEP
                                     API.CertFreeCertificateContext(pX509);
                                 }
                             }
-                            Marshal.FreeHGlobal(pdata);
+                            Marshal.FreeHGlobal(pCertData);
                         }
                         API.CryptDestroyKey(pKey);
                     }
-                    API.CryptReleaseContext(hAcq, 0);
+                    API.CryptReleaseContext(hProv, 0);
                 }
 
                 Marshal.FreeHGlobal(_data);
@@ -301,13 +301,13 @@ namespace GARDELIX.CryptoProviders.UKEP
 
         public Dictionary<string, X509Certificate2> EnumerateCertificates()
         {
-            var _list = enum_certs();
-            var _list2 = enum_certs_in_containers();
+            var certificates = enum_certs();
+            var containerCertificates = enum_certs_in_containers();
 
             // Container certificates overwrite store entries with the same thumbprint.
-            _list2.ToList().ForEach(x => _list[x.Key] = x.Value);
+            containerCertificates.ToList().ForEach(x => certificates[x.Key] = x.Value);
 
-            return _list;
+            return certificates;
         }
 
         /// <summary>
@@ -335,9 +335,9 @@ namespace GARDELIX.CryptoProviders.UKEP
             signMessagePara.cMsgCert = 1;
             // rgpMsgCert is an array of certificate context pointers; here it holds one entry,
             // matching cMsgCert = 1.
-            IntPtr msgCert1 = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(IntPtr)));
-            Marshal.WriteIntPtr(msgCert1, cert.Handle);
-            signMessagePara.rgpMsgCert = msgCert1;
+            IntPtr msgCert = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(IntPtr)));
+            Marshal.WriteIntPtr(msgCert, cert.Handle);
+            signMessagePara.rgpMsgCert = msgCert;
 
             IntPtr dataPtr = Marshal.AllocHGlobal(data.Length);
             Marshal.Copy(data, 0, dataPtr, data.Length);
@@ -376,7 +376,7 @@ namespace GARDELIX.CryptoProviders.UKEP
             Marshal.FreeHGlobal(msgLengthPtr);
             Marshal.FreeHGlobal(msgDataPtr);
             Marshal.FreeHGlobal(dataPtr);
-            Marshal.FreeHGlobal(msgCert1); 
+            Marshal.FreeHGlobal(msgCert); 
             if (error != null)
                 throw error;
             return signature;
