@@ -21,16 +21,16 @@ namespace GARDELIX
 
         public LocalizableForm()
         {
-            this.FormClosed += new FormClosedEventHandler(this.LocalizableForm_FormClosing);
+            this.FormClosed += new FormClosedEventHandler(this.LocalizableForm_FormClosed);
             this.Shown += new EventHandler(this.LocalizableForm_Shown);
         }
 
         private static void DoSwitchLanguage(Language lang)
         {
             language = lang;
-            foreach (LocalizableForm F in forms)
+            foreach (LocalizableForm form in forms)
             {
-                F.SwitchLanguage();
+                form.SwitchLanguage();
             }
         }
         internal void RegisterForm(LocalizableForm form)
@@ -58,7 +58,7 @@ namespace GARDELIX
             return "";
         }
 
-        private void LocalizableForm_FormClosing(object sender, FormClosedEventArgs e)
+        private void LocalizableForm_FormClosed(object sender, FormClosedEventArgs e)
         {
             this.DeregisterForm(this);
         }

@@ -147,45 +147,45 @@ namespace GARDELIX
         {
             physicalAddresses = new Dictionary<string, string>();
 
-            System.Collections.Generic.List<string> l_addrs = new System.Collections.Generic.List<string>();
+            System.Collections.Generic.List<string> macs = new System.Collections.Generic.List<string>();
             System.Net.NetworkInformation.NetworkInterface[] nics = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces();
-            System.Text.StringBuilder l_Macs = new System.Text.StringBuilder();
+            System.Text.StringBuilder macList = new System.Text.StringBuilder();
             foreach (System.Net.NetworkInformation.NetworkInterface adapter in nics)
             {
-                System.Net.NetworkInformation.UnicastIPAddressInformationCollection l_Ips = adapter.GetIPProperties().UnicastAddresses;
-                String l_Mac = BitConverter.ToString(adapter.GetPhysicalAddress().GetAddressBytes()).Replace("-", ":");
+                System.Net.NetworkInformation.UnicastIPAddressInformationCollection unicastAddresses = adapter.GetIPProperties().UnicastAddresses;
+                String mac = BitConverter.ToString(adapter.GetPhysicalAddress().GetAddressBytes()).Replace("-", ":");
                 
 
-                foreach (System.Net.NetworkInformation.UnicastIPAddressInformation ip in l_Ips)
+                foreach (System.Net.NetworkInformation.UnicastIPAddressInformation ip in unicastAddresses)
                 {
-                    string s_ip = ip.Address.ToString();
-                    if (s_ip.Equals("127.0.0.1") || s_ip.Equals("::1"))
+                    string address = ip.Address.ToString();
+                    if (address.Equals("127.0.0.1") || address.Equals("::1"))
                     {
                         continue;
                     }
-                    if (!physicalAddresses.ContainsKey(s_ip))
+                    if (!physicalAddresses.ContainsKey(address))
                     {
-                        physicalAddresses.Add(s_ip, l_Mac);
+                        physicalAddresses.Add(address, mac);
                     }
                 }
 
-                if (l_Mac.Length > 0)
+                if (mac.Length > 0)
                 {
-                    if (!l_addrs.Contains(l_Mac))
-                        l_addrs.Add(l_Mac);
+                    if (!macs.Contains(mac))
+                        macs.Add(mac);
                 }
             }
-            foreach (string mc in l_addrs)
+            foreach (string mac in macs)
             {
-                if (l_Macs.Length > 0)
-                    l_Macs.Append(",");
-                l_Macs.Append(mc);
+                if (macList.Length > 0)
+                    macList.Append(",");
+                macList.Append(mac);
             }
 
-            allMACList = l_Macs.ToString();
-            if (l_addrs.Count == 1)
+            allMACList = macList.ToString();
+            if (macs.Count == 1)
             {
-                cachedAddress = l_addrs[0];
+                cachedAddress = macs[0];
                 Log("cachedAddress is " + cachedAddress);
             }
             Log("allMACList: " + allMACList);
@@ -193,27 +193,27 @@ namespace GARDELIX
 
         private static string GetActiveInterfaceAddress(string hostUri)
         {
-            string fong = hostUri;
-            if (fong == null || hostUri.StartsWith("file://") || hostUri.StartsWith("http://localhost"))
-                fong = "https://www.yandex.ru";
+            string serverUri = hostUri;
+            if (serverUri == null || hostUri.StartsWith("file://") || hostUri.StartsWith("http://localhost"))
+                serverUri = "https://www.yandex.ru";
             try
             {
-                System.Net.IPAddress serverAddress = System.Net.Dns.GetHostAddresses(new Uri(fong).Host)[0];
-                int serverPort = new Uri(fong).Port;
+                System.Net.IPAddress serverAddress = System.Net.Dns.GetHostAddresses(new Uri(serverUri).Host)[0];
+                int serverPort = new Uri(serverUri).Port;
 
-                System.Net.Sockets.TcpClient svciSocket = new System.Net.Sockets.TcpClient();
-                svciSocket.Client.Connect(serverAddress, serverPort);
+                System.Net.Sockets.TcpClient socket = new System.Net.Sockets.TcpClient();
+                socket.Client.Connect(serverAddress, serverPort);
 
-                while (!svciSocket.Connected)
+                while (!socket.Connected)
                 {
                     // must wait until it connects
                     System.Threading.Thread.Sleep(100);
                 }
 
-                System.Net.IPAddress svciUsedInterface = ((System.Net.IPEndPoint)svciSocket.Client.LocalEndPoint).Address;
-                svciSocket.Client.Disconnect(false);
-                svciSocket.Close();
-                return svciUsedInterface.ToString();
+                System.Net.IPAddress localInterface = ((System.Net.IPEndPoint)socket.Client.LocalEndPoint).Address;
+                socket.Client.Disconnect(false);
+                socket.Close();
+                return localInterface.ToString();
             }
             catch (Exception e)
             {
@@ -228,9 +228,9 @@ namespace GARDELIX
                 scanNetworkInterfaces();
 
                 string localAddress = GetActiveInterfaceAddress(hostUri);
-                String mym;
-                if (physicalAddresses.TryGetValue(localAddress, out mym))
-                    cachedAddress = mym;
+                String mac;
+                if (physicalAddresses.TryGetValue(localAddress, out mac))
+                    cachedAddress = mac;
                 else
                     cachedAddress = allMACList;
             }
@@ -240,9 +240,9 @@ namespace GARDELIX
             else
             {
                 string localAddress = GetActiveInterfaceAddress(hostUri);
-                String mym;
-                if (physicalAddresses.TryGetValue(localAddress, out mym))
-                    return mym;
+                String mac;
+                if (physicalAddresses.TryGetValue(localAddress, out mac))
+                    return mac;
                 else
                     return allMACList;
             }
@@ -250,10 +250,10 @@ namespace GARDELIX
 
 
 
-        static string adresses(System.Net.NetworkInformation.UnicastIPAddressInformationCollection x)
+        static string addresses(System.Net.NetworkInformation.UnicastIPAddressInformationCollection collection)
         {
             string s = "";
-            foreach (System.Net.NetworkInformation.UnicastIPAddressInformation a in x)
+            foreach (System.Net.NetworkInformation.UnicastIPAddressInformation a in collection)
                 s = (s.Length == 0 ? "(" : s + ", ") + a.Address?.ToString();
             return s + ")";
         }

@@ -205,24 +205,24 @@ namespace GARDELIX.Data
     public class Group
     {
         public bool IsRange = false;
-        public int l;
-        public int r;
+        public int low;
+        public int high;
         public byte[] list;
-        public string grp;
+        public string text;
 
         /// <summary>
         /// Exactly three characters with a dash in the middle, such as "a-z", form an inclusive
         /// byte range; any other string is a plain list of allowed symbols.
         /// </summary>
         public Group(string group) {
-            grp = group;
+            text = group;
             if(group.Length == 3 && group[1] == '-') {
                 this.IsRange = true;
                 // ASCII encoding turns characters outside ASCII into '?', so range bounds only
                 // make sense for ASCII characters.
-                var gbytes = Encoding.ASCII.GetBytes(group);
-                this.l = gbytes[0];
-                this.r = gbytes[2];
+                var bounds = Encoding.ASCII.GetBytes(group);
+                this.low = bounds[0];
+                this.high = bounds[2];
             }
             else {
                 this.list = Encoding.ASCII.GetBytes(group);
@@ -230,7 +230,7 @@ namespace GARDELIX.Data
         }
 
         public override string ToString() {
-            return grp;
+            return text;
         }
     }
     public class SymbolGroups
@@ -244,8 +244,8 @@ namespace GARDELIX.Data
             MinCount = x.ContainsKey("password_min_symbol_groups") ? x["password_min_symbol_groups"].Value<int>() : 0;
             if(x.ContainsKey("password_symbol_groups")) {
                 Groups = new List<Group>();
-                var gg = x["password_symbol_groups"].Value<JArray>();
-                foreach(var g in gg) Groups.Add(new Group(g.Value<string>()));
+                var groups = x["password_symbol_groups"].Value<JArray>();
+                foreach(var group in groups) Groups.Add(new Group(group.Value<string>()));
             }
         }
 
@@ -261,11 +261,11 @@ namespace GARDELIX.Data
             // Each group adds at most 1, however many of its symbols the password contains.
             for(var i = 0; i < this.Groups.Count; i++) {
                 var group = this.Groups[i];
-                var hasSymol = 0;
+                var hasSymbol = 0;
                 if(group.IsRange) {
                     for(var j = 0; j < bytes.Length; j++) {
-                        if(bytes[j] <= group.r && bytes[j] >= group.l) {
-                            hasSymol = 1;
+                        if(bytes[j] <= group.high && bytes[j] >= group.low) {
+                            hasSymbol = 1;
                             break;
                         }
                     }
@@ -274,14 +274,14 @@ namespace GARDELIX.Data
                     for(var j = 0; j < bytes.Length; j++) {
                         for(var k = 0; k < group.list.Length; k++) {
                             if(bytes[j] == group.list[k]) {
-                                hasSymol = 1;
+                                hasSymbol = 1;
                                 break;
                             }
                         }
-                        if(hasSymol > 0) break;
+                        if(hasSymbol > 0) break;
                     }
                 }
-                count += hasSymol;
+                count += hasSymbol;
             }
             var rnd = new Random();
             // Overwrites the password copy before returning.
@@ -325,20 +325,20 @@ namespace GARDELIX.Data
             this.slices = new List<byte[]>();
             // Slices are one key longer than allowed. With a limit of 3, "qwer" is a forbidden
             // slice and "qwe" is allowed.
-            var ll = this.maxAdjacentKeys + 1;
+            var sliceLength = this.maxAdjacentKeys + 1;
             foreach(var s in ADJACENT_GROUPS) {
                 // Rows shorter than a slice cannot hold one and are skipped.
-                if(s.Length < ll) continue;
+                if(s.Length < sliceLength) continue;
                 var bytes = Encoding.ASCII.GetBytes(s);
-                for(var k = 0; k <= s.Length - ll; k++) {
-                    var b = new byte[ll];
-                    Array.Copy(bytes, k, b, 0, ll);
+                for(var k = 0; k <= s.Length - sliceLength; k++) {
+                    var b = new byte[sliceLength];
+                    Array.Copy(bytes, k, b, 0, sliceLength);
                     this.slices.Add(b);
                 }
             }
         }
         public override string ToString() {
-            return String.Format("{0}", this.maxAdjacentKeys);
+            return this.maxAdjacentKeys.ToString();
         }
 
         /// <summary>
@@ -347,14 +347,14 @@ namespace GARDELIX.Data
         /// </summary>
         public bool PasswordHasAdjacentKeys(MaskedBuffer password) {
             //надёжно зачищает копию пароля на выходе при любом из возможных исходов
-            var ll = this.maxAdjacentKeys + 1;
+            var sliceLength = this.maxAdjacentKeys + 1;
             // A password shorter than one slice cannot contain one, so it is not copied at all.
-            if(password.Length() < ll) return false;
+            if(password.Length() < sliceLength) return false;
             var bytes = Encoding.ASCII.GetBytes(password.CopyText());
             var rnd = new Random();
-            for(var i = 0; i < bytes.Length - ll + 1; i++) {
-                var b = new byte[ll];
-                Array.Copy(bytes, i, b, 0, ll);
+            for(var i = 0; i < bytes.Length - sliceLength + 1; i++) {
+                var b = new byte[sliceLength];
+                Array.Copy(bytes, i, b, 0, sliceLength);
                 foreach(var g in this.slices) {
                     if(g.SequenceEqual(b)) {
                         rnd.NextBytes(b);

@@ -56,7 +56,7 @@ namespace GARDELIX.Forms
 	    /// The delegate is kept in a static field so the garbage collector does not collect it
 	    /// while the native window still calls it.
 	    /// </summary>
-	    private static WindowProc newWindowDeleg;
+	    private static WindowProc newWindowProc;
 	    private static IntPtr savedWndProc;
 
 		//
@@ -124,8 +124,8 @@ namespace GARDELIX.Forms
                     // lpData is the BROWSEINFO lParam, which points to the Unicode initialDir. A
                     // wParam of 1 marks it as a path rather than a PIDL.
                     WindowsAPI.PostMessage(hwnd, WindowsAPI.BFFM_SETSELECTIONW, (IntPtr)1, lpData);
-					newWindowDeleg = new WindowProc(MessageReceived);
-					var func = Marshal.GetFunctionPointerForDelegate(newWindowDeleg);
+					newWindowProc = new WindowProc(MessageReceived);
+					var func = Marshal.GetFunctionPointerForDelegate(newWindowProc);
 					savedWndProc = WindowsAPI.SetWindowLongPtr(hwnd, WindowsAPI.GWL_WNDPROC, func);
 					break;
 

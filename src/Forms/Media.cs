@@ -60,8 +60,8 @@ namespace GARDELIX.Forms
                 {
                     // A version suffix is added only for positive versions, e.g. version 2 gives "
                     // 2.0".
-                    string infx = token.Token.Version > 0 ? $" {token.Token.Version}.0" : "";
-                    list.Add(token.CryptoProvider.Info.Name + infx + " [" + token.Serial + "]");
+                    string version = token.Token.Version > 0 ? $" {token.Token.Version}.0" : "";
+                    list.Add(token.CryptoProvider.Info.Name + version + " [" + token.Serial + "]");
                 }
             }
             else
@@ -69,16 +69,16 @@ namespace GARDELIX.Forms
                 System.IO.DriveInfo[] drives = System.IO.DriveInfo.GetDrives();
                 string exePath = System.Reflection.Assembly.GetExecutingAssembly().Location;
                 string exeDir = System.IO.Path.GetDirectoryName(exePath);
-                foreach (System.IO.DriveInfo dr in drives)
+                foreach (System.IO.DriveInfo drive in drives)
                 {
                     // Lists the drive the program runs from as well as every removable drive, so a
                     // key kept beside the program is still offered.
                     // A drive that is not ready, such as a card reader with no card, is left out.
-                    if ((exeDir.ToUpper().StartsWith(dr.RootDirectory.Name) || (dr.DriveType == System.IO.DriveType.Removable)) && dr.IsReady)
+                    if ((exeDir.ToUpper().StartsWith(drive.RootDirectory.Name) || (drive.DriveType == System.IO.DriveType.Removable)) && drive.IsReady)
                     {
                         // Falls back to the file system name when the drive has no volume label.
-                        string volume = dr.VolumeLabel != null && dr.VolumeLabel.Length > 0 ? (dr.VolumeLabel ?? "") : (dr.DriveFormat ?? "");
-                        string text = dr.RootDirectory.Name + " [" + FormatFileSize(dr.TotalSize) + ", " + volume + "]";
+                        string volume = drive.VolumeLabel != null && drive.VolumeLabel.Length > 0 ? (drive.VolumeLabel ?? "") : (drive.DriveFormat ?? "");
+                        string text = drive.RootDirectory.Name + " [" + FormatFileSize(drive.TotalSize) + ", " + volume + "]";
                         list.Add(text);
                     }
                 }

@@ -62,10 +62,10 @@ namespace GARDELIX.Forms
             int attempts = 10;
             if (context != null && context.Container != null)
             {
-                ICryptoProvider cp = CryptoRegistry.GetInstance(context.Container.Type);
-                if (cp != null)
+                ICryptoProvider provider = CryptoRegistry.GetInstance(context.Container.Type);
+                if (provider != null)
                 {
-                    attempts = cp.GetRemainingPasswordAttempts(context);
+                    attempts = provider.GetRemainingPasswordAttempts(context);
                 }
             }
             // Zero remaining attempts means the token is blocked: the user only sees the blocked
@@ -106,17 +106,17 @@ namespace GARDELIX.Forms
             List<string> fixedList = new List<string>();
             foreach (var i in list)
             {
-                CryptoProviderType temp;
-                if (CryptoRegistry.Aliases.TryGetValue(i, out temp))
+                CryptoProviderType providerType;
+                if (CryptoRegistry.Aliases.TryGetValue(i, out providerType))
                 {
                     CryptoProviderInfo info;
-                    if (CryptoRegistry.CryptoProviders.TryGetValue(temp, out info))
+                    if (CryptoRegistry.CryptoProviders.TryGetValue(providerType, out info))
                         fixedList.Add(info.Name);
                 }
-                else if (Enum.TryParse(i, out temp))
+                else if (Enum.TryParse(i, out providerType))
                 {
                     CryptoProviderInfo info;
-                    if (CryptoRegistry.CryptoProviders.TryGetValue(temp, out info))
+                    if (CryptoRegistry.CryptoProviders.TryGetValue(providerType, out info))
                         fixedList.Add(info.Name);
                 }
                 else
@@ -310,20 +310,19 @@ namespace GARDELIX.Forms
             using (var reg = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser,
                 Environment.Is64BitOperatingSystem ? Microsoft.Win32.RegistryView.Registry64 : Microsoft.Win32.RegistryView.Registry32))
             {
-                using (var ret_key = reg.CreateSubKey("Software\\GARDELIX"))
+                using (var key = reg.CreateSubKey("Software\\GARDELIX"))
                 {
-                    if (ret_key != null)
+                    if (key != null)
                     {
                         
-                        object val = ret_key.GetValue("WeakPwdFormDisabledUntil");
+                        object val = key.GetValue("WeakPwdFormDisabledUntil");
                         if (val != null)
                         {
                             long longVal = Convert.ToInt64(val);
                             // The stored value is DateTime.ToBinary of a UTC time, e.g. now plus
                             // one day; while UtcNow is earlier the warning is skipped.
                             DateTime disabledTime = DateTime.FromBinary(longVal);
-                            DateTime temp = DateTime.UtcNow;
-                            if (temp < disabledTime)
+                            if (DateTime.UtcNow < disabledTime)
                                 ok = false;
                         }
                     }

@@ -94,11 +94,11 @@ namespace GARDELIX.Forms
                 using (var reg = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser,
                     Environment.Is64BitOperatingSystem ? Microsoft.Win32.RegistryView.Registry64 : Microsoft.Win32.RegistryView.Registry32))
                 {
-                    using (var ret_key = reg.CreateSubKey("Software\\GARDELIX"))
+                    using (var key = reg.CreateSubKey("Software\\GARDELIX"))
                     {
-                        if (ret_key != null)
+                        if (key != null)
                         {
-                            ret_key.SetValue("WeakPwdFormDisabledUntil", ((DateTime.UtcNow).AddDays(1)).ToBinary());
+                            key.SetValue("WeakPwdFormDisabledUntil", ((DateTime.UtcNow).AddDays(1)).ToBinary());
                             
                         }
                     }

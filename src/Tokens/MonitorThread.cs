@@ -82,12 +82,12 @@ namespace GARDELIX.Tokens
         {
             Thread.CurrentThread.Name = "MonitorThread";
 
-            MonitorThread mthread = (MonitorThread)data;
-            mthread.ProcessUSBWatch();
+            MonitorThread monitor = (MonitorThread)data;
+            monitor.ProcessUSBWatch();
 
-            if (mthread.usbEvent != null)
-                mthread.usbEvent.DevicesChanged(new List<DeviceEnumerator.DeviceInfo>(), new List<DeviceEnumerator.DeviceInfo>());
-            mthread.ready = true;
+            if (monitor.usbEvent != null)
+                monitor.usbEvent.DevicesChanged(new List<DeviceEnumerator.DeviceInfo>(), new List<DeviceEnumerator.DeviceInfo>());
+            monitor.ready = true;
 
             System.Diagnostics.Stopwatch usbTimer = new System.Diagnostics.Stopwatch();
             usbTimer.Start();
@@ -98,7 +98,7 @@ namespace GARDELIX.Tokens
                 Event e;
                 // The 100 ms take timeout lets the loop fall through to the USB poll when the
                 // queue is idle. Polls are spaced more than 500 ms apart.
-                if (mthread.queue.TryTake(out e, 100))
+                if (monitor.queue.TryTake(out e, 100))
                 {
                     switch (e.Kind)
                     {
@@ -107,7 +107,7 @@ namespace GARDELIX.Tokens
                             break;
 
                         case EventType.EVENT_DEVICE:
-                            List<String> usbDevices = mthread.GetDevices();
+                            List<String> usbDevices = monitor.GetDevices();
                             e.Result = usbDevices;
                             break;
                     }
@@ -116,9 +116,9 @@ namespace GARDELIX.Tokens
                 {
                     // Polling happens only when nothing was taken from the queue, so a steady
                     // stream of events delays the next scan.
-                    if (usbTimer.IsRunning && usbTimer.ElapsedMilliseconds > 500 && mthread.usbEvent != null)
+                    if (usbTimer.IsRunning && usbTimer.ElapsedMilliseconds > 500 && monitor.usbEvent != null)
                     {
-                        mthread.ProcessUSBWatch();
+                        monitor.ProcessUSBWatch();
                         usbTimer.Restart();
                     }
                 }

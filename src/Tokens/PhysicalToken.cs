@@ -169,8 +169,8 @@ namespace GARDELIX.Tokens
                         // When nothing is stored, bMetadata is null here. GetString then throws,
                         // and the catch keeps it null, as it does for data that does not inflate.
                         bMetadata = bCompressedMetadata == null? null : PhysicalToken.Decompress(bCompressedMetadata);
-                        string s = System.Text.Encoding.UTF8.GetString(bMetadata);
-                        if (s == "null" || JsonConvert.DeserializeObject<TokenMetadata>(s) == null) bMetadata = null;
+                        string json = System.Text.Encoding.UTF8.GetString(bMetadata);
+                        if (json == "null" || JsonConvert.DeserializeObject<TokenMetadata>(json) == null) bMetadata = null;
                     }
                     catch 
                     { 
@@ -213,7 +213,7 @@ namespace GARDELIX.Tokens
             try
             {
                 var occupiedSlots = new List<int>();
-                var shaSumator = new SHA1Managed();
+                var sha1 = new SHA1Managed();
 
                 foreach (var meta in metadata.Values)
                 {
@@ -235,7 +235,7 @@ namespace GARDELIX.Tokens
                         // Fingerprint is the SHA-1 of the certificate as uppercase hex without
                         // dashes. It is compared with KeyId to spot a certificate already recorded
                         // under another container id.
-                        var fingerPrint = BitConverter.ToString(shaSumator.ComputeHash(slot.Value)).Replace("-", "");
+                        var fingerPrint = BitConverter.ToString(sha1.ComputeHash(slot.Value)).Replace("-", "");
 
                         bool found = false;
                         foreach (var meta in metadata.Values)
@@ -254,7 +254,7 @@ namespace GARDELIX.Tokens
                             continue;
                         }
 
-                        var meta1 = new KeyMetadata
+                        var newMeta = new KeyMetadata
                         {
                             Certificate = Convert.ToBase64String(slot.Value, Base64FormattingOptions.None),
                             Slot = slot.Key,
@@ -263,7 +263,7 @@ namespace GARDELIX.Tokens
                         };
 
                         Shared.Log("Токен " + Serial + ": добавляю сертификат gardelix к метаданным");
-                        metadata.Add(containerId, meta1);
+                        metadata.Add(containerId, newMeta);
 
                         needToSave = true;
                     }
@@ -457,9 +457,9 @@ namespace GARDELIX.Tokens
             else Shared.Log("Неизвестный ключ");
         }
 
-        public void DeleteObject(ObjectHandle x)
+        public void DeleteObject(ObjectHandle handle)
         {
-            this.Token.DeleteObject(x);
+            this.Token.DeleteObject(handle);
         }
     }
 }

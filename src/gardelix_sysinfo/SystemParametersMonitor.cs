@@ -45,10 +45,10 @@ namespace GARDELIX.gardelix_sysinfo
                 using (var objSearcher = new ManagementObjectSearcher("root\\SecurityCenter2", "SELECT * FROM AntiVirusProduct"))
                 {
                     var objCollection = objSearcher.Get();
-                    var col = objCollection.Cast<ManagementBaseObject>();
+                    var products = objCollection.Cast<ManagementBaseObject>();
                     // A productState with the scanner-on bit 0x1000 and without the out-of-date bit
                     // 0x10 counts as enabled. Any WMI or parse failure yields 0.
-                    return col.Any(x => (int.Parse(x["productState"].ToString()) & 0x1010) == 0x1000)
+                    return products.Any(x => (int.Parse(x["productState"].ToString()) & 0x1010) == 0x1000)
                         ? (Int64)SystemParameters.ANTIVIRUS_ENABLE : (Int64)0;
                 }
             }
@@ -76,13 +76,13 @@ namespace GARDELIX.gardelix_sysinfo
         
         private static Int64 HasNoActiveRemoteSession()
         {
-            var remotesession = false;
+            var remoteSession = false;
             // If the metric does not report a remote session, the current process session is
             // compared with the console session from the registry. A missing key or value, or a
             // failed call, leaves the session counted as local.
             if (GetSystemMetrics(SmRemoteSession) != 0)
             {
-                remotesession = true;
+                remoteSession = true;
             }
             else using (var tsKey = Registry.LocalMachine.OpenSubKey(TerminalServerKey))
             {
@@ -91,10 +91,10 @@ namespace GARDELIX.gardelix_sysinfo
                 if (objConsoleSessionId != null && UInt32.TryParse(objConsoleSessionId.ToString(), out consoleSessionId))
                 {
                     uint currentSessionId;
-                    if (ProcessIdToSessionId(GetCurrentProcessId(), out currentSessionId)) remotesession = (currentSessionId != consoleSessionId);
+                    if (ProcessIdToSessionId(GetCurrentProcessId(), out currentSessionId)) remoteSession = (currentSessionId != consoleSessionId);
                 }
             }
-            return remotesession ? 0 : (Int64)SystemParameters.NOT_REMOTE_SESSION;
+            return remoteSession ? 0 : (Int64)SystemParameters.NOT_REMOTE_SESSION;
         }
         
         public static Int64 GetSystemParameters()
