@@ -229,8 +229,7 @@ namespace GARDELIX
 				updateToken.Type != JTokenType.Null && downloadUrlToken.Type != JTokenType.Null && hashToken.Type != JTokenType.Null &&
 				updateToken.Value<string>() != null)
 			{
-				var updater = new UpdateManager (updateToken.Value<string>(), downloadUrlToken.Value<string>(), hashToken.Value<string>());
-				updater.DownloadUpdate ();
+				new UpdateManager (updateToken.Value<string>(), downloadUrlToken.Value<string>(), hashToken.Value<string>()).DownloadUpdate ();
 			}
 
 		    passwordPolicy = new PasswordPolicy(config.ContainsKey("passwordPolicy") ? config["passwordPolicy"].Value<JObject>() : null);

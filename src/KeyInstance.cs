@@ -143,7 +143,7 @@ namespace GARDELIX
 				this.Config = new KeyConfig(certificate);
 				this.Enabled = false;
 				this.CryptoProvider = CryptoRegistry.GetInstance(CryptoProviderType.UKEP);
-				this.Container = new GARDELIX.CryptoProviders.CryptoContainer(CryptoProviderType.UKEP, this.Config.KeySerial, 0)
+				this.Container = new CryptoContainer(CryptoProviderType.UKEP, this.Config.KeySerial, 0)
 				{
 					UserId = this.Config.KeyId,
 					Certificate = certificate.RawData

@@ -300,8 +300,7 @@ namespace GARDELIX
 			try
 			{
 				string strRequest = Encoding.UTF8.GetString(bytes);
-				JObject request = JsonConvert.DeserializeObject<JObject>(strRequest);
-				return request;
+				return JsonConvert.DeserializeObject<JObject>(strRequest);
 			}
 			catch (Exception e)
 			{

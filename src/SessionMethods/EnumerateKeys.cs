@@ -23,12 +23,10 @@ namespace GARDELIX.SessionMethods
                     array.Add(kinst.JsonValue);
             }
 
-            JObject res = new JObject
+            return new JObject
             {
                 { "KEYS", array }
             };
-
-            return res;
         }
     }
 }

@@ -28,10 +28,9 @@ namespace GARDELIX.SessionMethods
                     }
                 );
             }
-            JObject response = new JObject {
+            return new JObject {
                 { "GARDELIX_CRYPTO_PROVIDERS", providers }
             };
-            return response;
         }
     }
 }

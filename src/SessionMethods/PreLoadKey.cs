@@ -13,12 +13,11 @@ namespace GARDELIX.SessionMethods
         /// </summary>
         public override JToken doProcessMessage()
         {
-            JObject response = new JObject {
+            return new JObject {
                 {
                     "CONTEXT_ID", session.NewPasswordContext(UserId)
                 }
             };
-            return response;
         }
     }
 }

@@ -35,13 +35,12 @@ namespace GARDELIX.SessionMethods
             if (cryptoProviderType == CryptoProviderType.Unknown)
                 throw new GARDELIXException(LS(I.ERR_UNKNOWN_CRYPTOPROVIDER), "UNKNOWN_CRYPTO_PROVIDER");
 
-            JObject response = new JObject
+            return new JObject
             {
                 {
                     "CONTEXT_ID", session.NewPasswordContext(UserId, userName, csrData, cryptoProviderType)
                 }
             };
-            return response;
         }
     }
 }
