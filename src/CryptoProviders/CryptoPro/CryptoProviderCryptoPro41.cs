@@ -121,9 +121,7 @@ namespace GARDELIX.CryptoProviders.CryptoPro
                 X509Certificate2 signerCert = GetSignerCert(context.Container.UserName);
                 string pass = context.Password.CopyText();
                 byte[] password = Encoding.GetEncoding(28591).GetBytes(pass + "\0");
-                byte[] signedData = lib.SignData(context.Container.Serial, password, signerCert.RawData, data);
-            
-                return signedData;
+                return lib.SignData(context.Container.Serial, password, signerCert.RawData, data);
             }
             catch (Exception exc)
             {
