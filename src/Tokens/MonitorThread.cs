@@ -159,8 +159,7 @@ namespace GARDELIX.Tokens
 
         private List<string> GetDevices()
         {
-            List<string> ret = new List<string>();
-            return ret;
+            return new List<string>();
         }
     }
 }
