@@ -61,7 +61,6 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
         /// </summary>
         public void OpenSession(string Serial)
         {
-            Stopwatch sw = Stopwatch.StartNew();
             if (session != null)
                 CloseSession();
             Slot foundSlot = FindSlot(Serial);
@@ -71,7 +70,6 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                 slot = foundSlot;
             }
             id = string.Format("{0}:{1}", Serial, session.SessionId);
-            sw.Stop();
             Shared.Log("открыта pkcs11 сессия " + id);
         }
 
@@ -189,11 +187,9 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
         /// </summary>
         public byte[] CreateCSR(Dictionary<string, string> dn, Dictionary<string, string> attrs, Dictionary<string, string> exts)
         {
-            byte[] csr = null;
             if (session == null || hPrivateKey == null || hPublicKey == null)
-                return csr;
-            csr = makeCSR(dn, attrs, exts);            
-            return csr;
+                return null;
+            return makeCSR(dn, attrs, exts);
         }
 
         /// <summary>
@@ -214,7 +210,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
 
             try
             {
-                var info = session.GetSessionInfo();
+                session.GetSessionInfo();
                 if (log)
                     Shared.Log("Проверка pkcs11 сессии: с сессией " + id + " все в порядке");
                 return true;
@@ -593,7 +589,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
         {
             bool bPrKey = DeletePrivateKey(strKeyId);
             bool bPublicKey = DeletePublicKey(strKeyId);
-            bool bCert = DeleteCertificate(strKeyId);
+            DeleteCertificate(strKeyId);
 
             return bPrKey && bPublicKey;
         }
@@ -668,16 +664,14 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
         /// </summary>
         public byte[] Pkcs7Sign(CryptoContext context, byte[] data, uint flags = 0)
         {
-            byte[] sign = null;
             if (!ValidateSession(true))
-                return sign;
+                return null;
             string strKeyId = String.Format("slot[{0}][active]", context.Container.Slot);
             if (LoadCertificate(strKeyId, false))
             {
                 if (LoadPrivateKey(strKeyId, false))
                 {
-                    sign = makeSignature(data, flags);
-                    return sign;
+                    return makeSignature(data, flags);
                 }
                 else
                 {
@@ -801,10 +795,10 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
 
                 if (objectHandles.Count != 1)
                     return null;
-                List<CKA> data = new List<CKA>() { CKA.CKA_VALUE };
-                List<ObjectAttribute> attribute = session.GetAttributeValue(objectHandles[0], data);
-                if (attribute.Count == 1)
-                    return attribute[0].GetValueAsByteArray();
+                List<CKA> attributesToRead = new List<CKA>() { CKA.CKA_VALUE };
+                List<ObjectAttribute> attributes = session.GetAttributeValue(objectHandles[0], attributesToRead);
+                if (attributes.Count == 1)
+                    return attributes[0].GetValueAsByteArray();
                 return null;
             }
             catch (Exception e)
@@ -1023,7 +1017,6 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                 Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE),
             };
             session.FindObjectsInit(objectClassAttributes);
-            int i = 0;
             while (true)
             {
                 List<ObjectHandle> objectHandles = session.FindObjects(10);
@@ -1036,7 +1029,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                             CKA.CKA_ID, CKA.CKA_VALUE
                         };
                         string strAttr = "";
-                        byte[] strContValue = null;
+                        byte[] bValue = null;
                         List<ObjectAttribute> objectAttributes = session.GetAttributeValue(handle, objectAttributesToRead);
                         foreach (ObjectAttribute attribute in objectAttributes)
                         {
@@ -1056,13 +1049,12 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                                 }
                             }
                             if (attribute.Type == (uint)CKA.CKA_VALUE) {
-                                strContValue = attribute.GetValueAsByteArray();
+                                bValue = attribute.GetValueAsByteArray();
                             }
                         }
-                        result.Add(strAttr, strContValue);
+                        result.Add(strAttr, bValue);
                         handles.Add(strAttr, handle);
                         
-                        i++;
                     }
                     
                 }

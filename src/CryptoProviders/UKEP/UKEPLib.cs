@@ -71,13 +71,13 @@ namespace GARDELIX.CryptoProviders.UKEP
             {
                 byte[] bytes = new byte[20];
 
-                IntPtr CryptHash;
+                IntPtr hHash;
 
-                if (API.CryptCreateHash(hProvHandle, API.ALG_ID.CALG_SHA1, IntPtr.Zero, 0, out CryptHash))
+                if (API.CryptCreateHash(hProvHandle, API.ALG_ID.CALG_SHA1, IntPtr.Zero, 0, out hHash))
                 {
-                    if (API.CryptHashData(CryptHash, arrbData, arrbData.Length, 0))
+                    if (API.CryptHashData(hHash, arrbData, arrbData.Length, 0))
                     {
-                        if (API.CryptGetHashParam(CryptHash, API.HP_HASHVAL, ptr, out dwParamLen, 0))
+                        if (API.CryptGetHashParam(hHash, API.HP_HASHVAL, ptr, out dwParamLen, 0))
                         {
                             // Copies only the length the provider reported, but the array stays 20
                             // bytes, so a shorter hash would be padded with zeros in the hex
@@ -86,7 +86,7 @@ namespace GARDELIX.CryptoProviders.UKEP
                             fingerprint = BytesToHexString(bytes);
                         }
                     }
-                    API.CryptDestroyHash(CryptHash);
+                    API.CryptDestroyHash(hHash);
                 }
             }
             finally
@@ -141,11 +141,11 @@ namespace GARDELIX.CryptoProviders.UKEP
                 // after the enumerator moves on.
                 X509Certificate2 cert = new X509Certificate2(pCertContext);
 
-                var _extensions = cert.Extensions.GetEnumerator();
+                var extensions = cert.Extensions.GetEnumerator();
                 bool isCA = false;
-                while (_extensions.MoveNext())
+                while (extensions.MoveNext())
                 {
-                    var ext = _extensions.Current;
+                    var ext = extensions.Current;
                     // Basic Constraints extension; certificates marked as a CA are skipped so only
                     // end-entity certificates are listed.
                     if (ext.Oid.Value == "2.5.29.19")
@@ -219,26 +219,26 @@ namespace GARDELIX.CryptoProviders.UKEP
             const uint CRYPT_NEXT = 0x00000002;
             const uint PP_ENUMCONTAINERS = 2;
 
-            uint _flags = CRYPT_FIRST;
-            uint _length = 0;
+            uint flags = CRYPT_FIRST;
+            uint length = 0;
 
             // First call with a null buffer returns the name length; CRYPT_FIRST restarts the
             // enumeration, CRYPT_NEXT advances it, and the loop ends when the provider reports no
             // more items.
-            while (API.CryptGetProvParam(hProvHandle, PP_ENUMCONTAINERS, IntPtr.Zero, ref _length, _flags))
+            while (API.CryptGetProvParam(hProvHandle, PP_ENUMCONTAINERS, IntPtr.Zero, ref length, flags))
             {
-                if (_length == 0)
+                if (length == 0)
                     break;
-                IntPtr _data = Marshal.AllocHGlobal((int)_length);
-                // On failure _flags is not advanced, so the same call is repeated with the current
+                IntPtr data = Marshal.AllocHGlobal((int)length);
+                // On failure flags is not advanced, so the same call is repeated with the current
                 // flags.
-                if (!API.CryptGetProvParam(hProvHandle, PP_ENUMCONTAINERS, _data, ref _length, _flags))
+                if (!API.CryptGetProvParam(hProvHandle, PP_ENUMCONTAINERS, data, ref length, flags))
                 {
-                    Marshal.FreeHGlobal(_data);
+                    Marshal.FreeHGlobal(data);
                     continue;
                 }
 
-                string container_name = Marshal.PtrToStringAnsi(_data);
+                string containerName = Marshal.PtrToStringAnsi(data);
 
                 IntPtr hProv = IntPtr.Zero;
 
@@ -246,7 +246,7 @@ namespace GARDELIX.CryptoProviders.UKEP
                 // which is needed to reach its user key.
                 if (API.CryptAcquireContext(
                     out hProv,
-                    container_name,
+                    containerName,
                     "Crypto-Pro GOST R 34.10-2001 Cryptographic Service Provider", 
                     75,
                     0))
@@ -255,17 +255,17 @@ namespace GARDELIX.CryptoProviders.UKEP
 
                     if (API.CryptGetUserKey(hProv, API.AT.KEYEXCHANGE, out pKey))
                     {
-                        // Reset because _length still holds the container name size.
-                        _length = 0;
-                        if (API.CryptGetKeyParam(pKey, API.KP.CERTIFICATE, IntPtr.Zero, ref _length, 0))
+                        // Reset because length still holds the container name size.
+                        length = 0;
+                        if (API.CryptGetKeyParam(pKey, API.KP.CERTIFICATE, IntPtr.Zero, ref length, 0))
                         {
-                            IntPtr pCertData = Marshal.AllocHGlobal((int)_length);
-                            if (API.CryptGetKeyParam(pKey, API.KP.CERTIFICATE, pCertData, ref _length, 0))
+                            IntPtr pCertData = Marshal.AllocHGlobal((int)length);
+                            if (API.CryptGetKeyParam(pKey, API.KP.CERTIFICATE, pCertData, ref length, 0))
                             {
                                 // Chip-Doc with its CSP/PKCS#11 does not place .Extensions section into returned X509 structure
                                 // However, with Chip-Doc .SignatureAlgorithm is CN=GOST R 34.11-94/94/2001
                                 // We exclude all PKCS-aligned junk here
-                                IntPtr pX509 = API.CertCreateCertificateContext(API.ENCODING_TYPE.X509_ASN_ENCODING, pCertData, _length);
+                                IntPtr pX509 = API.CertCreateCertificateContext(API.ENCODING_TYPE.X509_ASN_ENCODING, pCertData, length);
 
                                 if (pX509 != IntPtr.Zero)
                                 {
@@ -286,8 +286,8 @@ namespace GARDELIX.CryptoProviders.UKEP
                     API.CryptReleaseContext(hProv, 0);
                 }
 
-                Marshal.FreeHGlobal(_data);
-                _flags = CRYPT_NEXT;
+                Marshal.FreeHGlobal(data);
+                flags = CRYPT_NEXT;
             }
 
             API.CryptReleaseContext(hProvHandle, 0);
