@@ -309,7 +309,7 @@ namespace GARDELIX
 				}
 				// Keys with this placeholder user name are flagged so the page can offer to import
 				// them.
-				if (Container.UserName == "Неизвестный ключ")
+				if (Container.UserName == Shared.STR_METADATA_IMPORT_REQUIRED)
 				{
 					o.Add("importRequired", true);
 				}

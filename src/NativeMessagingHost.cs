@@ -81,7 +81,7 @@ namespace GARDELIX
 				EventWaitHandle hCleanUpEvent;
 				// If a cleanup is in progress, normal startup waits for it to finish before it
 				// touches anything.
-				if (EventWaitHandle.TryOpenExisting("gardelix-plugin cleanup event", out hCleanUpEvent))
+				if (EventWaitHandle.TryOpenExisting(Shared.EVENT_CLEANUP, out hCleanUpEvent))
 				{
 					Shared.Log("Ожидаю завершения процесса очистки");
 					hCleanUpEvent.WaitOne();
