@@ -104,16 +104,16 @@ namespace GARDELIX.Forms
             // Entries may be aliases, enum names or display names; each is turned into a display
             // name, and entries matching none of the three are dropped.
             List<string> fixedList = new List<string>();
-            foreach (var i in list)
+            foreach (var entry in list)
             {
                 CryptoProviderType providerType;
-                if (CryptoRegistry.Aliases.TryGetValue(i, out providerType))
+                if (CryptoRegistry.Aliases.TryGetValue(entry, out providerType))
                 {
                     CryptoProviderInfo info;
                     if (CryptoRegistry.CryptoProviders.TryGetValue(providerType, out info))
                         fixedList.Add(info.Name);
                 }
-                else if (Enum.TryParse(i, out providerType))
+                else if (Enum.TryParse(entry, out providerType))
                 {
                     CryptoProviderInfo info;
                     if (CryptoRegistry.CryptoProviders.TryGetValue(providerType, out info))
@@ -123,10 +123,10 @@ namespace GARDELIX.Forms
                 {
                     // A display name is added once for each registered provider carrying that
                     // name, so duplicates in the input give duplicates in the list.
-                    foreach (var j in CryptoRegistry.CryptoProviders.Values)
+                    foreach (var provider in CryptoRegistry.CryptoProviders.Values)
                     {
-                        if (j.Name.Equals(i))
-                            fixedList.Add(i);
+                        if (provider.Name.Equals(entry))
+                            fixedList.Add(entry);
                     }
                 }
             }
@@ -310,12 +310,12 @@ namespace GARDELIX.Forms
             using (var reg = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser,
                 Environment.Is64BitOperatingSystem ? Microsoft.Win32.RegistryView.Registry64 : Microsoft.Win32.RegistryView.Registry32))
             {
-                using (var key = reg.CreateSubKey("Software\\GARDELIX"))
+                using (var key = reg.CreateSubKey(Shared.RegKeyPath))
                 {
                     if (key != null)
                     {
                         
-                        object val = key.GetValue("WeakPwdFormDisabledUntil");
+                        object val = key.GetValue(Shared.RegWeakPwdFormDisabledUntil);
                         if (val != null)
                         {
                             long longVal = Convert.ToInt64(val);

@@ -94,11 +94,11 @@ namespace GARDELIX.Forms
                 using (var reg = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser,
                     Environment.Is64BitOperatingSystem ? Microsoft.Win32.RegistryView.Registry64 : Microsoft.Win32.RegistryView.Registry32))
                 {
-                    using (var key = reg.CreateSubKey("Software\\GARDELIX"))
+                    using (var key = reg.CreateSubKey(Shared.RegKeyPath))
                     {
                         if (key != null)
                         {
-                            key.SetValue("WeakPwdFormDisabledUntil", ((DateTime.UtcNow).AddDays(1)).ToBinary());
+                            key.SetValue(Shared.RegWeakPwdFormDisabledUntil, ((DateTime.UtcNow).AddDays(1)).ToBinary());
                             
                         }
                     }

@@ -259,7 +259,7 @@ namespace GARDELIX.Tokens
                             Certificate = Convert.ToBase64String(slot.Value, Base64FormattingOptions.None),
                             Slot = slot.Key,
                             KeyId = fingerPrint,
-                            UserName = "Неизвестный ключ"
+                            UserName = Shared.STR_METADATA_IMPORT_REQUIRED
                         };
 
                         Shared.Log("Токен " + Serial + ": добавляю сертификат gardelix к метаданным");
