@@ -62,7 +62,7 @@ namespace GARDELIX
 		    asyncSignJob?.Stop();
 		}
 
-        internal static Dictionary<string, PasswordContext> weakPasswords = new Dictionary<string, PasswordContext>();
+        internal static Dictionary<string, PasswordContext> passwordContexts = new Dictionary<string, PasswordContext>();
         internal static PasswordContext nokeyContext = null;
 
         public JObject processMessage (JObject message)
@@ -332,17 +332,16 @@ namespace GARDELIX
 
         internal string NewPasswordContext (string UserId, bool twoPasswords = false, bool changePassword = false)
         {
-            Guid gid = Guid.NewGuid();
-            string id = gid.ToString();
-            if (weakPasswords.ContainsKey(id))
+            string id = Guid.NewGuid().ToString();
+            if (passwordContexts.ContainsKey(id))
             {
-                PasswordContext existingContext = weakPasswords[id];
+                PasswordContext existingContext = passwordContexts[id];
                 if (existingContext.Password != null)
                 {
                     existingContext.Password.Dispose();
                     existingContext.Password = null;
                 }
-                weakPasswords.Remove(id);
+                passwordContexts.Remove(id);
             }
             PasswordContext newContext = new PasswordContext
             {
@@ -352,7 +351,7 @@ namespace GARDELIX
                 ChangePassword = changePassword,
                 Password = new MaskedBuffer()
             };
-            weakPasswords.Add(id, newContext);
+            passwordContexts.Add(id, newContext);
             return id;
         }
 
@@ -360,7 +359,7 @@ namespace GARDELIX
         {
             PasswordContext context;
 
-            if (weakPasswords.TryGetValue(contextId, out context))
+            if (passwordContexts.TryGetValue(contextId, out context))
                 return context;
 
             return null;
@@ -371,7 +370,7 @@ namespace GARDELIX
             if (context != null)
             {
                 Shared.Log("Удален контекст " + context.Id);
-                weakPasswords.Remove(context.Id);
+                passwordContexts.Remove(context.Id);
                 context.Dispose();
             }
         }
@@ -390,7 +389,7 @@ namespace GARDELIX
                 if (nokeyContext != null)
                 {
                     newContext = nokeyContext;
-                    weakPasswords.Add(newContext.Id, newContext);
+                    passwordContexts.Add(newContext.Id, newContext);
                 }
                 else
                     throw new GARDELIXException(string.Format(BrowserSession_loc.LS(BrowserSession_loc.I.ERR_KEY_NOT_FOUND), UserId));
@@ -796,17 +795,16 @@ namespace GARDELIX
 
         internal string NewPasswordContext (string UserId, string UserName, CsrData csrData, CryptoProviderType cryptoProviderType)
         {
-            Guid gid = Guid.NewGuid();
-            string id = gid.ToString();
-            if (weakPasswords.ContainsKey(id))
+            string id = Guid.NewGuid().ToString();
+            if (passwordContexts.ContainsKey(id))
             {
-                PasswordContext existingContext = weakPasswords[id];
+                PasswordContext existingContext = passwordContexts[id];
                 if (existingContext.Password != null)
                 {
                     existingContext.Password.Dispose();
                     existingContext.Password = null;
                 }
-                weakPasswords.Remove(id);
+                passwordContexts.Remove(id);
             }
             PasswordContext newContext = new PasswordContext
             {
@@ -818,7 +816,7 @@ namespace GARDELIX
                 cryptoProviderType = cryptoProviderType,
                 Password = new MaskedBuffer()
             };
-            weakPasswords.Add(id, newContext);
+            passwordContexts.Add(id, newContext);
             PrepareCSRCreation(newContext);
             return id;
         }
