@@ -179,7 +179,6 @@ namespace GARDELIX.SessionMethods
             {
                 // Only pre-open-session and open-session may run before the session is open.
                 if (! session.isOpen && ! openingMethods.Contains(methodName))
-
                     throw new GARDELIXException(SessionMethods_loc.LS(SessionMethods_loc.I.ERR_NO_OPEN_SESSION), "SESSION_NOT_OPENED");
 
                 this.session = session;

@@ -28,7 +28,6 @@ namespace GARDELIX.SessionMethods
                 {
                     BrowserSessionMethod handler = Activator.CreateInstance(type) as BrowserSessionMethod;
                     methods.Add(sessionMethod.MethodName, handler);
-
                 }
             }
         }
