@@ -43,11 +43,7 @@ namespace GARDELIX.CryptoProviders.CryptoPro
             var containerId = GenerateContainerId();
             context.Container.Serial = containerId;
 
-            string pass = context.Password.CopyText();
-            // Passwords are converted with Latin-1, so each byte of the password buffer reaches the
-            // library as it is. Generation, check, change and signing all convert the same way, so
-            // a password keeps matching itself across these calls.
-            byte[] password = Encoding.GetEncoding(28591).GetBytes(pass + "\0");
+            byte[] password = CryptoProLib.NativePassword(context.Password);
 
             lib.GenerateKeyPair(containerId, password, parameterId, algorithm);
         }
@@ -119,8 +115,7 @@ namespace GARDELIX.CryptoProviders.CryptoPro
                 // When no certificate matches the name, this is null and the next access throws.
                 // The catch below turns that into the generic signing error.
                 X509Certificate2 signerCert = GetSignerCert(context.Container.UserName);
-                string pass = context.Password.CopyText();
-                byte[] password = Encoding.GetEncoding(28591).GetBytes(pass + "\0");
+                byte[] password = CryptoProLib.NativePassword(context.Password);
                 return lib.SignData(context.Container.Serial, password, signerCert.RawData, data);
             }
             catch (Exception exc)
@@ -162,8 +157,8 @@ namespace GARDELIX.CryptoProviders.CryptoPro
 
         public void ChangePrivateKeyPassword(CryptoContext context)
         {
-            byte[] oldPasswd = Encoding.GetEncoding(28591).GetBytes(context.Password.CopyText() + "\0");
-            byte[] newPasswd = Encoding.GetEncoding(28591).GetBytes(context.NewPassword.CopyText() + "\0");
+            byte[] oldPasswd = CryptoProLib.NativePassword(context.Password);
+            byte[] newPasswd = CryptoProLib.NativePassword(context.NewPassword);
 
             lib.ChangePassword(context.Container.Serial, oldPasswd, newPasswd);
         }
@@ -292,10 +287,19 @@ namespace GARDELIX.CryptoProviders.CryptoPro
             return result;
         }
 
+        /// <summary>
+        /// A password as cpro4 takes it: Latin-1, so each byte of the password buffer reaches the
+        /// library as it is, and a zero byte at the end. Generation, check, change and signing all
+        /// convert through here, so a password keeps matching itself across these calls.
+        /// </summary>
+        internal static byte[] NativePassword(MaskedBuffer password)
+        {
+            return Encoding.GetEncoding(28591).GetBytes(password.CopyText() + "\0");
+        }
+
         public bool CheckPassword(string containerName, MaskedBuffer mbKeyPassword)
         {
-            var pass = mbKeyPassword.CopyText();
-            byte[] password = Encoding.GetEncoding(28591).GetBytes(pass + "\0");
+            byte[] password = NativePassword(mbKeyPassword);
             // The native result is an int flag where any non-zero value means the password
             // matched.
             return _checkPassword(containerName, password) != 0;

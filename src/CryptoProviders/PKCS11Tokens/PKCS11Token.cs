@@ -108,8 +108,13 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
         }
 
         /// <summary>
-        /// The PIN is sent as Latin-1 bytes, so each byte of the buffer reaches the token as it
-        /// is. A copy is kept only after a successful login so ValidateSession can log in
+        /// A PIN as the token takes it: Latin-1 bytes, so each byte of the buffer reaches the token
+        /// as it is.
+        /// </summary>
+        private static byte[] PinBytes(MaskedBuffer pin) => Encoding.GetEncoding(28591).GetBytes(pin.CopyText());
+
+        /// <summary>
+        /// A copy of the PIN is kept only after a successful login so ValidateSession can log in
         /// again after a reopen.
         /// </summary>
         public bool Login(MaskedBuffer pin)
@@ -125,7 +130,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
 
             try
             {
-                session.Login(CKU.CKU_USER, Encoding.GetEncoding(28591).GetBytes(pin.CopyText()));
+                session.Login(CKU.CKU_USER, PinBytes(pin));
                 Shared.Log("pkcs11 сессия " + id + " выполнен login");
                 LoggedIn = true;
                 if (mbPin != null)
@@ -253,7 +258,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                     if (mbPin != null)
                     {
                         sw.Restart();
-                        session.Login(CKU.CKU_USER, Encoding.GetEncoding(28591).GetBytes(mbPin.CopyText()));
+                        session.Login(CKU.CKU_USER, PinBytes(mbPin));
                         sw.Stop();
                         Shared.Log(String.Format("Повторный логин выполнен за {0}мс", sw.ElapsedMilliseconds));
                         LoggedIn = true;
@@ -642,8 +647,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                 return false;
             try
             {
-                session.SetPin(Encoding.GetEncoding(28591).GetBytes(oldPin.CopyText()),
-                               Encoding.GetEncoding(28591).GetBytes(newPin.CopyText()));
+                session.SetPin(PinBytes(oldPin), PinBytes(newPin));
                 // A later reopen logs in again with the new PIN.
                 if (mbPin != null)
                 {
