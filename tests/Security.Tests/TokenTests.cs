@@ -174,7 +174,9 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// The user's key on the token, its metadata beside that of any other keys given.
+        /// The user's key on the token, its metadata beside that of any other keys given, listed
+        /// as the browser lists the keys before it uses one: the sessions hear of a plugged token
+        /// only just after the token manager holds it.
         /// </summary>
         private X509Certificate KeyOnToken(TokenMetadata others = null)
         {
@@ -183,6 +185,7 @@ namespace Security.Tests
             metadata.Add(userId, SoftToken.Metadata("Токенов Токен", 0, certificate));
             token.PutMetadata(metadata);
             token.Plug();
+            Host.Call(session, "enumerate-keys");
             return certificate;
         }
 
@@ -296,7 +299,6 @@ namespace Security.Tests
         public void ImportLegacyKey_RenamesAnEnumeratedKey()
         {
             KeyOnToken();
-            Host.Call(session, "enumerate-keys");
             var imported = Host.Start(session, "import-legacy-key", new JObject
             {
                 { "GARDELIX_USER_ID", userId }, { "GARDELIX_LEGACY_USER_ID", "old123" }, { "GARDELIX_LEGACY_USER_NAME", "Старый Токен" }
