@@ -294,7 +294,7 @@ namespace GARDELIX.CryptoProviders.CryptoPro
         /// </summary>
         internal static byte[] NativePassword(MaskedBuffer password)
         {
-            return Encoding.GetEncoding(28591).GetBytes(password.CopyText() + "\0");
+            return Encoding.GetEncoding("iso-8859-1").GetBytes(password.CopyText() + "\0");
         }
 
         public bool CheckPassword(string containerName, MaskedBuffer mbKeyPassword)

@@ -111,7 +111,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
         /// A PIN as the token takes it: Latin-1 bytes, so each byte of the buffer reaches the token
         /// as it is.
         /// </summary>
-        private static byte[] PinBytes(MaskedBuffer pin) => Encoding.GetEncoding(28591).GetBytes(pin.CopyText());
+        private static byte[] PinBytes(MaskedBuffer pin) => Encoding.GetEncoding("iso-8859-1").GetBytes(pin.CopyText());
 
         /// <summary>
         /// A copy of the PIN is kept only after a successful login so ValidateSession can log in
