@@ -366,6 +366,14 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
         }
 
         /// <summary>
+        /// Ends the search that a failed destroy leaves open, so that later searches work.
+        /// </summary>
+        private void CloseSearch()
+        {
+            try { session.FindObjectsFinal(); } catch { }
+        }
+
+        /// <summary>
         /// Destroys every private key with this id, not just one. The search is paged 10 at a time
         /// until an empty page comes back.
         /// </summary>
@@ -406,8 +414,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
             catch (Exception e)
             {
                 Shared.Log(e);
-                // A failed destroy leaves the search open; it is closed so later searches work.
-                try { session.FindObjectsFinal(); } catch { }
+                CloseSearch();
                 return false;
             }
             return true;
@@ -482,8 +489,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
             catch (Exception e)
             {
                 Shared.Log(e);
-                // A failed destroy leaves the search open; it is closed so later searches work.
-                try { session.FindObjectsFinal(); } catch { }
+                CloseSearch();
                 return false;
             }
             return true;
@@ -569,8 +575,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
             catch (Exception e)
             {
                 Shared.Log(e);
-                // A failed destroy leaves the search open; it is closed so later searches work.
-                try { session.FindObjectsFinal(); } catch { }
+                CloseSearch();
                 return false;
             }
             return true;
@@ -876,7 +881,6 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                 Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY),
             };
 
-                    
             session.FindObjectsInit(objectClassAttributes);
             while (true)
             {
@@ -1058,7 +1062,6 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                         }
                         result.Add(strAttr, bValue);
                         handles.Add(strAttr, handle);
-                        
                     }
                     
                 }
