@@ -146,8 +146,15 @@ namespace Security.Tests
             var certificate = new X509CertificateParser().ReadCertificate(Encoding.ASCII.GetBytes(FinalizedKey()));
             var signing = host.OpenSession();
             Assert.False(Load(signing, userId, "654321", Password).ContainsKey("hasError"));
+            Signs(signing, certificate);
+        }
 
-            var signed = Host.Start(signing, "sign", new JObject { { "GARDELIX_CONTENT", "платёжное поручение" } });
+        /// <summary>
+        /// Signs a text through the preview and checks the CMS against the key's certificate.
+        /// </summary>
+        internal static void Signs(BrowserSession s, X509Certificate certificate)
+        {
+            var signed = Host.Start(s, "sign", new JObject { { "GARDELIX_CONTENT", "платёжное поручение" } });
             Host.Answer<PreviewForm>(Host.Press);
             var cms = new CmsSignedData(new CmsProcessableByteArray(Encoding.UTF8.GetBytes("платёжное поручение")),
                 Convert.FromBase64String((string)signed.Result["data"]["GARDELIX_SIGNATURE"]));

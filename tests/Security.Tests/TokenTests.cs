@@ -17,7 +17,6 @@ using Newtonsoft.Json.Linq;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Asn1.X9;
-using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
@@ -221,15 +220,6 @@ namespace Security.Tests
             Assert.Null(Key(session, userId));
         }
 
-        private static void Signs(BrowserSession s, X509Certificate certificate)
-        {
-            var signed = Host.Start(s, "sign", new JObject { { "GARDELIX_CONTENT", "платёжное поручение" } });
-            Host.Answer<PreviewForm>(Host.Press);
-            var cms = new CmsSignedData(new CmsProcessableByteArray(Encoding.UTF8.GetBytes("платёжное поручение")),
-                Convert.FromBase64String((string)signed.Result["data"]["GARDELIX_SIGNATURE"]));
-            Assert.True(cms.GetSignerInfos().GetSigners().Single().Verify(certificate));
-        }
-
         [Fact]
         public void CreateCsr_OnTheOnlyToken_GivesARequestOfANewKey_WhoseCertificateLastsPastARePlugAndSigns()
         {
@@ -256,7 +246,7 @@ namespace Security.Tests
             var replugged = host.OpenSession();
             Assert.Equal(Utils.Fingerprint(issued.GetEncoded()), (string)Key(replugged, userId)["keyId"]);
             Assert.False(Load(replugged, SoftToken.Pin).ContainsKey("hasError"));
-            Signs(replugged, issued);
+            MessageProTests.Signs(replugged, issued);
         }
 
         [Fact]
@@ -264,7 +254,7 @@ namespace Security.Tests
         {
             var certificate = KeyOnToken();
             Assert.False(Load(session, "0000000", SoftToken.Pin).ContainsKey("hasError"));
-            Signs(session, certificate);
+            MessageProTests.Signs(session, certificate);
         }
 
         [Fact]
